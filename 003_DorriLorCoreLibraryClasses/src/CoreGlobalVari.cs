@@ -1,4 +1,3 @@
-using Oxalis.KnownFolder;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -58,7 +58,7 @@ namespace DorriLor.Core.Library.Classes {
         #region Controller WebRequests
         public string GetSoftwareUpdateLocation(Dictionary<string, string> parameters) {
             try {
-                var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://" + RegistryWorker.GetLocalMachineValnotixAddressReg().address + "/desktopapp/GetSoftwareUpdateLocation");
+                var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://" + RegistryWorker.GetLocalMachineMagellanAddressReg().address + "/desktopapp/GetSoftwareUpdateLocation");
                 GetWebProxySettings(httpWebRequest);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json; charset=utf-8";
@@ -127,7 +127,7 @@ namespace DorriLor.Core.Library.Classes {
         #region GetSageIDwithUserName
         public string GetSageIDwithUserName(string username) {
             try {
-                var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(CoreGlobalVari.ValnotixIDP + "/api/trinidad/?id=" + username);
+                var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(CoreGlobalVari.MagellanIDP + "/api/trinidad/?id=" + username);
                 GetWebProxySettings(httpWebRequest);
                 httpWebRequest.Method = "GET";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
@@ -159,11 +159,11 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.ContentType = "application/json; charset=utf-8";
                 httpWebRequest.ContentLength = 0;
                 // Every authenticated call builds a new container and copies in the shared session
-                // cookies from CoreGlobalVari.ValnotixCookies. Requests never share a container
+                // cookies from CoreGlobalVari.MagellanCookies. Requests never share a container
                 // with each other.
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
                 string result;
@@ -198,7 +198,7 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.ContentLength = 0;
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
                 string result;
@@ -233,7 +233,7 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
                 #region credentials
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
                 #endregion
@@ -262,7 +262,7 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
                 #region credentials
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
                 #endregion
@@ -290,7 +290,7 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
                 #region credentials
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
                 #endregion
@@ -321,7 +321,7 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
                 #region credentials
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
                 #endregion
@@ -337,7 +337,7 @@ namespace DorriLor.Core.Library.Classes {
                 return null;
             }
         }
-        public ValnotixCustomer GetCustomerCentral(string SageID) {
+        public MagellanCustomer GetCustomerCentral(string SageID) {
             try {
                 // This is a fixed directory host rather than the customer's portal, and no session
                 // cookies are sent. It is used to find the customer's portal address.
@@ -359,7 +359,7 @@ namespace DorriLor.Core.Library.Classes {
                     result = streamReader.ReadToEnd();
                 }
 
-                return JsonConvert.DeserializeObject<ValnotixCustomer>(result);
+                return JsonConvert.DeserializeObject<MagellanCustomer>(result);
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting Valnotix Central : " + ex.Message, "ValnotixWebRequest");
@@ -395,7 +395,7 @@ namespace DorriLor.Core.Library.Classes {
 
                 // Portal session cookies are added after the SharePoint cookies, into the same
                 // container.
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
 
@@ -445,7 +445,7 @@ namespace DorriLor.Core.Library.Classes {
                 if (Service == "Valnotix") {
                     postUrl = $"https://{CoreGlobalVari.CustomerURL}/Main/IsStillAuthorised";
                 } else {
-                    postUrl = $"{CoreGlobalVari.ValnotixIDP}/Home/IsStillAuthorised";
+                    postUrl = $"{CoreGlobalVari.MagellanIDP}/Home/IsStillAuthorised";
                 }
 
                 var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(postUrl);
@@ -454,7 +454,7 @@ namespace DorriLor.Core.Library.Classes {
                 httpWebRequest.ContentLength = 0;
                 httpWebRequest.CookieContainer = new System.Net.CookieContainer();
 
-                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.ValnotixCookies) {
+                foreach (System.Net.Cookie valnotixCookie in CoreGlobalVari.MagellanCookies) {
                     // This changes the shared cookie objects in place, so later requests that
                     // reuse them also send Path "/".
                     valnotixCookie.Path = "/";

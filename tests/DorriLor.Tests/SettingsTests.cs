@@ -1,0 +1,73 @@
+using System;
+using System.Net;
+using DorriLor.Core.Library;
+using DorriLor.Core.Library.Classes;
+using Xunit;
+
+namespace DorriLor.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void Settings_KeepTypedAndSecureValuesInTheMachineKey()
+        {
+            Settings.WebProxyHost = "proxy.example";
+            Settings.WebProxyPort = 3128;
+            Settings.UseManualWebProxy = true;
+            Settings.WebProxyPassword = "s3cret";
+            Settings.DefaultAutoUpdateLocation = null;
+
+            Assert.Equal("proxy.example", Settings.WebProxyHost);
+            Assert.Equal(3128, Settings.WebProxyPort);
+            Assert.True(Settings.UseManualWebProxy);
+            Assert.Equal("s3cret", Settings.WebProxyPassword);
+            Assert.NotEqual("s3cret", TestRegistry.GetValue(Microsoft.Win32.Registry.LocalMachine, TestRegistry.ClientKey, "webProxyPassword"));
+            Assert.Null(Settings.DefaultAutoUpdateLocation);
+            Assert.Equal(12, Settings.GetInt("missing", 12));
+        }
+
+        [Fact]
+        public void RefreshWebProxySettings_SetsTheManualProxyAsTheDotNetDefault()
+        {
+            Settings.SetBool("WebProxy.SetViaIE", false);
+            Settings.UseManualWebProxy = true;
+            Settings.WebProxyHost = "proxy.example";
+            Settings.WebProxyPort = 3128;
+            Settings.WebProxyUsername = "alice";
+            Settings.WebProxyPassword = "s3cret";
+
+            Settings.RefreshWebProxySettings(null, () => { }, null);
+
+            WebProxy proxy = (WebProxy)WebRequest.DefaultWebProxy;
+            Assert.Equal(new Uri("http://proxy.example:3128"), proxy.Address);
+            Assert.Equal("s3cret", ((NetworkCredential)proxy.Credentials).Password);
+        }
+
+        [Theory]
+        [InlineData(false, "proxy.example", "none")]
+        [InlineData(true, "bad host", "error,none")]
+        [InlineData(true, "proxy.example", "http://proxy.example:8080|bob")]
+        public void RefreshWebProxySettings_ChoosesProxyNoProxyOrError(bool manual, string host, string expected)
+        {
+            Settings.UseManualWebProxy = manual;
+            Settings.WebProxyHost = host;
+            Settings.WebProxyPort = 8080;
+            Settings.WebProxyUsername = "bob";
+            string seen = "";
+
+            Settings.RefreshWebProxySettings((uri, user, password) => seen += uri + "|" + user, () => seen += (seen == "" ? "" : ",") + "none", () => seen += "error");
+
+            Assert.Equal(expected, seen);
+        }
+
+        [Fact]
+        public void DesktopEncryption_RoundTripsThePortalStrings()
+        {
+            string cipher = DesktopEncryption.Encrypt("alice@customer.example ✓");
+
+            Assert.NotEqual("alice@customer.example ✓", cipher);
+            Assert.Equal("alice@customer.example ✓", DesktopEncryption.Decrypt(cipher));
+            Assert.Equal(cipher, DesktopEncryption.Encrypt("alice@customer.example ✓"));
+        }
+    }
+}
