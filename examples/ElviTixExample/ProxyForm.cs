@@ -8,10 +8,10 @@ namespace ElviTixExample
     /// </summary>
     public class ProxyForm : Form
     {
-        public CheckBox chkNoProxy = new CheckBox { Text = "Use a proxy server" };
+        public CheckBox chkNoProxy = new CheckBox { Text = "Use a proxy server", AutoSize = true };
         public TextBox txtProxyAddr = new TextBox();
         public TextBox txtProxyPort = new TextBox();
-        public CheckBox chkBypass = new CheckBox { Text = "Bypass for local addresses" };
+        public CheckBox chkBypass = new CheckBox { Text = "Bypass for local addresses", AutoSize = true };
         public TextBox txtBypass = new TextBox();
         public TextBox txtUser = new TextBox();
         public TextBox txtPassword = new TextBox { UseSystemPasswordChar = true };
