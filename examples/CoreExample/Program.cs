@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DorriLor.Core.Library;
 using DorriLor.Core.Library.Classes;
 using Microsoft.Win32;
 using Oxalis.Windows.Shell;
@@ -67,6 +70,8 @@ namespace CoreExample
                     }
                     Console.WriteLine(DesktopEncryption.Decrypt(args[1]));
                     return 0;
+                case "update":
+                    return args.Length > 1 && args[1] == "ui" ? UpdateForUI() : UpdateForService();
                 case "log":
                     if (args.Length < 2)
                     {
@@ -76,7 +81,7 @@ namespace CoreExample
                     return 0;
             }
             Console.Error.WriteLine("usage: CoreExample startup | shares add <id> <letter> <path> [name] | shares remove <id> | shares list");
-            Console.Error.WriteLine("       | redirect <root> | reset | extensions | encrypt <text> | decrypt <base64> | log <message>");
+            Console.Error.WriteLine("       | redirect <root> | reset | extensions | encrypt <text> | decrypt <base64> | log <message> | update [ui]");
             return 2;
         }
 
@@ -99,6 +104,59 @@ namespace CoreExample
             RegistryWorker.GetLeftOverShares();
             CoreGlobalVari.MySharesLeftOver.ForEach(PrintShare);
             return 0;
+        }
+
+        /// <summary>
+        /// Runs what the service's update task runs, AutoUpdater.Create(token) then Update(), and
+        /// returns once Update() has finished or the update has started. Ctrl+C cancels the token.
+        /// </summary>
+        private static int UpdateForService()
+        {
+            CancellationTokenSource cancel = new CancellationTokenSource();
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; cancel.Cancel(); };
+            AutoUpdater updater = AutoUpdater.Create(cancel.Token);
+            ManualResetEventSlim started = PrintUpdateEvents(updater);
+            Task update = Task.Run(() => updater.Update());
+            WaitHandle.WaitAny(new[] { ((IAsyncResult)update).AsyncWaitHandle, started.WaitHandle });
+            Console.WriteLine("Current version: " + updater.CurrentVersion + ", latest found: " + updater.LatestVersion);
+            return 0;
+        }
+
+        /// <summary>
+        /// The desktop app's strategy: check and download asynchronously, then apply.
+        /// </summary>
+        private static int UpdateForUI()
+        {
+            AutoUpdater updater = AutoUpdater.GetForProxyUI();
+            ManualResetEventSlim started = PrintUpdateEvents(updater);
+            updater.CheckForUpdateAsync().Wait();
+            Task<bool> download = (Task<bool>)updater.DownloadUpdateAsync();
+            Console.WriteLine("Downloaded: " + download.Result);
+            try
+            {
+                if (download.Result)
+                {
+                    updater.ApplyUpdate();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Apply failed: " + ex.Message);
+            }
+            Console.WriteLine("Current version: " + updater.CurrentVersion + ", latest found: " + updater.LatestVersion + ", started: " + started.IsSet);
+            return 0;
+        }
+
+        private static ManualResetEventSlim PrintUpdateEvents(AutoUpdater updater)
+        {
+            ManualResetEventSlim started = new ManualResetEventSlim();
+            updater.UpdateFound += (sender, e) => Console.WriteLine("Update found: " + e.Version + ", posted " + e.PostedDate.ToString("yyyy-MM-dd") + ", " + e.FileSize + " bytes");
+            updater.CheckForUpdateCompleted += (sender, e) => Console.WriteLine("Check completed" + (e.Error == null ? "" : ": " + e.Error.Message));
+            updater.DownloadUpdateProgressChanged += (sender, e) => Console.WriteLine("Downloading: " + e.ProgressPercentage + "%");
+            updater.DownloadUpdateCompleted += (sender, e) => Console.WriteLine("Download completed" + (e.Cancelled ? " (cancelled or already there)" : "") + (e.Error == null ? "" : ": " + e.Error.Message));
+            updater.UpdateStarting += (sender, e) => Console.WriteLine("Update starting");
+            updater.UpdateStarted += (sender, e) => { Console.WriteLine("Update started"); started.Set(); };
+            return started;
         }
 
         private static void PrintShare(ShareMapped share)

@@ -56,10 +56,10 @@ namespace DorriLor.Tests
         public string Home => Path.Combine(Folder, "home");
 
         /// <summary>
-        /// Seeds string values into a key, as Mono keeps them on disk: one folder per key, lower
-        /// case, and its values in values.xml.
+        /// Seeds string and int values into a key, as Mono keeps them on disk: one folder per key,
+        /// lower case, and its values in values.xml.
         /// </summary>
-        public void Seed(bool machine, string path, params string[] nameValuePairs)
+        public void Seed(bool machine, string path, params object[] nameValuePairs)
         {
             string hive = machine ? Path.Combine(MachineFolder, "LocalMachine") : Path.Combine(Home, ".mono", "registry", "CurrentUser");
             string folder = Path.Combine(new[] { hive }.Concat(path.ToLowerInvariant().Split('\\')).ToArray());
@@ -67,7 +67,7 @@ namespace DorriLor.Tests
             XElement values = new XElement("values");
             for (int i = 0; i < nameValuePairs.Length; i += 2)
             {
-                values.Add(new XElement("value", new XAttribute("name", nameValuePairs[i]), new XAttribute("type", "string"), nameValuePairs[i + 1]));
+                values.Add(new XElement("value", new XAttribute("name", nameValuePairs[i]), new XAttribute("type", nameValuePairs[i + 1] is int ? "int" : "string"), nameValuePairs[i + 1]));
             }
             values.Save(Path.Combine(folder, "values.xml"));
         }
@@ -85,6 +85,7 @@ namespace DorriLor.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = MachineFolder;
             start.EnvironmentVariables["HOME"] = Home;
+            start.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();

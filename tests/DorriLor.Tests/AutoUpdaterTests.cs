@@ -1,0 +1,167 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using DorriLor.Core.Library;
+using Xunit;
+
+namespace DorriLor.Tests
+{
+    /// <summary>
+    /// The auto update (C11) against an update location in a temporary folder: Director.Xml and
+    /// packages {version}.exe that leave a mark when started. The service and UI strategies run
+    /// through the core example as a child process, as the service and the desktop app run them.
+    /// </summary>
+    public class AutoUpdaterTests
+    {
+        private readonly ChildRegistry m_registry = new ChildRegistry();
+        private readonly string m_location = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorrilor-update-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        private string Mark => Path.Combine(m_location, "started.txt");
+
+        /// <summary>
+        /// Writes the manifest with one Version element per "number|customData" entry, a package for
+        /// each version in packages, and points the setting at the location.
+        /// </summary>
+        private void Publish(int strategy, string[] versions, params string[] packages)
+        {
+            XNamespace ns = "urn:dorrilor:update";
+            new XElement(ns + "Versions", versions.Select(v => new XElement(ns + "Version",
+                new XAttribute("number", v.Split('|')[0]), new XAttribute("postdate", "2026-12-01"), new XAttribute("fileSize", "3072"),
+                new XAttribute("customData", v.Split('|')[1])))).Save(Path.Combine(m_location, "Director.Xml"));
+            string source = Path.Combine(m_location, "mark.cs");
+            File.WriteAllText(source, "class Mark { static void Main() { System.IO.File.WriteAllText(@\"" + Mark + "\", \"started\"); } }");
+            foreach (string package in packages)
+            {
+                using (Process mcs = Process.Start(new ProcessStartInfo("mcs", "-out:" + Path.Combine(m_location, package + ".exe") + " " + source) { UseShellExecute = false }))
+                {
+                    mcs.WaitForExit();
+                }
+            }
+            m_registry.Seed(true, TestRegistry.ClientKey, "defaultAutoUpdateLocation", new Uri(m_location + "/").AbsoluteUri,
+                "AutoUpdate.Version", strategy, "AutoUpdate.DownloadProgressCheckIntervalSeconds", 1);
+        }
+
+        private bool MarkAppears()
+        {
+            for (int i = 0; i < 50 && !File.Exists(Mark); i++)
+            {
+                Thread.Sleep(200);
+            }
+            return File.Exists(Mark);
+        }
+
+        private string Downloaded(string version)
+        {
+            return Path.Combine(m_registry.Folder, "tmp", "ZENMEZOAutoUpdate", version + ".exe");
+        }
+
+        [Fact]
+        public void ServiceUpdate_V1FindsDownloadsAndStartsTheNewerPackage()
+        {
+            Publish(0, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
+
+            string output = m_registry.Run("CoreExample.exe", "update");
+
+            Assert.Contains("Update found: 2.0.0.0, posted 2026-12-01, 3072 bytes", output);
+            Assert.Contains("Update started", output);
+            Assert.True(MarkAppears());
+        }
+
+        [Fact]
+        public void ServiceUpdate_V2DownloadsThePackageAndStopsAtTheSignatureCheck()
+        {
+            Publish(2, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
+
+            string output = m_registry.Run("CoreExample.exe", "update");
+
+            Assert.Contains("Download completed", output);
+            Assert.True(File.Exists(Downloaded("2.0.0.0")));
+            Assert.DoesNotContain("Update started", output);
+            Assert.False(File.Exists(Mark));
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(2)]
+        public void Update_FindsNothingWhenTheLocationHoldsTheRunningVersion(int strategy)
+        {
+            Publish(strategy, new[] { "1.0.0.0|RalviDex x64 x86", "0.9.0.0|RalviDex x64 x86" }, "1.0.0.0");
+
+            string output = m_registry.Run("CoreExample.exe", "update");
+
+            Assert.DoesNotContain("Update found", output);
+            Assert.Contains("latest found: " + Environment.NewLine, output);
+            Assert.False(File.Exists(Mark));
+        }
+
+        [Fact]
+        public void ServiceUpdate_V2TakesTheHighestVersionOfTheManifest()
+        {
+            Publish(2, new[] { "1.5.0.0|RalviDex x64", "3.0.0.0|RalviDex x64", "2.0.0.0|RalviDex x64" }, "3.0.0.0");
+
+            string output = m_registry.Run("CoreExample.exe", "update");
+
+            Assert.Contains("Update found: 3.0.0.0", output);
+            Assert.True(File.Exists(Downloaded("3.0.0.0")));
+        }
+
+        [Fact]
+        public void ServiceUpdate_V2ReportsADownloadErrorThroughTheCompletedEvent()
+        {
+            Publish(2, new[] { "2.0.0.0|RalviDex x64" });
+
+            string output = m_registry.Run("CoreExample.exe", "update");
+
+            Assert.Contains("Download completed: ", output);
+            Assert.False(File.Exists(Downloaded("2.0.0.0")));
+        }
+
+        [Theory]
+        [InlineData("RalviDex x64", "Downloaded: True")]
+        [InlineData("OtherBrand x64", "Downloaded: False")]
+        [InlineData("RalviDex x86", "Downloaded: False")]
+        [InlineData("", "Downloaded: False")]
+        public void UIUpdate_DownloadsOnlyWhenCustomDataNamesTheBrandAndThisBitness(string customData, string downloaded)
+        {
+            Assert.Equal(8, IntPtr.Size);
+            Publish(0, new[] { "2.0.0.0|" + customData }, "2.0.0.0");
+
+            string output = m_registry.Run("CoreExample.exe", "update", "ui");
+
+            Assert.Contains(downloaded, output);
+            Assert.True(downloaded.EndsWith("True") ? MarkAppears() : !File.Exists(Mark));
+        }
+
+        [Fact]
+        public void ServiceUpdate_ACancelledTokenStopsTheChainAfterTheCheck()
+        {
+            Publish(0, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
+            AppDomain domain = AppDomain.CreateDomain("update", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            try
+            {
+                domain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CoreExample.exe"), new[] { "encrypt", "sets the entry assembly" });
+                domain.SetData("location", new Uri(m_location + "/").AbsoluteUri);
+                domain.DoCallBack(UpdateWithACancelledToken);
+
+                Assert.Equal("2.0.0.0", domain.GetData("found"));
+                Assert.False(File.Exists(Mark));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void UpdateWithACancelledToken()
+        {
+            Settings.DefaultAutoUpdateLocation = (string)AppDomain.CurrentDomain.GetData("location");
+            AutoUpdater updater = AutoUpdater.Create(new CancellationToken(true));
+            updater.Update();
+            Settings.DefaultAutoUpdateLocation = null;
+            AppDomain.CurrentDomain.SetData("found", updater.LatestVersion?.ToString());
+        }
+    }
+}
