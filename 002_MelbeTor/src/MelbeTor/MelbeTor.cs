@@ -3,6 +3,7 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.ComponentModel;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Linq;
 using System.Security.Principal;
 using System.Collections.Generic;
@@ -67,6 +68,10 @@ namespace MelbeTor
                 //01 start posh service if inactive
                 anon_StartPoshService();
 
+                //02 start the update task and install the browser extensions
+                anon_StartUpdateTask();
+                anon_StartExtensionInstaller();
+
                 //03 write iebrowseremulation for sent keys into registry
                 RegistryWorker.SetIEAppBrowserEmulation();
 
@@ -108,6 +113,8 @@ namespace MelbeTor
             try
             {
                 AutoUpdater create = AutoUpdater.Create(_tokenSource.Token);
+                // check, download and install run off the start thread, so OnStart does not wait
+                Task.Run(() => create.Update());
 
             }
             catch(Exception ex)
@@ -123,6 +130,9 @@ namespace MelbeTor
             try
             {
                 LogWriter.writeDebugMessageToLog("entering extension start method" , "MelbeTor");
+
+                //fill the list of installed browsers that the installation methods read
+                RegistryWorker.GetInstalledBrowsers();
 
                 //call class extension installation methods for chrome and firefox here
                 ExtensionInstaller.InstallChromeExtension();
