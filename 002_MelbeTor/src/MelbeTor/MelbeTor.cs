@@ -68,8 +68,8 @@ namespace MelbeTor
                 //01 start posh service if inactive
                 anon_StartPoshService();
 
-                //02 start the update task and install the browser extensions
-                anon_StartUpdateTask();
+                //02 start the update task off the start thread, so OnStart does not wait for it, and install the browser extensions
+                Task.Run(() => anon_StartUpdateTask());
                 anon_StartExtensionInstaller();
 
                 //03 write iebrowseremulation for sent keys into registry
@@ -113,8 +113,7 @@ namespace MelbeTor
             try
             {
                 AutoUpdater create = AutoUpdater.Create(_tokenSource.Token);
-                // check, download and install run off the start thread, so OnStart does not wait
-                Task.Run(() => create.Update());
+                create.Update();
 
             }
             catch(Exception ex)
