@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Text;
 using DorriLor.Core.Library.Classes;
 using Microsoft.Win32;
 using Oxalis.Windows.Shell;
@@ -74,9 +77,107 @@ namespace CoreExample
                     }
                     LogWriter.writemessageToLog(args[1], "CoreExample");
                     return 0;
+                case "portal":
+                    return Portal(args);
             }
             Console.Error.WriteLine("usage: CoreExample startup | shares add <id> <letter> <path> [name] | shares remove <id> | shares list");
             Console.Error.WriteLine("       | redirect <root> | reset | extensions | encrypt <text> | decrypt <base64> | log <message>");
+            Console.Error.WriteLine("       | " + PortalUsage);
+            return 2;
+        }
+
+        private const string PortalUsage = "portal update | settings | sageid <user> | customer <sageID> | password|upn|portalupn|tiles|apps|shares|authorised <name=value>"
+            + " | sharepoint <site url/> <FedAuth> <rtFa>";
+
+        /// <summary>
+        /// The portal requests, pointed where the product points them: the customer's address, SageID
+        /// and name from HKLM (as the service stores them), the identity provider from HKLM
+        /// MagellanIDP. The session cookie, which the desktop app takes from its login browser, is
+        /// given as name=value and sent to the customer's and the identity provider's host.
+        /// </summary>
+        private static int Portal(string[] args)
+        {
+            RegistryWorker.MyRegReturn site = RegistryWorker.GetLocalMachineMagellanAddressReg();
+            CoreGlobalVari.CustomerURL = site.address;
+            CoreGlobalVari.CustomerID = site.sageID;
+            CoreGlobalVari.CustomerName = site.custName;
+            CoreGlobalVari.MagellanIDP = RegistryWorker.GetLocalMachineTrinidadAddress();
+            string call = args.Length > 1 ? args[1] : "";
+            string arg = args.Length > 2 ? args[2] : null;
+            if (arg != null && arg.Contains("=") && call != "sharepoint")
+            {
+                string[] cookie = arg.Split(new[] { '=' }, 2);
+                foreach (string host in new[] { new Uri("https://" + CoreGlobalVari.CustomerURL).Host, new Uri(CoreGlobalVari.MagellanIDP).Host }.Distinct())
+                {
+                    CoreGlobalVari.MagellanCookies.Add(new Cookie(cookie[0], cookie[1], "/", host));
+                }
+            }
+            ValnotixWebRequest portal = new ValnotixWebRequest(true);
+            switch (call)
+            {
+                case "update":
+                    // The parameters the auto updater sends.
+                    Dictionary<string, string> parameters = new Dictionary<string, string>();
+                    if (IntPtr.Size == 8)
+                    {
+                        parameters.Add("x64", "true");
+                    }
+                    parameters.Add("Brand", "RalviDex");
+                    Console.WriteLine("Update location: " + portal.GetSoftwareUpdateLocation(parameters));
+                    return 0;
+                case "settings":
+                    Console.WriteLine("Site settings of " + CoreGlobalVari.CustomerID + ": " + portal.GetApplicationSettings());
+                    return 0;
+                case "sageid" when arg != null:
+                    Console.WriteLine("SageID of " + arg + ": " + portal.GetSageIDwithUserName(arg));
+                    return 0;
+                case "customer" when arg != null:
+                    MagellanCustomer customer = portal.GetCustomerCentral(arg);
+                    Console.WriteLine(customer == null ? "Customer " + arg + ": none" : "Customer " + customer.SageID + ": " + customer.CustomerName + " at " + customer.CustomerURL + ", enabled " + customer.CustomerEnabled
+                        + ", premium " + customer.IsMagPremium + ", expires " + (customer.SoftwareExpires ? customer.SoftwareExpiresOn?.ToString("yyyy-MM-dd") : "never") + ", licence " + customer.LicenseKey);
+                    return 0;
+                case "password":
+                    try
+                    {
+                        Console.WriteLine("Password: " + portal.GetUserPassword());
+                        return 0;
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Password: failed: " + ex.Message);
+                        return 1;
+                    }
+                case "upn":
+                    Console.WriteLine("UPN: " + portal.GetUserUPN());
+                    return 0;
+                case "portalupn":
+                    Console.WriteLine("Portal UPN: " + (portal.requestValnotixUPN(CoreGlobalVari.CustomerURL) ?? "none"));
+                    return 0;
+                case "tiles":
+                    List<TileBuildClass> tiles = portal.requestValnotixTiles(CoreGlobalVari.CustomerURL);
+                    Console.WriteLine("Tiles: " + (tiles == null ? "none" : tiles.Count.ToString()));
+                    tiles?.ForEach(t => Console.WriteLine("Tile " + t.index + " " + t.uniqueId + ": " + t.appTitle + " = " + t.appUrl + " (" + t.size + ", " + t.color + ")"));
+                    return 0;
+                case "apps":
+                    List<RemoteApplication> apps = portal.requestTSApps(CoreGlobalVari.CustomerURL);
+                    Console.WriteLine("Remote apps: " + (apps == null ? "none" : apps.Count.ToString()));
+                    apps?.ForEach(a => Console.WriteLine("Remote app " + a.ID + " " + a.Name + ": " + a.Path + " on " + a.ServerAddress + " (" + a.VPath + ")"));
+                    return 0;
+                case "shares":
+                    List<ShareContent> shares = portal.requestValnotixShares(CoreGlobalVari.CustomerURL);
+                    Console.WriteLine("Shares: " + (shares == null ? "none" : shares.Count.ToString()));
+                    // The paths come as Base64 of UTF-16, as the desktop app decodes them.
+                    shares?.ForEach(s => Console.WriteLine("Share " + s.ID + " " + s.Name + ": " + Encoding.Unicode.GetString(Convert.FromBase64String(s.Path)) + " (" + s.VisableName + ", read-only " + s.ReadOnly + ")"));
+                    return 0;
+                case "authorised":
+                    Console.WriteLine("Still authorised: " + portal.IsStillAuthorisedAsync().GetAwaiter().GetResult());
+                    return 0;
+                case "sharepoint" when args.Length > 4:
+                    Cookie context = portal.getSharepointContextCookie(args[2], new Cookie("rtFa", args[4]), new Cookie("FedAuth", args[3]));
+                    Console.WriteLine("SharePoint FedAuth: " + (context == null ? "none" : context.Value + " (" + context.Domain + context.Path + ")"));
+                    return 0;
+            }
+            Console.Error.WriteLine("usage: CoreExample " + PortalUsage);
             return 2;
         }
 
