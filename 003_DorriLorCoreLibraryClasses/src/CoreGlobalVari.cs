@@ -15,6 +15,9 @@ namespace DorriLor.Core.Library.Classes
 
         public static AppStatus LoginStatus = AppStatus.NotSignedIn;
 
+        // The message of the ThreadAbortException that stopping an animation thread raises in it
+        public static string closeThread = "Thread was being aborted.";
+
         public static List<TileBuildClass> MyTiles = null;
         public static List<RemoteApplication> MyTSApps = null;
 
