@@ -1,7 +1,6 @@
 using AutoUpdateUi;
 using DorriLor.Core.Library;
 using DorriLor.Core.Library.Classes;
-using DorriLor.Core.Library.Models;
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -18,6 +17,8 @@ namespace RalviDex.AutoUpdateClient
     /// </summary>
     public partial class AutoUpdateDisplay : UserControl
     {
+        private const string TAG = "AutoUpdateDisplay";
+
         private AutoUpdateModel updateModel;
 
         public AutoUpdateDisplay()
@@ -238,11 +239,11 @@ namespace RalviDex.AutoUpdateClient
                     {
                         UpdateIcon = UpdateStrings.UPDATE_DISPLAY_ICON_ERROR;
                         var toolTip = updateModel.ErrorMsg;
-                        // ErrorType.None with Error status means the check failed, DownloadError
+                        // CheckError with Error status means the check failed, DownloadError
                         // means the download failed, and any other type gets the generic error
                         // text.
                         if (updateModel.ExceptionType ==
-                            AutoUpdateModel.ErrorType.None)
+                            AutoUpdateModel.ErrorType.CheckError)
                             UpdateText = UpdateStrings.UPDATE_DISPLAY_FAIL_TO_CHECK;
                         else if (updateModel.ExceptionType ==
                                  AutoUpdateModel.ErrorType.DownloadError)

@@ -276,7 +276,7 @@ namespace RalviDex.AutoUpdateClient
             this.errorDetailTextBox.Size = new Size(354, 50);
             this.errorDetailTextBox.TabIndex = 1;
             this.errorDetailTextBox.Text = "";
-            this.errorDetailTextBox.DataBindings.Add(new Binding("Text", this.BindingSource, "ErrorMessage", true));
+            this.errorDetailTextBox.DataBindings.Add(new Binding("Text", this.BindingSource, "ErrorMsg", true));
             // 
             // saveSettingButton
             // 

@@ -56,6 +56,12 @@ namespace AutoUpdateUi {
         
         internal static string CONTEXT_MENU_ITEM_RETRY => ResourceManager.GetString(StringDecoder.ReadString(5425), resourceCulture);
         
+        internal static string ERROR_LOG_OUTPUT_PUBLISHED => ResourceManager.GetString("ERROR_LOG_OUTPUT_PUBLISHED", resourceCulture);
+        
+        internal static string ERROR_LOG_OUTPUT_SIZE => ResourceManager.GetString("ERROR_LOG_OUTPUT_SIZE", resourceCulture);
+        
+        internal static string ERROR_LOG_OUTPUT_VERSION => ResourceManager.GetString("ERROR_LOG_OUTPUT_VERSION", resourceCulture);
+        
         internal static string UPDATE_DETAIL_TITLE_APPLY_UPDATE => ResourceManager.GetString(StringDecoder.ReadString(5472), resourceCulture);
         
         internal static string UPDATE_DETAIL_TITLE_CHECKING_UPDATE => ResourceManager.GetString(StringDecoder.ReadString(5537), resourceCulture);
@@ -71,6 +77,8 @@ namespace AutoUpdateUi {
         internal static string UPDATE_DISPLAY_CHECKING_UPDATE => ResourceManager.GetString(StringDecoder.ReadString(5870), resourceCulture);
         
         internal static string UPDATE_DISPLAY_CLICK_TO_CHECK_UPDATE => ResourceManager.GetString(StringDecoder.ReadString(5931), resourceCulture);
+        
+        internal static string UPDATE_DISPLAY_COMMON_ERROR => ResourceManager.GetString("UPDATE_DISPLAY_COMMON_ERROR", resourceCulture);
         
         internal static string UPDATE_DISPLAY_DOWNING => ResourceManager.GetString(StringDecoder.ReadString(6004), resourceCulture);
         
@@ -149,5 +157,33 @@ namespace AutoUpdateUi {
         internal static string UPDATE_DISPLAY_UPDATE_FINISH => ResourceManager.GetString(StringDecoder.ReadString(7073), resourceCulture);
         
         internal static string UPDATE_DISPLAY_UPDATEING => ResourceManager.GetString(StringDecoder.ReadString(7130), resourceCulture);
+        
+        internal static string UPDATE_ERROR_OUTPUT_EXCEPTION => ResourceManager.GetString("UPDATE_ERROR_OUTPUT_EXCEPTION", resourceCulture);
+        
+        internal static string UPDATE_LOG_CHECK_ERROR => ResourceManager.GetString("UPDATE_LOG_CHECK_ERROR", resourceCulture);
+        
+        internal static string UPDATE_LOG_DOWNLOAD_ERROR => ResourceManager.GetString("UPDATE_LOG_DOWNLOAD_ERROR", resourceCulture);
+        
+        internal static string UPDATE_LOG_OTHER_ERROR => ResourceManager.GetString("UPDATE_LOG_OTHER_ERROR", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_BIT_VERSION => ResourceManager.GetString("UPDATE_LOG_OUTPUT_BIT_VERSION", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_DATE => ResourceManager.GetString("UPDATE_LOG_OUTPUT_DATE", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_DOTNET_CULTRUER => ResourceManager.GetString("UPDATE_LOG_OUTPUT_DOTNET_CULTRUER", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_DOTNET_UICULTRUER => ResourceManager.GetString("UPDATE_LOG_OUTPUT_DOTNET_UICULTRUER", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_FILE_LOCATION => ResourceManager.GetString("UPDATE_LOG_OUTPUT_FILE_LOCATION", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_NET_VERSION => ResourceManager.GetString("UPDATE_LOG_OUTPUT_NET_VERSION", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_OS => ResourceManager.GetString("UPDATE_LOG_OUTPUT_OS", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_USER_HOSTNAME => ResourceManager.GetString("UPDATE_LOG_OUTPUT_USER_HOSTNAME", resourceCulture);
+        
+        internal static string UPDATE_LOG_OUTPUT_USER_LOGINNAME => ResourceManager.GetString("UPDATE_LOG_OUTPUT_USER_LOGINNAME", resourceCulture);
+        
+        internal static string UPDATE_LOG_UPDATE_ERROR => ResourceManager.GetString("UPDATE_LOG_UPDATE_ERROR", resourceCulture);
     }
 }

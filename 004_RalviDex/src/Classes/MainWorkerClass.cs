@@ -913,8 +913,8 @@ namespace RalviDex.Classes
             if (ob.isSubst == true)
             {
                 LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter, "MyMain");
-                bool removed = AutoUpdateUi.DriveStatusChecker.RemoveSubstDrive(ob.Letter);
-                NetworkDriveLabel.DeleteLabelSubst(ob.Letter, ob.Path);
+                bool removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(ob.Letter);
+                NetworkDriveLabel.DeleteLabelSubst(ob.Name, ob.Letter);
                 LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter + " result = " + removed.ToString(), "MyMain");
             }
             else

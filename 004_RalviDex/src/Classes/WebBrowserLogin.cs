@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,7 +14,7 @@ namespace RalviDex.Classes
 {
     /// <summary>
     /// Drives a login in the LoginWindow's embedded browser. It fills stored credentials on the IDP
-    /// login page, collects allowed cookies into CoreGlobalVari.ValnotixCookies and reports each
+    /// login page, collects allowed cookies into CoreGlobalVari.MagellanCookies and reports each
     /// outcome through LogonEvent.
     /// </summary>
     public class WebBrowserLogin
@@ -59,7 +58,7 @@ namespace RalviDex.Classes
             // Old cookies in IE and in the shared list are cleared first, so only cookies from
             // this login are collected.
             CookieHelper.ClearValnotixCookiesInIE();
-            CoreGlobalVari.ValnotixCookies.Clear();
+            CoreGlobalVari.MagellanCookies.Clear();
             MyBrowser.ScriptErrorsSuppressed = true;
             // The Navigated and DocumentCompleted handlers drive the rest of the flow, and the
             // result comes back only through LogonEvent.
@@ -74,7 +73,7 @@ namespace RalviDex.Classes
             _error = "";
             hasError = false;
             CookieHelper.ClearValnotixCookiesInIE();
-            CoreGlobalVari.ValnotixCookies.Clear();
+            CoreGlobalVari.MagellanCookies.Clear();
             MyBrowser.ScriptErrorsSuppressed = true;
             MyBrowser.Navigated += MyBrowser_Navigated;
             MyBrowser.DocumentCompleted += MyBrowser_DocumentCompleted;
@@ -89,7 +88,7 @@ namespace RalviDex.Classes
             {
                 Uri PageUri = (sender as System.Windows.Forms.WebBrowser).Url;
                 LogWriter.writemessageToLog("..DocumentCompleted: Page URL: " + PageUri.ToString(), "Classes.WebBrowserLogin.StartLoginWork()");
-                var ValnotixLoginPagePrefix = CoreGlobalVari.ValnotixIDP + "/Login";
+                var ValnotixLoginPagePrefix = CoreGlobalVari.MagellanIDP + "/Login";
                 LogWriter.writemessageToLog("ValnotixLoginPagePrefix: " + ValnotixLoginPagePrefix, "Classes.WebBrowserLogin.StartLoginWork()");
                 // Both sides are lowercased, so the IDP login page is recognised whatever the URL
                 // casing.
@@ -143,9 +142,9 @@ namespace RalviDex.Classes
                                             object tin = ikl.InvokeMember("click");
 
                                             LogWriter.writemessageToLog("InvokeMember(\"click\") .. " + myUser, "Classes.WebBrowserLogin.StartLoginWork()");
-                                            // ValnotixLoggedIn is set as soon as the click is
+                                            // MagellanLoggedIn is set as soon as the click is
                                             // invoked, before the server has answered.
-                                            CoreGlobalVari.ValnotixLoggedIn = true;
+                                            CoreGlobalVari.MagellanLoggedIn = true;
                                         }
                                     }
 
@@ -210,7 +209,7 @@ namespace RalviDex.Classes
         {
 
             var requestUrl = (sender as System.Windows.Forms.WebBrowser).Url;
-            var ValnotixIDPURL = CoreGlobalVari.ValnotixIDP;
+            var ValnotixIDPURL = CoreGlobalVari.MagellanIDP;
             if (requestUrl.ToString().StartsWith(ValnotixIDPURL))
             {
                 //we cannot get the cookie onload, but after, we can,
@@ -220,7 +219,7 @@ namespace RalviDex.Classes
 
                     // Cookies are read for the IDP's /Login address after navigation, because the
                     // text above notes they cannot be taken on load.
-                    Uri MyCreateUri = new Uri(CoreGlobalVari.ValnotixIDP + ("/Login"));
+                    Uri MyCreateUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
                     var ValnotixIDPCookiewithDomain =
                         GetUriCookieContainer(MyCreateUri, 0x2000);
                     var MagCookies = ValnotixIDPCookiewithDomain.GetCookies(MyCreateUri);
@@ -230,13 +229,13 @@ namespace RalviDex.Classes
                         // Duplicates are matched by name and value together. A cookie whose name
                         // is already stored but whose value is new is added as a second entry.
                         if (IsCookieAllowed(foundCookie.Name) &&
-                            !CoreGlobalVari.ValnotixCookies.Exists(c =>
+                            !CoreGlobalVari.MagellanCookies.Exists(c =>
                                 (c.Name == foundCookie.Name) && (c.Value == foundCookie.Value)))
                         {
                             // Expiry is reset to 60 minutes from local now, whatever the server
                             // sent, and the cookie is then kept in the shared list.
                             foundCookie.Expires = DateTime.Now.AddMinutes(60);
-                            CoreGlobalVari.ValnotixCookies.Add(foundCookie);
+                            CoreGlobalVari.MagellanCookies.Add(foundCookie);
                             LogWriter.writeDebugMessageToLog(
                                 "SetCookbie > Got Cookie Name: " + foundCookie.Name + "   Domain: " + foundCookie.Domain +
                                 "   Path: " + foundCookie.Path,
@@ -257,7 +256,7 @@ namespace RalviDex.Classes
             {
                 try
                 {
-                    Uri MyCreateUri = new Uri(CoreGlobalVari.ValnotixIDP + ("/Login"));
+                    Uri MyCreateUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
                     var ValnotixIDPCookiewithDomain =
                         GetUriCookieContainer(MyCreateUri, 0x2000);
                     if (ValnotixIDPCookiewithDomain != null)
@@ -268,11 +267,11 @@ namespace RalviDex.Classes
                         foreach (Cookie foundCookie in MagCookies)
                         {
                             if (IsCookieAllowed(foundCookie.Name) &&
-                                !CoreGlobalVari.ValnotixCookies.Exists(c =>
+                                !CoreGlobalVari.MagellanCookies.Exists(c =>
                                     (c.Name == foundCookie.Name) && (c.Value == foundCookie.Value)))
                             {
                                 foundCookie.Expires = DateTime.Now.AddMinutes(60);
-                                CoreGlobalVari.ValnotixCookies.Add(foundCookie);
+                                CoreGlobalVari.MagellanCookies.Add(foundCookie);
                                 LogWriter.writeDebugMessageToLog(
                                     "SetCookbie > Got Cookie Name: " + foundCookie.Name + "   Domain: " + foundCookie.Domain +
                                     "   Path: " + foundCookie.Path,
@@ -293,11 +292,11 @@ namespace RalviDex.Classes
                         foreach (Cookie foundCookie in Cookies)
                         {
                             if (IsCookieAllowed(foundCookie.Name) &&
-                                !CoreGlobalVari.ValnotixCookies.Exists(c =>
+                                !CoreGlobalVari.MagellanCookies.Exists(c =>
                                     (c.Name == foundCookie.Name) && (c.Value == foundCookie.Value)))
                             {
                                 foundCookie.Expires = DateTime.Now.AddMinutes(60);
-                                CoreGlobalVari.ValnotixCookies.Add(foundCookie);
+                                CoreGlobalVari.MagellanCookies.Add(foundCookie);
                                 LogWriter.writeDebugMessageToLog(
                                     "SetCookbie > Got Cookie Name: " + foundCookie.Name + "   Domain: " + foundCookie.Domain +
                                     "   Path: " + foundCookie.Path,
