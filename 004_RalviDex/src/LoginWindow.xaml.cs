@@ -118,15 +118,15 @@ namespace RalviDex
         /// </summary>
         private void MyWebLogin_LogonEvent(object sender, LogonEventArgs e)
         {
-            if (e.Result == "Done")
+            if (e.Result == "NoStoreCreds")
             {
                 Show();
                 if (CoreGlobalVari.desktopSettings.displaySplashScreen)
                     if (ApplicationGlobalVari.MyMainWindow.Visibility == Visibility.Visible)
                         ApplicationGlobalVari.MyMainWindow.Hide();
             }
-            else if (e.Result == "Failed") { FinishedWork(); }
-            else if (e.Result == "Error")
+            else if (e.Result == "IDPLoginSuccess") { FinishedWork(); }
+            else if (e.Result == "ForceNonIWASuccess")
             {
                 bool hasInternet = checkInternet();
                 if (hasInternet)

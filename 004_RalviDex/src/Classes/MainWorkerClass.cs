@@ -1,4 +1,5 @@
 using DorriLor.Core.Library.Classes;
+using RalviDex.Windows;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -291,7 +292,7 @@ namespace RalviDex.Classes
             MyWin.Dispatcher.Invoke(() =>
             {
              
-                    new LoginWindow();
+                    new LoginWindow(true);
             }
                 );
 

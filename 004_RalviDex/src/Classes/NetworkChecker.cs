@@ -1,4 +1,5 @@
 using DorriLor.Core.Library.Classes;
+using RalviDex.Windows;
 using System;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -75,6 +76,12 @@ namespace RalviDex.Classes
                 mymenu.MenuItems.Add("-");
                 mymenu.MenuItems.Add(myRestart);
                 mymenu.MenuItems.Add(myExit);
+
+                myOpenMagellan.Click += MyOpenMagellan_Click;
+                myAuth.Click += MyAuth_Click;
+                myAbout.Click += MyAbout_Click;
+                myRestart.Click += MyRestart_Click;
+                myExit.Click += MyExit_Click;
 
                 TrayIcon.DoubleClick += TrayIcon_DoubleClick;
                 TrayIcon.ContextMenu = this.mymenu;
@@ -246,9 +253,46 @@ namespace RalviDex.Classes
             TrayIcon.ShowBalloonTip(5000, Title, Message, MyIcon);
         }
 
+        /// <summary>
+        /// Brings the splash window, with its auto update display, back up.
+        /// </summary>
         private void TrayIcon_DoubleClick(object sender, EventArgs e)
         {
+            ApplicationGlobalVari.MyMainWindow.Show();
+            ApplicationGlobalVari.MyMainWindow.Activate();
+        }
 
+        private void MyOpenMagellan_Click(object sender, EventArgs e)
+        {
+            Process.Start("https://" + CoreGlobalVari.CustomerURL);
+        }
+
+        private void MyAuth_Click(object sender, EventArgs e)
+        {
+            ApplicationGlobalVari.MyMain.StartLoginProcess();
+        }
+
+        private void MyAbout_Click(object sender, EventArgs e)
+        {
+            System.Windows.Forms.MessageBox.Show("Magellan v" + Assembly.GetExecutingAssembly().GetName().Version, "About");
+        }
+
+        /// <summary>
+        /// Starts a new instance and ends this one, whose Exit removes its mappings first.
+        /// </summary>
+        private void MyRestart_Click(object sender, EventArgs e)
+        {
+            Process.Start(Assembly.GetExecutingAssembly().Location);
+            System.Windows.Application.Current.Shutdown();
+        }
+
+        /// <summary>
+        /// Tells the service that the user exits on purpose, so it does not start the app again.
+        /// </summary>
+        private void MyExit_Click(object sender, EventArgs e)
+        {
+            PipeClient.SendApplicationExitedbyUser();
+            System.Windows.Application.Current.Shutdown();
         }
     }
 }
