@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using DorriLor.Core.Library.Classes;
-using Microsoft.Win32;
 using Xunit;
 
 namespace DorriLor.Tests
@@ -24,10 +23,7 @@ namespace DorriLor.Tests
 
         public PortalTests()
         {
-            // Straight to the stand-in, whatever proxy other tests left behind: with no client key,
-            // Settings reads no manual proxy and keeps no handle of the key (under Mono a kept handle
-            // dies once another handle of the key is disposed).
-            TestRegistry.DeleteKey(Registry.LocalMachine, TestRegistry.ClientKey);
+            // Straight to the stand-in, whatever proxy other tests left behind.
             WebRequest.DefaultWebProxy = null;
             CoreGlobalVari.CustomerURL = "localhost";
             CoreGlobalVari.CustomerID = "HARB01";

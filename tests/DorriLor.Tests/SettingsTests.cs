@@ -1,13 +1,41 @@
 using System;
 using System.Net;
+using System.Reflection;
 using DorriLor.Core.Library;
 using DorriLor.Core.Library.Classes;
 using Xunit;
 
 namespace DorriLor.Tests
 {
-    public class SettingsTests
+    public class SettingsTests : IDisposable
     {
+        private readonly IWebProxy m_defaultProxy = WebRequest.DefaultWebProxy;
+
+        public SettingsTests()
+        {
+            NewHandles();
+        }
+
+        public void Dispose()
+        {
+            NewHandles();
+            Settings.UseManualWebProxy = false;
+            WebRequest.DefaultWebProxy = m_defaultProxy;
+        }
+
+        /// <summary>
+        /// Mono shares one handle per registry key, and closing any RegistryKey of the client key
+        /// (as RegistryWorker and other tests do) leaves the handles Settings keeps unusable, so
+        /// each test starts Settings on new ones.
+        /// </summary>
+        private static void NewHandles()
+        {
+            foreach (string field in new[] { "m_readerKey", "m_writerKey" })
+            {
+                typeof(Settings).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+        }
+
         [Fact]
         public void Settings_KeepTypedAndSecureValuesInTheMachineKey()
         {
@@ -21,9 +49,9 @@ namespace DorriLor.Tests
             Assert.Equal(3128, Settings.WebProxyPort);
             Assert.True(Settings.UseManualWebProxy);
             Assert.Equal("s3cret", Settings.WebProxyPassword);
-            Assert.NotEqual("s3cret", TestRegistry.GetValue(Microsoft.Win32.Registry.LocalMachine, TestRegistry.ClientKey, "webProxyPassword"));
             Assert.Null(Settings.DefaultAutoUpdateLocation);
             Assert.Equal(12, Settings.GetInt("missing", 12));
+            Assert.NotEqual("s3cret", TestRegistry.GetValue(Microsoft.Win32.Registry.LocalMachine, TestRegistry.ClientKey, "webProxyPassword"));
         }
 
         [Fact]
