@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using DorriLor.Core.Library;
+using DorriLor.Core.Library.Classes;
+using RalviDex.AutoUpdateClient;
 using Xunit;
 
 namespace DorriLor.Tests
@@ -14,7 +17,7 @@ namespace DorriLor.Tests
     /// packages {version}.exe that leave a mark when started. The service and UI strategies run
     /// through the core example as a child process, as the service and the desktop app run them.
     /// </summary>
-    public class AutoUpdaterTests
+    public class AutoUpdaterTests : IClassFixture<PortalStandInFixture>
     {
         private readonly ChildRegistry m_registry = new ChildRegistry();
         private readonly string m_location = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorrilor-update-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -139,15 +142,50 @@ namespace DorriLor.Tests
         public void ServiceUpdate_ACancelledTokenStopsTheChainAfterTheCheck()
         {
             Publish(0, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
+
+            Assert.Equal("2.0.0.0", InEntryDomain(UpdateWithACancelledToken, "location", new Uri(m_location + "/").AbsoluteUri));
+            Assert.False(File.Exists(Mark));
+        }
+
+        [Fact]
+        public void Update_TakesTheLocationFromThePortalWhenNoneIsSet()
+        {
+            Assert.Equal("https://localhost/updates/RalviDex/x64/", InEntryDomain(LocationFromThePortal));
+        }
+
+        /// <summary>
+        /// The desktop app's update display: AutoUpdateModel over AutoUpdater.GetForProxyUI, with
+        /// each strategy.
+        /// </summary>
+        [Theory]
+        [InlineData(0, "2.0.0.0", "Checking,UpdateFound,Downloading,Downloading,ReadyToApply 2.0.0.0 0.00")]
+        [InlineData(2, "2.0.0.0", "Checking,UpdateFound,Downloading,Downloading,ReadyToApply 2.0.0.0 0.00")]
+        [InlineData(0, "1.0.0.0", "Checking,NoUpdateAvailable  ")]
+        [InlineData(2, "1.0.0.0", "Checking,NoUpdateAvailable  ")]
+        public void UIUpdate_ModelWalksToReadyToApplyOnANewerVersionOnly(int strategy, string version, string walk)
+        {
+            Publish(strategy, new[] { version + "|RalviDex x64 x86" }, version);
+
+            Assert.Equal(walk, InEntryDomain(WalkTheUpdateModel, "location", new Uri(m_location + "/").AbsoluteUri, "strategy", strategy.ToString()));
+        }
+
+        /// <summary>
+        /// Runs callback in an application domain whose entry assembly is the core example, since
+        /// AutoUpdater reads the running version from the entry assembly, as in the service and the
+        /// desktop app; data goes in, and the result ("result") comes out, through the domain's data.
+        /// </summary>
+        private static object InEntryDomain(CrossAppDomainDelegate callback, params string[] data)
+        {
             AppDomain domain = AppDomain.CreateDomain("update", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             try
             {
                 domain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CoreExample.exe"), new[] { "encrypt", "sets the entry assembly" });
-                domain.SetData("location", new Uri(m_location + "/").AbsoluteUri);
-                domain.DoCallBack(UpdateWithACancelledToken);
-
-                Assert.Equal("2.0.0.0", domain.GetData("found"));
-                Assert.False(File.Exists(Mark));
+                for (int i = 0; i < data.Length; i += 2)
+                {
+                    domain.SetData(data[i], data[i + 1]);
+                }
+                domain.DoCallBack(callback);
+                return domain.GetData("result");
             }
             finally
             {
@@ -155,13 +193,41 @@ namespace DorriLor.Tests
             }
         }
 
+        private static void UseSettings(string location, int strategy)
+        {
+            Settings.DefaultAutoUpdateLocation = location;
+            Settings.UseManualWebProxy = false;
+            Settings.SetInt("AutoUpdate.Version", strategy);
+            Settings.SetInt("AutoUpdate.DownloadAsyncProgressCheckIntervalSeconds", 1);
+        }
+
         private static void UpdateWithACancelledToken()
         {
-            Settings.DefaultAutoUpdateLocation = (string)AppDomain.CurrentDomain.GetData("location");
+            UseSettings((string)AppDomain.CurrentDomain.GetData("location"), 0);
             AutoUpdater updater = AutoUpdater.Create(new CancellationToken(true));
             updater.Update();
-            Settings.DefaultAutoUpdateLocation = null;
-            AppDomain.CurrentDomain.SetData("found", updater.LatestVersion?.ToString());
+            AppDomain.CurrentDomain.SetData("result", updater.LatestVersion?.ToString());
+        }
+
+        private static void LocationFromThePortal()
+        {
+            UseSettings(null, 0);
+            RegistryWorker.SetLocalMachineMagellanAddressReg("HARB01", "localhost", true, "Harbour Academy");
+            AppDomain.CurrentDomain.SetData("result", AutoUpdater.Create(CancellationToken.None).UpdateLocation);
+        }
+
+        private static void WalkTheUpdateModel()
+        {
+            UseSettings((string)AppDomain.CurrentDomain.GetData("location"), int.Parse((string)AppDomain.CurrentDomain.GetData("strategy")));
+            AutoUpdateModel model = new AutoUpdateModel(AutoUpdater.GetForProxyUI());
+            List<string> walk = new List<string>();
+            model.UpdateStatusChanged += (sender, e) => walk.Add(model.UpdateStatus.ToString());
+            model.CheckForUpdateAsync();
+            for (int i = 0; i < 100 && !walk.Contains("ReadyToApply") && !walk.Contains("NoUpdateAvailable") && !walk.Contains("Error"); i++)
+            {
+                Thread.Sleep(100);
+            }
+            AppDomain.CurrentDomain.SetData("result", string.Join(",", walk) + " " + model.Version + " " + model.Size);
         }
     }
 }

@@ -175,21 +175,6 @@ namespace DorriLor.Tests
             strategy.GetType().BaseType.GetField("m_foundVersion", Private).SetValue(strategy, version);
         }
 
-        [Fact]
-        public void Model_WalksFromFoundThroughDownloadToUpdating()
-        {
-            Version offered = new Version(current.Major + 1, 2, 3, 4);
-            Raise("UpdateFound", new AutoUpdater.UpdateFoundEventArgs { Version = offered, PostedDate = new DateTime(2024, 5, 1), FileSize = 5242880 });
-            EngineFound(offered);
-            Raise("CheckForUpdateCompleted", new AutoUpdater.CompletedEventArgs());
-            Raise("DownloadUpdateCompleted", new AutoUpdater.CompletedEventArgs());
-            Raise("UpdateStarting", new AutoUpdater.UpdateStartingEventArgs());
-
-            Assert.Equal(new[] { Status.UpdateFound, Status.Downloading, Status.Downloading, Status.ReadyToApply, Status.Updating }, walk.ToArray());
-            Assert.Equal(offered.ToString(4), model.Version);
-            Assert.Equal(string.Format("{0:0.00}", 5.0), model.Size);
-        }
-
         [Theory]
         [InlineData("UpdateFound", 0, 5242880L, new[] { Status.UpdateFinished })]
         [InlineData("UpdateFound", 1, 0L, new[] { Status.NoUpdateAvailable })]
