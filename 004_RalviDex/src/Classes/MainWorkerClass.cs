@@ -626,13 +626,13 @@ namespace RalviDex.Classes
 
             LogWriter.writeDebugMessageToLog("Setting shares", "MyMain");
             // Mapping waits, polling every 3 seconds, until the service reports its web client as
-            // "Started". There is no time limit.
+            // "RUNNING". There is no time limit.
             string webClintResult = PipeClient.CheckWebClintStarted();
 
-            if (webClintResult != "Started")
+            if (webClintResult != "RUNNING")
             {
                 LogWriter.writemessageToLog("Webclint Failed", "Mymain");
-                while (webClintResult != "Started")
+                while (webClintResult != "RUNNING")
                 {
                     Thread.Sleep(3000);
                     webClintResult = PipeClient.CheckWebClintStarted();

@@ -8,7 +8,7 @@ using DorriLor.Core.Library.Classes;
 namespace RalviDex.Classes
 {
     /// <summary>
-    /// Talks to the local background service over the named pipe "MyPipe" on this machine (".").
+    /// Talks to the local background service over the named pipe "FixTimePipe" on this machine (".").
     /// Each call opens a new connection for a single message.
     /// </summary>
     public static class PipeClient
@@ -26,10 +26,10 @@ namespace RalviDex.Classes
                     isPremium = _isPremium
                 };
                 var js = new JavaScriptSerializer();
-                // The service splits this message on the "setParamaterSettings:" prefix. The rest
-                // is the settings object as JSON.
-                string requestMessage = "setParamaterSettings:" + js.Serialize(adressObject);
-                using (var pipeClient = new NamedPipeClientStream(".", "MyPipe", PipeDirection.InOut))
+                // The service strips the "GET_APP_ADRESS" prefix from this line. The rest is the
+                // settings object as JSON.
+                string requestMessage = "GET_APP_ADRESS" + js.Serialize(adressObject);
+                using (var pipeClient = new NamedPipeClientStream(".", "FixTimePipe", PipeDirection.InOut))
                 {
                     // Waits up to 3 seconds for the server. On timeout an exception is thrown,
                     // which is logged by the catch below.
@@ -55,23 +55,16 @@ namespace RalviDex.Classes
             string endMessage = "";
             try
             {
-                string requestMessage = "checkClientStarted";
-                var js = new JavaScriptSerializer();
-                // The command is sent as a JSON string literal, i.e. wrapped in quotes, unlike the
-                // prefixed form used in SendRegSettings.
-                string jsonCommand = js.Serialize(requestMessage);
-                using (var pipeClient = new NamedPipeClientStream(".", "MyPipe", PipeDirection.InOut))
+                string requestMessage = "CHECK_SERVICE_STATUS";
+                using (var pipeClient = new NamedPipeClientStream(".", "FixTimePipe", PipeDirection.InOut))
                 {
                     pipeClient.Connect(3000);
                     if (pipeClient.IsConnected)
                     {
                         StreamWriter sw = new StreamWriter(pipeClient);
                         StreamReader sr = new StreamReader(pipeClient);
-                        sw.WriteLine(jsonCommand);
+                        sw.WriteLine(requestMessage);
                         sw.Flush();
-                        // Waits until the server has read everything before blocking on its reply
-                        // line.
-                        pipeClient.WaitForPipeDrain();
                         // Returns null if the server closes the pipe without replying, and "" if
                         // the pipe could not be reached.
                         endMessage = sr.ReadLine();
@@ -97,19 +90,17 @@ namespace RalviDex.Classes
                 Process currentProcess = Process.GetCurrentProcess();
                 // The Windows session id tells the service which user session exited on purpose,
                 // as opposed to crashing.
-                string requestMessage = "Intentionally exited Session-Id:" + currentProcess.SessionId.ToString();
-                var js = new JavaScriptSerializer();
-                string jsonMessage = js.Serialize(requestMessage);
-                using (var pipeClient = new NamedPipeClientStream(".", "MyPipe", PipeDirection.InOut))
+                string requestMessage = "STOP_BRUGER_SESS^" + currentProcess.SessionId.ToString();
+                using (var pipeClient = new NamedPipeClientStream(".", "FixTimePipe", PipeDirection.InOut))
                 {
                     pipeClient.Connect(3000);
                     if (pipeClient.IsConnected)
                     {
                         StreamWriter sw = new StreamWriter(pipeClient);
                         StreamReader sr = new StreamReader(pipeClient);
-                        sw.WriteLine(jsonMessage);
+                        sw.WriteLine(requestMessage);
                         sw.Flush();
-                        pipeClient.WaitForPipeDrain();
+                        // The service answers nothing here and closes the pipe, so this reads null.
                         endMessage = sr.ReadLine();
                         sr.Close();
                     }
@@ -133,19 +124,16 @@ namespace RalviDex.Classes
                 Process currentProcess = Process.GetCurrentProcess();
                 // Same protocol as the exit message; this tells the service this session's app is
                 // running again.
-                string requestMessage = "Restarted Session-Id:" + currentProcess.SessionId.ToString();
-                var js = new JavaScriptSerializer();
-                string jsonMessage = js.Serialize(requestMessage);
-                using (var pipeClient = new NamedPipeClientStream(".", "MyPipe", PipeDirection.InOut))
+                string requestMessage = "START_BRUGER_SESS^" + currentProcess.SessionId.ToString();
+                using (var pipeClient = new NamedPipeClientStream(".", "FixTimePipe", PipeDirection.InOut))
                 {
                     pipeClient.Connect(3000);
                     if (pipeClient.IsConnected)
                     {
                         StreamWriter sw = new StreamWriter(pipeClient);
                         StreamReader sr = new StreamReader(pipeClient);
-                        sw.WriteLine(jsonMessage);
+                        sw.WriteLine(requestMessage);
                         sw.Flush();
-                        pipeClient.WaitForPipeDrain();
                         endMessage = sr.ReadLine();
                         sr.Close();
                     }
