@@ -25,11 +25,7 @@ namespace DorriLor.Tests
             string lockFile = Path.Combine(registry.Folder, "melbetor.lock");
             Directory.CreateDirectory(registry.MachineFolder);
             File.Delete(s_log);
-            ProcessStartInfo start = new ProcessStartInfo("mono-service", "-l:" + lockFile + " " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelbeTor.exe")) { UseShellExecute = false };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry.MachineFolder;
-            start.EnvironmentVariables["HOME"] = registry.Home;
-            using (Process process = Process.Start(start))
+            using (Process process = Process.Start(registry.StartInfo("mono-service", "-l:" + lockFile + " " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MelbeTor.exe"))))
             {
                 Assert.True(process.WaitForExit(30000) && process.ExitCode == 0, "mono-service did not start the service");
             }

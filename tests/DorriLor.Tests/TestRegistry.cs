@@ -73,19 +73,25 @@ namespace DorriLor.Tests
         }
 
         /// <summary>
-        /// Runs an example beside the tests with this registry, and returns what it printed.
+        /// A program started with this registry, HOME and temporary folder, and MONO_IOMAP=all.
         /// </summary>
-        public string Run(string exe, params string[] args)
+        public ProcessStartInfo StartInfo(string program, string arguments)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + " " + string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
+            ProcessStartInfo start = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_REGISTRY_PATH"] = MachineFolder;
             start.EnvironmentVariables["HOME"] = Home;
             start.EnvironmentVariables["TMPDIR"] = Directory.CreateDirectory(Path.Combine(Folder, "tmp")).FullName;
+            return start;
+        }
+
+        /// <summary>
+        /// Runs an example beside the tests with this registry, and returns what it printed.
+        /// </summary>
+        public string Run(string exe, params string[] args)
+        {
+            ProcessStartInfo start = StartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + " " + string.Join(" ", args.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
+            start.RedirectStandardOutput = true;
             using (Process process = Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();
