@@ -269,11 +269,21 @@ namespace PortalStandIn
             string key = Path.Combine(folder, "portal-stand-in.key");
             // A subject of its own each time: Mono finds the issuer in the trust store by subject, and
             // the certificates of earlier starts stay there.
-            Run("openssl", "req -x509 -newkey rsa:2048 -sha256 -days 3650 -nodes -keyout \"" + key + "\" -out \"" + cert + "\" -subj \"/CN=localhost/OU=Portal stand-in " + DateTime.UtcNow.Ticks + "\" -addext subjectAltName=DNS:localhost,DNS:directory.vendor.example,DNS:127.0.0.1,IP:127.0.0.1");
+            string pvk = Path.Combine(folder, "portal-stand-in.pvk");
+            // Mono hands the PVK key to its TLS library with each part at its fixed length, and one
+            // that then starts with a zero byte is not valid DER: the server closes every connection.
+            // So a new key until no part does; the parts are little-endian, after 44 bytes of headers.
+            int[] partEnds = { 256, 384, 512, 640, 768, 896, 1152 };
+            do
+            {
+                Run("openssl", "req -x509 -newkey rsa:2048 -sha256 -days 3650 -nodes -keyout \"" + key + "\" -out \"" + cert + "\" -subj \"/CN=localhost/OU=Portal stand-in " + DateTime.UtcNow.Ticks + "\" -addext subjectAltName=DNS:localhost,DNS:directory.vendor.example,DNS:127.0.0.1,IP:127.0.0.1");
+                Run("openssl", "rsa -in \"" + key + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
+            }
+            while (partEnds.Any(end => File.ReadAllBytes(pvk)[44 + end - 1] == 0));
             foreach (int port in ports)
             {
                 Run("openssl", "x509 -in \"" + cert + "\" -outform DER -out \"" + Path.Combine(folder, port + ".cer") + "\"");
-                Run("openssl", "rsa -in \"" + key + "\" -outform PVK -pvk-none -out \"" + Path.Combine(folder, port + ".pvk") + "\"");
+                File.Copy(pvk, Path.Combine(folder, port + ".pvk"), true);
             }
             Run("cert-sync", "--user \"" + cert + "\"");
         }
