@@ -274,12 +274,14 @@ namespace PortalStandIn
             // that then starts with a zero byte is not valid DER: the server closes every connection.
             // So a new key until no part does; the parts are little-endian, after 44 bytes of headers.
             int[] partEnds = { 256, 384, 512, 640, 768, 896, 1152 };
+            byte[] written;
             do
             {
                 Run("openssl", "req -x509 -newkey rsa:2048 -sha256 -days 3650 -nodes -keyout \"" + key + "\" -out \"" + cert + "\" -subj \"/CN=localhost/OU=Portal stand-in " + DateTime.UtcNow.Ticks + "\" -addext subjectAltName=DNS:localhost,DNS:directory.vendor.example,DNS:127.0.0.1,IP:127.0.0.1");
                 Run("openssl", "rsa -in \"" + key + "\" -outform PVK -pvk-none -out \"" + pvk + "\"");
+                written = File.ReadAllBytes(pvk);
             }
-            while (partEnds.Any(end => File.ReadAllBytes(pvk)[44 + end - 1] == 0));
+            while (partEnds.Any(end => written[44 + end - 1] == 0));
             foreach (int port in ports)
             {
                 Run("openssl", "x509 -in \"" + cert + "\" -outform DER -out \"" + Path.Combine(folder, port + ".cer") + "\"");
