@@ -64,7 +64,7 @@ namespace RalviDex.Classes
             // result comes back only through LogonEvent.
             MyBrowser.Navigated += MyBrowser_Navigated;
             MyBrowser.DocumentCompleted += MyBrowser_DocumentCompleted;
-            MyBrowser.Navigate(CoreGlobalVari.CustomerURL + "/Home/Login");
+            MyBrowser.Navigate("https://" + CoreGlobalVari.CustomerURL + "/Home/Login");
         }
 
         public async Task StartForceNonIWALoginWork()
@@ -79,7 +79,7 @@ namespace RalviDex.Classes
             MyBrowser.DocumentCompleted += MyBrowser_DocumentCompleted;
             // Same as StartLoginWork, except that "DorriLor" is passed as the
             // additional-headers argument of Navigate.
-            MyBrowser.Navigate(CoreGlobalVari.CustomerURL + "/Home/Login", "", null, "DorriLor");
+            MyBrowser.Navigate("https://" + CoreGlobalVari.CustomerURL + "/Home/Login", "", null, "DorriLor");
         }
 
         private void MyBrowser_DocumentCompleted(object sender, System.Windows.Forms.WebBrowserDocumentCompletedEventArgs e)
@@ -249,10 +249,10 @@ namespace RalviDex.Classes
                         "Classes.WebBrowserLogin.StartLoginWork()");
                 }
             }
-            // Only CustomerURL + "/home/login" counts as the portal login page. This match is
-            // case-sensitive, unlike the one in DocumentCompleted.
+            // Only "https://" + CustomerURL + "/home/login" counts as the portal login page. This
+            // match is case-sensitive, unlike the one in DocumentCompleted.
             if (requestUrl.ToString().StartsWith(
-                CoreGlobalVari.CustomerURL + "/Home/Login".ToLower()))
+                "https://" + CoreGlobalVari.CustomerURL + "/Home/Login".ToLower()))
             {
                 try
                 {
@@ -281,7 +281,7 @@ namespace RalviDex.Classes
                     }
                     // The portal's own cookies are read separately, because WinINet returns only
                     // the cookies scoped to the URL asked for.
-                    Uri CreateUri = new Uri(CoreGlobalVari.CustomerURL + ("/Home/Login"));
+                    Uri CreateUri = new Uri("https://" + CoreGlobalVari.CustomerURL + ("/Home/Login"));
                     CookieContainer cookiewithDomain =
                         GetUriCookieContainer(CreateUri, 0x2000);
                     if (cookiewithDomain != null)
