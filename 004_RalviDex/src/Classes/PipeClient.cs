@@ -65,6 +65,9 @@ namespace RalviDex.Classes
                         StreamReader sr = new StreamReader(pipeClient);
                         sw.WriteLine(requestMessage);
                         sw.Flush();
+                        // Waits until the server has read everything before blocking on its reply
+                        // line.
+                        pipeClient.WaitForPipeDrain();
                         // Returns null if the server closes the pipe without replying, and "" if
                         // the pipe could not be reached.
                         endMessage = sr.ReadLine();
@@ -100,7 +103,7 @@ namespace RalviDex.Classes
                         StreamReader sr = new StreamReader(pipeClient);
                         sw.WriteLine(requestMessage);
                         sw.Flush();
-                        // The service answers nothing here and closes the pipe, so this reads null.
+                        pipeClient.WaitForPipeDrain();
                         endMessage = sr.ReadLine();
                         sr.Close();
                     }
@@ -134,6 +137,7 @@ namespace RalviDex.Classes
                         StreamReader sr = new StreamReader(pipeClient);
                         sw.WriteLine(requestMessage);
                         sw.Flush();
+                        pipeClient.WaitForPipeDrain();
                         endMessage = sr.ReadLine();
                         sr.Close();
                     }
