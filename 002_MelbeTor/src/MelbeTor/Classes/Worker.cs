@@ -14,7 +14,7 @@ namespace MelbeTor.Classes
     /// Watches the desktop app (RalviDex.exe beside the service) in one session: every few seconds,
     /// when no RalviDex process runs in that session, it is started there as the session's user.
     /// MonitorDesktopApp is the watch's timer, null while not watching. A failed start is logged
-    /// and the watch goes on.
+    /// and the watch goes on, until the session has no user any more: then the watch stops.
     /// </summary>
     public class Worker
     {
@@ -69,6 +69,11 @@ namespace MelbeTor.Classes
                     StartInSession(path);
                 }
             }
+            catch (Win32Exception ex) when (ex.NativeErrorCode == ERROR_NO_TOKEN || ex.NativeErrorCode == ERROR_CTX_WINSTATION_NOT_FOUND)
+            {
+                // The user has logged off, or the session is gone: nothing is re-armed after this.
+                StopWork();
+            }
             catch (Exception ex)
             {
                 LogWriter.writemessageToLog("Error starting " + DesktopAppName + " in session " + SessionID + ": " + ex.Message, "Worker");
@@ -110,6 +115,8 @@ namespace MelbeTor.Classes
         }
 
         private const int CREATE_UNICODE_ENVIRONMENT = 0x400;
+        private const int ERROR_NO_TOKEN = 1008;
+        private const int ERROR_CTX_WINSTATION_NOT_FOUND = 7022;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct STARTUPINFO
