@@ -77,21 +77,21 @@ namespace DorriLor.Tests
         public void ServiceUpdate_V2DownloadsThePackageAndStopsAtTheSignatureCheck()
         {
             Publish(2, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
+            string log = CoreExampleTests.EmptyLog();
 
             string output = m_registry.Run("CoreExample.exe", "update");
 
             Assert.Contains("Download completed", output);
             Assert.True(File.Exists(Downloaded("2.0.0.0")));
+            Assert.Contains("Failed to update by DorriLor.Core.Library.AutoUpdater+InstallerUpdateForServiceStrategy. Error: System.DllNotFoundException: wintrust.dll", File.ReadAllText(log));
             Assert.DoesNotContain("Update started", output);
             Assert.False(File.Exists(Mark));
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(2)]
-        public void Update_FindsNothingWhenTheLocationHoldsTheRunningVersion(int strategy)
+        [Fact]
+        public void Update_FindsNothingWhenTheLocationHoldsTheRunningVersion()
         {
-            Publish(strategy, new[] { "1.0.0.0|RalviDex x64 x86", "0.9.0.0|RalviDex x64 x86" }, "1.0.0.0");
+            Publish(2, new[] { "1.0.0.0|RalviDex x64 x86", "0.9.0.0|RalviDex x64 x86" }, "1.0.0.0");
 
             string output = m_registry.Run("CoreExample.exe", "update");
 
@@ -154,19 +154,15 @@ namespace DorriLor.Tests
         }
 
         /// <summary>
-        /// The desktop app's update display: AutoUpdateModel over AutoUpdater.GetForProxyUI, with
-        /// each strategy.
+        /// The desktop app's update display: AutoUpdateModel over AutoUpdater.GetForProxyUI, with the
+        /// installer strategy (the brand test runs the UI's AppLife strategy).
         /// </summary>
-        [Theory]
-        [InlineData(0, "2.0.0.0", "Checking,UpdateFound,Downloading,Downloading,ReadyToApply 2.0.0.0 0.00")]
-        [InlineData(2, "2.0.0.0", "Checking,UpdateFound,Downloading,Downloading,ReadyToApply 2.0.0.0 0.00")]
-        [InlineData(0, "1.0.0.0", "Checking,NoUpdateAvailable  ")]
-        [InlineData(2, "1.0.0.0", "Checking,NoUpdateAvailable  ")]
-        public void UIUpdate_ModelWalksToReadyToApplyOnANewerVersionOnly(int strategy, string version, string walk)
+        [Fact]
+        public void UIUpdate_ModelWalksToReadyToApplyOnANewerVersion()
         {
-            Publish(strategy, new[] { version + "|RalviDex x64 x86" }, version);
+            Publish(2, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
 
-            Assert.Equal(walk, InEntryDomain(WalkTheUpdateModel, "location", new Uri(m_location + "/").AbsoluteUri, "strategy", strategy.ToString()));
+            Assert.Equal("Checking,UpdateFound,Downloading,Downloading,ReadyToApply 2.0.0.0 0.00", InEntryDomain(WalkTheUpdateModel, "location", new Uri(m_location + "/").AbsoluteUri, "strategy", "2"));
         }
 
         /// <summary>

@@ -13,9 +13,21 @@ namespace DorriLor.Tests
     {
         private static readonly string s_log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "CoreExample.txt");
 
+        /// <summary>
+        /// Empties the example's log (the debug log needs its folder to exist), so a test reads only
+        /// what its own runs wrote; gives the log's path.
+        /// </summary>
+        internal static string EmptyLog()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(s_log));
+            File.WriteAllText(s_log, "");
+            return s_log;
+        }
+
         [Fact]
         public void Startup_DoesTheDesktopRegistryWork()
         {
+            EmptyLog();
             ChildRegistry registry = new ChildRegistry();
             registry.Seed(true, TestRegistry.ClientKey, "Debug", "true", "MagellanIDP", "https://idp.test.example");
             registry.Seed(false, @"SOFTWARE\SyncEngines\Providers\OneDrive\Lib1", "MountPoint", "/home/u/Library", "UrlNamespace", "https://tenant.example/Sites/A");

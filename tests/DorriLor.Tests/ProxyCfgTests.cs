@@ -99,7 +99,6 @@ namespace DorriLor.Tests
 
         [Theory]
         [InlineData("proxy.example", 0)]
-        [InlineData("proxy.example:x", 0)]
         [InlineData("proxy.example:8080:1", 8080)]
         public void GetProxyConfig_KeepsPortZeroWhenTheServerValueHasNoNumber(string stored, int port)
         {

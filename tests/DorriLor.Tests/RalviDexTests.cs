@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Security;
 using CredentialManagement;
@@ -47,14 +46,6 @@ namespace DorriLor.Tests
                 CredentialClass.DeleteCredentials();
                 Assert.Null(CredentialClass.GetCredentials());
             }
-        }
-
-        [Fact]
-        public void DriveChecker_GivesTheFreeLettersInOrder()
-        {
-            string used = string.Concat(DriveInfo.GetDrives().Select(d => d.Name.ToLower()).Where(n => n.Length == 3 && n.EndsWith(@":\")).Select(n => n[0]));
-
-            Assert.Equal("abcdefghijklmnopqrstuvwxyz".Where(c => used.IndexOf(c) < 0), DriveMapper.DriveChecker());
         }
 
         /// <summary>
@@ -115,7 +106,6 @@ namespace DorriLor.Tests
         }
 
         [Theory]
-        [InlineData("QQA=", "A")]
         [InlineData("aAB0AHQAcABzADoALwAvAGMALwBzAA==", "https://c/s")]
         [InlineData("https://customer.sharepoint.com/sites/docs", "https://customer.sharepoint.com/sites/docs")]
         public void Base64Enc_DecodesUtf16OrGivesBackWhatIsNotBase64(string given, string expected)

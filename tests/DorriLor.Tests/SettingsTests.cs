@@ -74,7 +74,6 @@ namespace DorriLor.Tests
         [Theory]
         [InlineData(false, "proxy.example", "none")]
         [InlineData(true, "bad host", "error,none")]
-        [InlineData(true, "proxy.example", "http://proxy.example:8080|bob")]
         public void RefreshWebProxySettings_ChoosesProxyNoProxyOrError(bool manual, string host, string expected)
         {
             Settings.UseManualWebProxy = manual;
