@@ -41,6 +41,8 @@ namespace DorriLor.Tests
             Assert.True(WaitFor(() => !Status(pid).Any(l => l.StartsWith("State:") && !l.Contains("zombie"))), "the service did not stop");
 
             Assert.Contains("MelbeTor : Stopping of MelbeTor.", File.ReadAllText(s_log));
+            // The pipe's access rules name their accounts by well-known SID, which maps on any system.
+            Assert.DoesNotContain("Cannot map account name", File.ReadAllText(s_log));
             Assert.Equal("false", seeded["Debug"]);
             Assert.Equal("False", seeded["IsPremium"]);
             Assert.Equal("https://idp-host.example", seeded["MagellanIDP"]);

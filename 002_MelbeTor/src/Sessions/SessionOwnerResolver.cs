@@ -97,7 +97,9 @@ namespace Sessions
         ManagementScope managementScope = new ManagementScope();
         managementScope.Path = new ManagementPath(StringLookup.GetString(1510) + Environment.MachineName + StringLookup.GetString(1515));
         SelectQuery query = new SelectQuery(StringLookup.GetString(1538) + EscapeWql(strParentProcessName) + StringLookup.GetString(1357));
-        using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = new ManagementObjectSearcher(managementScope, query).Get().GetEnumerator())
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(managementScope, query))
+        using (ManagementObjectCollection collection = searcher.Get())
+        using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = collection.GetEnumerator())
         {
           while (enumerator.MoveNext())
           {
