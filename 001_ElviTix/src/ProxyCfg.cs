@@ -99,7 +99,8 @@ namespace ElviTix
 
         /// <summary>
         /// Fills this instance from the registry key and returns a WebProxy only when ProxyEnabled
-        /// is 1. CreateSubKey creates the key when it is missing, which needs write access to HKLM.
+        /// is 1. The key is opened read-only, so reading needs no write access to HKLM; a missing
+        /// key gives no proxy.
         /// </summary>
         public IWebProxy GetProxyConfig()
         {
@@ -110,19 +111,23 @@ namespace ElviTix
             RegistryKey HKLM;
             if (Is64bitOS == true)
             {
-                HKLM = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Citrix\GenericHDX");
+                HKLM = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Citrix\GenericHDX");
             }
             else
             {
-                HKLM = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CITRIX\GenericHDX");
+                HKLM = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CITRIX\GenericHDX");
+            }
+            if (HKLM == null)
+            {
+                return null;
             }
             strNames = HKLM.GetValueNames();
             strBypass = new string[] { };
 
             // Values are applied only when their names exist under the key. A missing name leaves
             // the matching property untouched, so a reused instance keeps the values it already
-            // had. ProxyEnabled and ProxyByPassEnabled are only ever set to true here, never reset
-            // to false.
+            // had. ProxyEnabled follows the stored value; ProxyByPassEnabled is only ever set to
+            // true here, never reset to false.
             for (i = 0; i <= strNames.Length - 1; i++)
             {
                 switch (strNames[i])
@@ -131,6 +136,10 @@ namespace ElviTix
                         if (Convert.ToInt32(HKLM.GetValue("ProxyEnabled", 0)) == 1)
                         {
                             ProxyEnabled = true;
+                        }
+                        else
+                        {
+                            ProxyEnabled = false;
                         }
                         break;
                     case "ProxyServer":
@@ -246,11 +255,15 @@ namespace ElviTix
 
             if (Is64bitOS == true)
             {
-                HKLM = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Citrix\GenericHDX");
+                HKLM = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Citrix\GenericHDX");
             }
             else
             {
-                HKLM = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CITRIX\GenericHDX");
+                HKLM = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\CITRIX\GenericHDX");
+            }
+            if (HKLM == null)
+            {
+                return;
             }
             
             strNames = HKLM.GetValueNames();
