@@ -27,7 +27,7 @@ namespace RalviDex.Classes
                 context.ExecuteQuery();
                 string strWebTitle = oWeb.Title;
                 LogWriter.writeDebugMessageToLog(strWebTitle, "cookies");
-                CoreGlobalVari.Office365SPOIDCRLValue = authCookie.TrimStart("SPOIDCRL=".ToCharArray());
+                CoreGlobalVari.Office365SPOIDCRLValue = authCookie.StartsWith("SPOIDCRL=") ? authCookie.Substring("SPOIDCRL=".Length) : authCookie;
                 // Sharepoint auth over
 
             }
