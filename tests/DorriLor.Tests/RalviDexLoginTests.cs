@@ -34,5 +34,21 @@ namespace DorriLor.Tests
 
             Assert.StartsWith("David@customer.example|customer.sharepoint.com|", Encoding.UTF8.GetString(Convert.FromBase64String(value)));
         }
+
+        [Theory]
+        [InlineData(CloseReason.UserClosing, true)]
+        [InlineData(CloseReason.WindowsShutDown, false)]
+        public void UpdateDetailsDialog_HidesOnTheUsersCloseOnlyAndLetsShutdownClose(CloseReason reason, bool cancelled)
+        {
+            AutoUpdateModel model = new AutoUpdateModel(AutoUpdater.GetForProxyUI());
+            typeof(AutoUpdater).GetField("m_singleton", Private).SetValue(null, null);
+            using (UpdateDetailsDialog dialog = new UpdateDetailsDialog(model))
+            {
+                FormClosingEventArgs e = new FormClosingEventArgs(reason, false);
+                typeof(Form).GetMethod("OnFormClosing", Private).Invoke(dialog, new object[] { e });
+
+                Assert.Equal(cancelled, e.Cancel);
+            }
+        }
     }
 }

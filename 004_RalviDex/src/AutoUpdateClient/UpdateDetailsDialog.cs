@@ -173,14 +173,18 @@ namespace RalviDex.AutoUpdateClient
         }
 
         /// <summary>
-        /// called, if the user or the program close the form. Makes sure, that the dialog is always hidden.
+        /// called, if the user or the program close the form. Makes sure, that the dialog is hidden when the user closes it.
         /// </summary>
         /// <param name="sender">The form.</param>
         /// <param name="e">Argument of the event.</param>
         private void DetailsDialogFormClosing(object sender, FormClosingEventArgs e)
         {
-            // Every close, whether from the user or from code, is cancelled, so the form is only
-            // ever hidden. It is never disposed by closing and has to be disposed explicitly.
+            // A close from the user or from code (Close) is cancelled, so the form is only hidden then.
+            // Application exit, the end of the Windows session and the other reasons close it.
+            if (e.CloseReason != CloseReason.UserClosing)
+            {
+                return;
+            }
             this.Hide();
             e.Cancel = true;
         }
