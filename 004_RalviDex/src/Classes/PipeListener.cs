@@ -60,9 +60,12 @@ namespace RalviDex.Classes
                    pipe.EndWaitForConnection(ar);
                 
                 }
-                catch(Exception)
+                catch(Exception ex)
                 {
-
+                    // Not connected: nothing to read on this pipe, but the next client is still listened for.
+                    LogWriter.writemessageToLog(ex.Message, "Error at Pipelistener");
+                    StartListeningPipes();
+                    return;
                 }
                 
 
@@ -94,6 +97,11 @@ namespace RalviDex.Classes
                 }
 
                 sr.Close();
+            }
+            catch (Exception ex)
+            {
+                // A client that sends no line, or no text, must not end the application.
+                LogWriter.writemessageToLog(ex.Message, "Error at Pipelistener");
             }
             finally
             {
