@@ -55,11 +55,14 @@ namespace RalviDex.Classes
                 {
                     ApplicationGlobalVari.Notification.SetNotificationOffline();
                     // Blocks this timer thread, polling every 3 seconds with no limit, until the
-                    // internet is reachable again.
+                    // internet is reachable again. The timer is stopped meanwhile, so the hours
+                    // that pass add no more waiting threads; it starts again once the wait ends.
+                    blinkTime.Stop();
                     while (!NetworkChecker.checkInternet())
                     {
                         System.Threading.Thread.Sleep(3000);
                     }
+                    blinkTime.Start();
                     CoreGlobalVari.networkIsAvailable = true;
                     ApplicationGlobalVari.Notification.SetNotificationOnline();             
                 }
