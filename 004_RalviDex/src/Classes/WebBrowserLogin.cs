@@ -61,7 +61,10 @@ namespace RalviDex.Classes
             CoreGlobalVari.MagellanCookies.Clear();
             MyBrowser.ScriptErrorsSuppressed = true;
             // The Navigated and DocumentCompleted handlers drive the rest of the flow, and the
-            // result comes back only through LogonEvent.
+            // result comes back only through LogonEvent. They are taken off first, so a second
+            // start on this instance does not attach them twice.
+            MyBrowser.Navigated -= MyBrowser_Navigated;
+            MyBrowser.DocumentCompleted -= MyBrowser_DocumentCompleted;
             MyBrowser.Navigated += MyBrowser_Navigated;
             MyBrowser.DocumentCompleted += MyBrowser_DocumentCompleted;
             MyBrowser.Navigate("https://" + CoreGlobalVari.CustomerURL + "/Home/Login");
@@ -75,6 +78,8 @@ namespace RalviDex.Classes
             CookieHelper.ClearValnotixCookiesInIE();
             CoreGlobalVari.MagellanCookies.Clear();
             MyBrowser.ScriptErrorsSuppressed = true;
+            MyBrowser.Navigated -= MyBrowser_Navigated;
+            MyBrowser.DocumentCompleted -= MyBrowser_DocumentCompleted;
             MyBrowser.Navigated += MyBrowser_Navigated;
             MyBrowser.DocumentCompleted += MyBrowser_DocumentCompleted;
             // Same as StartLoginWork, except that "DorriLor" is passed as the
