@@ -142,7 +142,7 @@ namespace RalviDex.Classes
                                 if (usernameTextBox != null)
                                     foreach (System.Windows.Forms.HtmlElement ikl in ((System.Windows.Forms.WebBrowser)sender).Document.GetElementsByTagName("input"))
                                     {
-                                        if (ikl.InnerHtml == "submit")
+                                        if (ikl.GetAttribute("type") == "submit")
                                         {
                                             object tin = ikl.InvokeMember("click");
 
