@@ -155,6 +155,7 @@ namespace RalviDex
             ValnotixWebRequest mwr = new ValnotixWebRequest(true);
 
             // Create new credentials
+            bool hadStoredCred = storedCred != null;
             if (storedCred == null)
                 storedCred = new CredentialClass.UserPass();
 
@@ -171,8 +172,8 @@ namespace RalviDex
             }
             catch
             {
-                // A failure still saves credentials below, but it sends the flow to retry instead
-                // of setup.
+                // A failure saves credentials below only when none were stored before, so a valid
+                // stored password is kept, and it sends the flow to retry instead of setup.
                 isFail = true;
                 LogWriter.writeDebugMessageToLog("We can't get the password assoicated with AD setting to something random", "LoginWindow.MyWebLogin_LogonEvent");
                 var temp = "valnotix-random-default-password-12345";
@@ -181,7 +182,9 @@ namespace RalviDex
             }
 
             // Save credentials
-            if (CoreGlobalVari.IsUsingStoredCred)
+            if (isFail && hadStoredCred)
+                LogWriter.writeDebugMessageToLog("We keep the stored credentials", "LoginWindow.MyWebLogin_LogonEvent");
+            else if (CoreGlobalVari.IsUsingStoredCred)
             {
                 // Permanent storage is used only when credentials were found at construction;
                 // otherwise they are stored for the session.
@@ -195,7 +198,8 @@ namespace RalviDex
             }
 
             // Save Office Credentials
-            CredentialClass.SetOfficeCredentials(storedCred);
+            if (!isFail || !hadStoredCred)
+                CredentialClass.SetOfficeCredentials(storedCred);
 
             if (!isFail)
             {
