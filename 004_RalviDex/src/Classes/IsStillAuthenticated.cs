@@ -101,9 +101,10 @@ namespace RalviDex.Classes
                 }
                 catch (Exception ex)
             {
-                // Exceptions, such as a null Document or Body on an unloaded page, are only logged
-                // and no event is raised.
+                // Exceptions, such as a null Document or Body on an unloaded page, are logged and
+                // reported as a failed check, so the caller does not wait for ever.
                 LogWriter.writemessageToLog("Something occured in IsStillAuthenticated:myBrowser_DocumentCompleted: " + ex.Message, "IsStillAuthenticated:myBrowser_DocumentCompleted");
+                this.StillAuthEvent?.Invoke(this, new AuthenticatedEventArgs { Result = false, HasError = true, whichCheck = ex.Message });
             }
             }
         /// <summary>
@@ -133,6 +134,7 @@ namespace RalviDex.Classes
             catch (Exception ex)
             {
                 LogWriter.writemessageToLog("Something occured in IsStillAuthenticated:myBrowser_DocumentCompleted: " + ex.Message, "IsStillAuthenticated:myBrowser_DocumentCompleted");
+                this.StillAuthEvent?.Invoke(this, new AuthenticatedEventArgs { Result = false, HasError = true, whichCheck = ex.Message });
             }
         }
 
@@ -302,7 +304,7 @@ namespace RalviDex.Classes
             LogWriter.writemessageToLog("AuthCheck:NavigateError:URL: " + source + " Error:" + error, "IsStillAuthenticated:myBrowser_DocumentCompleted");
             this.hasError = true;
             this._error = "Error occured navigating:" + error;
-            this.StillAuthEvent?.Invoke(this, new AuthenticatedEventArgs { Result = false, HasError = false, whichCheck = error });
+            this.StillAuthEvent?.Invoke(this, new AuthenticatedEventArgs { Result = false, HasError = true, whichCheck = error });
         }
 
         /// <summary>
