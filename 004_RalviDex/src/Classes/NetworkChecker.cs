@@ -57,6 +57,11 @@ namespace RalviDex.Classes
                         // NO ACCESS TO INTERNET CHECK CONTINUALLY.
                         while (!checkInternet())
                         {
+                            // Once the adapter is gone again, the next availability change takes over.
+                            if (!checkConnectionStatus())
+                            {
+                                return;
+                            }
                             Thread.Sleep(3000);
                         }
                         CoreGlobalVari.networkIsAvailable = true;
