@@ -107,8 +107,8 @@ namespace RalviDex.Classes
         /// </summary>
         /// <param name="sDriveLetter">the drive letter on the client</param>
         /// <param name="sNetworkPath">the network path to be map</param>
-
-        public static void MapNetworkDrive(string sDriveLetter, string sNetworkPath)
+        /// <returns>the native result code, 0 when the drive was mapped</returns>
+        public static int MapNetworkDrive(string sDriveLetter, string sNetworkPath)
         {
             // A trailing backslash is dropped from the share path. An empty path throws here,
             // because Substring gets a start index of -1.
@@ -136,11 +136,11 @@ namespace RalviDex.Classes
                 // The password is handed to the native call as a plain string. When no stored
                 // credential exists, null user and password make Windows use the current logon
                 // credentials.
-                WNetAddConnection2(ref nr, CredentialClass.ConvertToUnsecureString(credential.Password), credential.Username, 0);
+                return WNetAddConnection2(ref nr, CredentialClass.ConvertToUnsecureString(credential.Password), credential.Username, 0);
             }
             else
             {
-                WNetAddConnection2(ref nr, null, null, 0);
+                return WNetAddConnection2(ref nr, null, null, 0);
             }
         }
 
@@ -165,7 +165,7 @@ namespace RalviDex.Classes
                 // @SSL marker after its name, any other scheme a plain backslash, and every
                 // forward slash becomes a backslash. The path must be an absolute URI or the Uri
                 // constructor throws, which lands in the catch and returns false.
-                string sCleanUneEncoded = sNetworkPath.Replace("%3A", ":").Replace("%20", ":").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host+ (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps? "@SSL\\":"\\")).Replace("/", @"\");
+                string sCleanUneEncoded = sNetworkPath.Replace("%3A", ":").Replace("%20", " ").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host+ (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps? "@SSL\\":"\\")).Replace("/", @"\");
                 string script =
                     @"$DriveLetter = '" + sDriveLetter + @"'
                     $UncPath = '" + EscapeForPowerShell(sCleanUneEncoded) + @"'
@@ -222,7 +222,9 @@ namespace RalviDex.Classes
                 // The letter is not used by the script below, which selects drives by their remote
                 // path only.
                 sDriveLetter += @":";
-                string sCleanUneEncoded = sNetworkPath.Replace("%3A", ":").Replace("%20", ":").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host + (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps ? "@SSL\\" : "\\")).Replace("/", @"\");
+                if (sNetworkPath.EndsWith(@"/"))
+                    sNetworkPath = sNetworkPath.Substring(0, sNetworkPath.Length - 1);
+                string sCleanUneEncoded = sNetworkPath.Replace("%3A", ":").Replace("%20", " ").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host + (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps ? "@SSL\\" : "\\")).Replace("/", @"\");
                 
                 // Each subkey of HKCU\Network is named after a remembered drive letter. Its
                 // RemotePath is normalised the same way as the target path before comparing, so
@@ -281,7 +283,7 @@ namespace RalviDex.Classes
             if (bForceDisconnect)
                 return WNetCancelConnection2(sDriveLetter + @":", 0, 1);
             else
-                return WNetCancelConnection2(sDriveLetter + @":", 0, 8);
+                return WNetCancelConnection2(sDriveLetter + @":", 0, 0);
         }
 
         /// <summary>
@@ -340,6 +342,7 @@ namespace RalviDex.Classes
             {
                 // Discard PingExceptions and return false;
             }
+            pinger.Dispose();
             return pingable;
         }
     }
