@@ -36,8 +36,9 @@ namespace AutoUpdateUi
 
         static string FormatDriveName(string driveName)
         {
-            // Always uses a trailing backslash and is always uppercase
-            return driveName.ToUpper() + "\\";
+            // Always uppercase and without a trailing backslash: the device name is the drive
+            // letter and colon, such as "Z:"
+            return driveName.ToUpper();
         }
         static readonly int DefaultFlags = 0x0;
         static readonly int RemoveDefinitionFlag = 0x2;

@@ -515,7 +515,7 @@ namespace RalviDex.Classes
 
                         }
 
-                        tempPath = beginningOfShareUrl + "/personal/" + upnEncoded + "/_layouts/15/onedrive.aspx";
+                        tempPath = beginningOfShareUrl + "personal/" + upnEncoded + "/_layouts/15/onedrive.aspx";
 
                     }
                     else
@@ -528,7 +528,9 @@ namespace RalviDex.Classes
                         }
                     }
 
-                    shareMapped.Path = tempPath;
+                    // The scheme stripped above is put back, so the path is an absolute address
+                    // again for Uri, the SharePoint sign-in and the mapping.
+                    shareMapped.Path = "https://" + tempPath;
 
                     string officeDomain = new Uri(shareMapped.Path).Authority.ToLower();
                     
@@ -675,6 +677,12 @@ namespace RalviDex.Classes
                         i++;
                     }
 
+                    // A preset letter that is kept leaves the letters still to give out, so a
+                    // later share without a preset letter is not given it too.
+                    if (Array.IndexOf(availLettersRaw, Convert.ToChar(MyShareT.Letter)) >= i)
+                    {
+                        availLettersRaw = availLettersRaw.Where(l => l != Convert.ToChar(MyShareT.Letter)).ToArray();
+                    }
 
                     //Onedrive has a label associated to it stored in the registry 
                     OneDriveSyncedOnPC ChosenOD = CoreGlobalVari.OneDriveSynced.FirstOrDefault(UR => UR.UrlNamespace == compare);
@@ -911,25 +919,27 @@ namespace RalviDex.Classes
 
             // Subst drives and network mappings are undone in different ways, and each has its own
             // label to delete.
+            bool removed;
             if (ob.isSubst == true)
             {
                 LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter, "MyMain");
-                bool removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(ob.Letter);
+                removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(ob.Letter + ":");
                 NetworkDriveLabel.DeleteLabelSubst(ob.Name, ob.Letter);
                 LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter + " result = " + removed.ToString(), "MyMain");
             }
             else
             {
                 LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter, "MyMain");
-                bool disconnected = DriveMapper.DisconnectMapDrivePowerShell(ob.Letter, ob.Path);
+                removed = DriveMapper.DisconnectMapDrivePowerShell(ob.Letter, ob.Path);
                 NetworkDriveLabel.DeleteLabel(ob.Letter, ob.Path);
-                LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter + " result = " + disconnected.ToString(), "MyMain");
+                LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter + " result = " + removed.ToString(), "MyMain");
             }
 
 
-            // The registry record is removed after the drive, so a failed run still leaves the
-            // record for cleanup at the next start.
-            RegistryWorker.RemoveLeftOverShare(ob);
+            // The registry record is removed only once the drive is, so a failed removal still
+            // leaves the record for cleanup at the next start.
+            if (removed)
+                RegistryWorker.RemoveLeftOverShare(ob);
         }
 
 
