@@ -89,8 +89,9 @@ namespace RalviDex.Classes
                         }
                         Notification.SetFinishedWork();
                         // NotifyIcon.Text throws when longer than 63 characters, so a long
-                        // customer name or share count affects this line.
-                        Notification.TrayIcon.Text = CoreGlobalVari.CustomerName + " - Mapped: " + CoreGlobalVari.MyMappings.Count().ToString() + " shares";
+                        // customer name or share count is cut to fit.
+                        string trayText = CoreGlobalVari.CustomerName + " - Mapped: " + CoreGlobalVari.MyMappings.Count().ToString() + " shares";
+                        Notification.TrayIcon.Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText;
                         CoreGlobalVari.LoginStatus = AppStatus.FINISHED;
                         break;
                     }
