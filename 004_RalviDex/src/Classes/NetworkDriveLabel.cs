@@ -59,9 +59,12 @@ namespace RalviDex.Classes
                         }
                         // Every matching key is relabelled, not just the first, because one
                         // address can map to several subkeys.
-                        rootKey.OpenSubKey(keyItem, true).SetValue(DRIVE2LABEL, driveLabel, RegistryValueKind.String);
+                        RegistryKey labelKey = rootKey.OpenSubKey(keyItem, true);
+                        labelKey.SetValue(DRIVE2LABEL, driveLabel, RegistryValueKind.String);
+                        labelKey.Close();
                     }
                 }
+                rootKey.Close();
                 // Returns false when the root key is absent, or when no matching key carried the
                 // marker.
                 return flag;
@@ -77,11 +80,12 @@ namespace RalviDex.Classes
         /// <returns></returns>
         public static bool CreateDriveLabel(string driveLabel, string sNetworkPath)
         {
+            RegistryKey rootKey = null;
             try
             {
                 // If the root key is missing, CreateSubKey below throws and the catch returns
                 // false.
-                RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(DRIVE2POINT, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                rootKey = Registry.CurrentUser.OpenSubKey(DRIVE2POINT, RegistryKeyPermissionCheck.ReadWriteSubTree);
 
                 // The subkey name is derived from the address. The host gets a suffix that depends
                 // on whether the scheme is https. The replacement order on the last line matters:
@@ -125,6 +129,12 @@ namespace RalviDex.Classes
                 LogWriter.writemessageToLog(StringDecoder.ReadString(9283) + ex.Message, StringDecoder.ReadString(14163));
                 return false;
             }
+            finally
+            {
+                // The root key is closed on the success and the failure path alike.
+                if (rootKey != null)
+                    rootKey.Close();
+            }
         }
 
         /// <summary>
@@ -142,6 +152,7 @@ namespace RalviDex.Classes
             if (rootKey != null)
             {
                 rootKey.SetValue(DRIVE2LABEL, driveLabel, RegistryValueKind.String);
+                rootKey.Close();
                 return true;
             }
             return false;
@@ -172,13 +183,18 @@ namespace RalviDex.Classes
                     {
                         // Passing false means a key with no label value is skipped without an
                         // exception.
-                        rootKey.OpenSubKey(keyItem, true).DeleteValue(DRIVE2LABEL, false);
+                        RegistryKey labelKey = rootKey.OpenSubKey(keyItem, true);
+                        labelKey.DeleteValue(DRIVE2LABEL, false);
+                        labelKey.Close();
                     }
                     else if (driveUri == davUri + StringDecoder.ReadString(8230))
                     {
-                        rootKey.OpenSubKey(keyItem, true).DeleteValue(DRIVE2LABEL, false);
+                        RegistryKey labelKey = rootKey.OpenSubKey(keyItem, true);
+                        labelKey.DeleteValue(DRIVE2LABEL, false);
+                        labelKey.Close();
                     }
                 }
+                rootKey.Close();
             }
         }
 
@@ -197,6 +213,7 @@ namespace RalviDex.Classes
                 // Passing false makes this a no-op when no label is set. The result only reports
                 // whether the key for the letter exists.
                 rootKey.DeleteValue(DRIVE2LABEL, false);
+                rootKey.Close();
 
                 return true;
             }
@@ -231,6 +248,7 @@ namespace RalviDex.Classes
                         rootKey.DeleteSubKey(keyItem, false);
                     }
                 }
+                rootKey.Close();
                 // True means only that the root key was found, not that any entry was removed.
                 return true;
             }
@@ -269,10 +287,13 @@ namespace RalviDex.Classes
                         {
                             // The label is filled in only when it is missing or empty. An existing
                             // label is never overwritten, and driveLabel is used for nothing else.
-                            if (string.IsNullOrEmpty(((string)rootKey.OpenSubKey(keyItem, true).GetValue(DRIVE2LABEL))))
+                            RegistryKey labelKey = rootKey.OpenSubKey(keyItem, true);
+                            if (string.IsNullOrEmpty(((string)labelKey.GetValue(DRIVE2LABEL))))
                             {
-                                rootKey.OpenSubKey(keyItem, true).SetValue(DRIVE2LABEL, driveLabel, RegistryValueKind.String);
+                                labelKey.SetValue(DRIVE2LABEL, driveLabel, RegistryValueKind.String);
                             }
+                            labelKey.Close();
+                            rootKey.Close();
                             // Returns on the first qualifying key, so later matching keys are not
                             // examined.
                             return true;
@@ -281,6 +302,7 @@ namespace RalviDex.Classes
 
                     }   // if
                 }   // foreach
+                rootKey.Close();
                 return false;
             }
             return false;
