@@ -161,10 +161,15 @@ namespace RalviDex.Classes
         {
             try
             {
+                // Each frame loads a new Icon, so the one it replaces is disposed, else a GDI
+                // icon handle is left behind every 340 ms.
+                System.Drawing.Icon replacedIcon;
                 string action = "png1";
                 string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 string iconPath = directory + "/Resources/blueMatrix.ico";
+                replacedIcon = TrayIcon.Icon;
                 TrayIcon.Icon = new System.Drawing.Icon(iconPath);
+                replacedIcon?.Dispose();
                 if (CoreGlobalVari.desktopSettings.displaySplashScreen)
                 {
                     ApplicationGlobalVari.MyMainWindow.Dispatcher.Invoke(delegate
@@ -182,7 +187,9 @@ namespace RalviDex.Classes
                     if (action == "png1")
                     {
                         string firstIconPath = directory + "/Resources/blueMatrixSample0002.ico";
+                        replacedIcon = TrayIcon.Icon;
                         TrayIcon.Icon = new System.Drawing.Icon(firstIconPath);
+                        replacedIcon?.Dispose();
                         if (CoreGlobalVari.desktopSettings.displaySplashScreen)
                         {
                             ApplicationGlobalVari.MyMainWindow.Dispatcher.Invoke(delegate
@@ -196,7 +203,9 @@ namespace RalviDex.Classes
                     else if(action == "png2")
                     {
                         string secondIconPath = directory + "/Resources/blueMatrixSample0003.ico";
+                        replacedIcon = TrayIcon.Icon;
                         TrayIcon.Icon = new System.Drawing.Icon(secondIconPath);
+                        replacedIcon?.Dispose();
                         if (CoreGlobalVari.desktopSettings.displaySplashScreen)
                         {
                             ApplicationGlobalVari.MyMainWindow.Dispatcher.Invoke(delegate
@@ -210,7 +219,9 @@ namespace RalviDex.Classes
                     else if(action == "png3")
                     {
                         iconPath = directory + "/Resources/blueMatrix.ico";
+                        replacedIcon = TrayIcon.Icon;
                         TrayIcon.Icon = new System.Drawing.Icon(iconPath);
+                        replacedIcon?.Dispose();
                         if (CoreGlobalVari.desktopSettings.displaySplashScreen)
                         {
                             ApplicationGlobalVari.MyMainWindow.Dispatcher.Invoke(delegate
