@@ -142,10 +142,9 @@ namespace RalviDex.AutoUpdateClient
                     }
 
                     tmpStreamWriter.WriteLine(string.Empty);
-                    // Backslashes in the exception text are doubled, so a path like C:\a\b is
-                    // written as C:\\a\\b. Throws if UpdateException is null, so saving assumes an
-                    // error has been recorded.
-                    tmpStreamWriter.WriteLine(String.Format(UpdateStrings.UPDATE_ERROR_OUTPUT_EXCEPTION, model.UpdateException.ToString().Replace(@"\", @"\\")));
+                    // The exception text is written as it is, paths included. Throws if
+                    // UpdateException is null, so saving assumes an error has been recorded.
+                    tmpStreamWriter.WriteLine(String.Format(UpdateStrings.UPDATE_ERROR_OUTPUT_EXCEPTION, model.UpdateException.ToString()));
                     // Flush is required before reading back: without it, text still buffered in
                     // the StreamWriter never reaches the MemoryStream and the file comes out short
                     // or empty.
