@@ -919,27 +919,25 @@ namespace RalviDex.Classes
 
             // Subst drives and network mappings are undone in different ways, and each has its own
             // label to delete.
-            bool removed;
             if (ob.isSubst == true)
             {
                 LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter, "MyMain");
-                removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(ob.Letter + ":");
+                bool removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(ob.Letter + ":");
                 NetworkDriveLabel.DeleteLabelSubst(ob.Name, ob.Letter);
                 LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter + " result = " + removed.ToString(), "MyMain");
             }
             else
             {
                 LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter, "MyMain");
-                removed = DriveMapper.DisconnectMapDrivePowerShell(ob.Letter, ob.Path);
+                bool disconnected = DriveMapper.DisconnectMapDrivePowerShell(ob.Letter, ob.Path);
                 NetworkDriveLabel.DeleteLabel(ob.Letter, ob.Path);
-                LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter + " result = " + removed.ToString(), "MyMain");
+                LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter + " result = " + disconnected.ToString(), "MyMain");
             }
 
 
-            // The registry record is removed only once the drive is, so a failed removal still
-            // leaves the record for cleanup at the next start.
-            if (removed)
-                RegistryWorker.RemoveLeftOverShare(ob);
+            // The registry record is removed after the drive, so a failed run still leaves the
+            // record for cleanup at the next start.
+            RegistryWorker.RemoveLeftOverShare(ob);
         }
 
 
