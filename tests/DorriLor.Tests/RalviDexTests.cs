@@ -71,6 +71,7 @@ namespace DorriLor.Tests
         [Theory]
         [InlineData("https://customer.sharepoint.com/sites/docs/", true, @"'https:\\customer.sharepoint.com@SSL\\sites\docs'", "'alice@customer.example', 'pa''ss'")]
         [InlineData("http://files.customer.example/team", false, @"'http:\\files.customer.example\\team'", "'', ''")]
+        [InlineData("https://customer.sharepoint.com/sites/docs/Shared%20Documents/", false, @"'https:\\customer.sharepoint.com@SSL\\sites\docs\Shared Documents'", "'', ''")]
         [InlineData("not a uri", false, null, null)]
         public void MapDrivePowerShell_HandsTheRunspaceTheMappingScript(string path, bool withStoredCredentials, string unc, string userAndPassword)
         {
@@ -98,10 +99,10 @@ namespace DorriLor.Tests
         [Fact]
         public void DisconnectMapDrivePowerShell_DeletesEveryLetterMappedToThePath()
         {
-            string script = RunspaceScripts(() => DriveMapper.DisconnectMapDrivePowerShell("z", "https://customer.sharepoint.com/sites/docs"), out bool removed);
+            string script = RunspaceScripts(() => DriveMapper.DisconnectMapDrivePowerShell("z", "https://customer.sharepoint.com/sites/docs/Shared%20Documents/"), out bool removed);
 
             Assert.True(removed);
-            Assert.Contains(@"$val2 = 'https:\\customer.sharepoint.com@SSL\\sites\docs'", script);
+            Assert.Contains(@"$val2 = 'https:\\customer.sharepoint.com@SSL\\sites\docs\Shared Documents'", script);
             Assert.Contains("net use $_.PSChildName /Delete", script);
         }
 
