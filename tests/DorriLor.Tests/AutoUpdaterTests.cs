@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using DorriLor.Core.Library;
 using DorriLor.Core.Library.Classes;
@@ -71,6 +72,18 @@ namespace DorriLor.Tests
             Assert.Contains("Update found: 2.0.0.0, posted 2026-12-01, 3072 bytes", output);
             Assert.Contains("Update started", output);
             Assert.True(MarkAppears());
+        }
+
+        [Fact]
+        public void ServiceUpdate_V1LeavesAPackageForAnotherBrand()
+        {
+            Publish(0, new[] { "2.0.0.0|OtherBrand x64 x86" }, "2.0.0.0");
+
+            string output = m_registry.Run("CoreExample.exe", "update");
+
+            Assert.Contains("Update found: 2.0.0.0", output);
+            Assert.DoesNotContain("Update started", output);
+            Assert.False(File.Exists(Mark));
         }
 
         [Fact]
@@ -147,6 +160,32 @@ namespace DorriLor.Tests
             Assert.False(File.Exists(Mark));
         }
 
+        /// <summary>
+        /// A service updater that runs on: a later check finds a newer version than the package
+        /// already downloaded, and that newer package is downloaded.
+        /// </summary>
+        [Fact]
+        public void ServiceUpdate_V2DownloadsTheNewerVersionALaterCheckFinds()
+        {
+            Publish(2, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0", "3.0.0.0");
+
+            Assert.Equal("3.0.0.0 True", InEntryDomain(UpdateTwiceWithANewerVersionBetween, "location", new Uri(m_location + "/").AbsoluteUri));
+        }
+
+        /// <summary>
+        /// The UI's awaited download: a continuation run as the task completes (as an await may)
+        /// sees the package on disk, and a cancelled download completes its task with false.
+        /// </summary>
+        [Theory]
+        [InlineData("", "True True")]
+        [InlineData("cancel", "False False")]
+        public void UIUpdate_V2DownloadTaskCompletesWithThePackageOnDisk(string cancel, string expected)
+        {
+            Publish(2, new[] { "2.0.0.0|RalviDex x64 x86" }, "2.0.0.0");
+
+            Assert.Equal(expected, InEntryDomain(AwaitTheDownload, "location", new Uri(m_location + "/").AbsoluteUri, "cancel", cancel));
+        }
+
         [Fact]
         public void Update_TakesTheLocationFromThePortalWhenNoneIsSet()
         {
@@ -203,6 +242,48 @@ namespace DorriLor.Tests
             AutoUpdater updater = AutoUpdater.Create(new CancellationToken(true));
             updater.Update();
             AppDomain.CurrentDomain.SetData("result", updater.LatestVersion?.ToString());
+        }
+
+        /// <summary>
+        /// The installer strategy downloads into the temporary folder of this process; packages left
+        /// there by other tests are removed first.
+        /// </summary>
+        private static string EmptyDownloads()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ZENMEZOAutoUpdate");
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            return folder;
+        }
+
+        private static void UpdateTwiceWithANewerVersionBetween()
+        {
+            string location = (string)AppDomain.CurrentDomain.GetData("location");
+            UseSettings(location, 2);
+            Settings.SetInt("AutoUpdate.DownloadProgressCheckIntervalSeconds", 1);
+            string folder = EmptyDownloads();
+            AutoUpdater updater = AutoUpdater.Create(CancellationToken.None);
+            updater.Update();
+            string manifest = Path.Combine(new Uri(location).LocalPath, "Director.Xml");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("2.0.0.0", "3.0.0.0"));
+            updater.Update();
+            AppDomain.CurrentDomain.SetData("result", updater.LatestVersion + " " + File.Exists(Path.Combine(folder, "3.0.0.0.exe")));
+        }
+
+        private static void AwaitTheDownload()
+        {
+            UseSettings((string)AppDomain.CurrentDomain.GetData("location"), 2);
+            string folder = EmptyDownloads();
+            AutoUpdater updater = AutoUpdater.GetForProxyUI();
+            updater.CheckForUpdateAsync().Wait();
+            if ((string)AppDomain.CurrentDomain.GetData("cancel") == "cancel")
+            {
+                updater.CancelAsync();
+            }
+            Task<string> awaited = ((Task<bool>)updater.DownloadUpdateAsync()).ContinueWith(t => t.Result + " " + File.Exists(Path.Combine(folder, "2.0.0.0.exe")), TaskContinuationOptions.ExecuteSynchronously);
+            AppDomain.CurrentDomain.SetData("result", awaited.Wait(10000) ? awaited.Result : "still pending");
         }
 
         private static void LocationFromThePortal()

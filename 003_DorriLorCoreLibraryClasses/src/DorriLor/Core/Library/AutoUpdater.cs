@@ -25,8 +25,8 @@ namespace DorriLor.Core.Library
 	{
 		private class AppLifeUpdateForProxyUIStrategy : AppLifeUpdateStrategyBase
 		{
-			public AppLifeUpdateForProxyUIStrategy()
-				: base(ApplyUpdateOptions.None, CancellationToken.None, GetUpdateLocationFromProxy)
+			public AppLifeUpdateForProxyUIStrategy(CancellationToken cancelToken)
+				: base(ApplyUpdateOptions.None, cancelToken, GetUpdateLocationFromProxy)
 			{
 				m_updateController.UseHostAssemblyVersion = true;
 				m_updateController.ElevationType = UpdateElevationType.Preferred;
@@ -161,8 +161,16 @@ namespace DorriLor.Core.Library
 
 			public bool DownloadUpdate()
 			{
-				// Returns true even when nothing was checked; errors show only as exceptions
+				// As in DownloadUpdateAsync, the server's custom data must name both the brand and
+				// this process's bitness, or nothing is downloaded; errors show only as exceptions
 				// thrown by the controller.
+				string customData = m_updateController.CurrentUpdate.CustomData;
+				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
+				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				{
+					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
+					return false;
+				}
 				m_updateController.DownloadUpdate();
 				return true;
 			}
@@ -501,7 +509,7 @@ namespace DorriLor.Core.Library
 				ProcessStartInfo processStartInfo = new ProcessStartInfo
 				{
 					FileName = path,
-					Arguments = Settings.GetString("AutoUpdate.InstallerArguments", "MSIRMSHUTDOWN=2 MSIDISABLERMRESTART=1 /qn /norestart /l*v " + path2)
+					Arguments = Settings.GetString("AutoUpdate.InstallerArguments", "MSIRMSHUTDOWN=2 MSIDISABLERMRESTART=1 /qn /norestart /l*v \"" + path2 + "\"")
 				};
 				LogWriter.writeDebugMessageToLog("Applying update from " + processStartInfo.FileName + " with arguments: " + processStartInfo.Arguments, "AutoUpdater");
 				Process.Start(processStartInfo);
@@ -535,10 +543,9 @@ namespace DorriLor.Core.Library
 							{
 								Interlocked.Exchange(ref m_downloadUpdateCount, 1);
 								// Both counts are cast to float before dividing, so very large
-								// byte counts lose precision; BytesTotal may be unknown or zero
-								// early in a transfer, giving a non-finite ratio whose int cast is
-								// undefined.
-								double num = (double)(float)downloadUpdateJob.Progress.BytesTransferred / (double)(float)downloadUpdateJob.Progress.BytesTotal;
+								// byte counts lose precision; BytesTotal may be zero early in a
+								// transfer, which is reported as 0 percent.
+								double num = (downloadUpdateJob.Progress.BytesTotal == 0) ? 0.0 : ((double)(float)downloadUpdateJob.Progress.BytesTransferred / (double)(float)downloadUpdateJob.Progress.BytesTotal);
 								if (m_eventProvider != null)
 								{
 									m_eventProvider.OnDownloadProgressChanged(this, (int)(num * 100.0));
@@ -654,6 +661,8 @@ namespace DorriLor.Core.Library
 				{
 					LogWriter.writeDebugMessageToLog($"Update version found: {version}", "AutoUpdater");
 					m_foundVersion = version;
+					// The local path is worked out again for the version this check found.
+					m_updateFileLocalPath = null;
 					if (m_eventProvider != null)
 					{
 						m_eventProvider.OnUpdateFound(this, version, result2, result);
@@ -718,13 +727,13 @@ namespace DorriLor.Core.Library
 				{
 					return false;
 				}
-				// A file already on disk is reported with cancelled set to true, while
-				// DownloadUpdateAsync reports the same case with cancelled false.
+				// A file already on disk is reported as a completed download, as in
+				// DownloadUpdateAsync.
 				if (IsUpdateFileDownloaded())
 				{
 					if (m_eventProvider != null)
 					{
-						m_eventProvider.OnDownloadUpdateCompleted(this, cancelled: true, null);
+						m_eventProvider.OnDownloadUpdateCompleted(this, cancelled: false, null);
 					}
 					return true;
 				}
@@ -793,8 +802,7 @@ namespace DorriLor.Core.Library
 					return Task.FromResult(result: false);
 				}
 				// The task is completed by OnDownloadJobCompleted or OnDownloadJobError through
-				// the timer chain below; if cancellation stops polling first, the task is never
-				// completed.
+				// the timer chain below, or with false if cancellation stops polling first.
 				m_downloadUpdateAsyncDone = new TaskCompletionSource<bool>();
 				try
 				{
@@ -876,7 +884,7 @@ namespace DorriLor.Core.Library
 
 			/// <summary>
 			/// The path is cached after the first call, including one taken from a reused transfer
-			/// job; until a version is found it stays null.
+			/// job, until a check finds a version again; until a version is found it stays null.
 			/// </summary>
 			private string GetUpdateFileLocalPath()
 			{
@@ -942,11 +950,11 @@ namespace DorriLor.Core.Library
 			{
 				LogWriter.writeDebugMessageToLog("Completing download job " + job.DisplayName, "AutoUpdater");
 				StopScheduleCheckDownloadJobProgress();
+				job.Complete();
 				if (m_downloadUpdateAsyncDone != null)
 				{
 					m_downloadUpdateAsyncDone.SetResult(result: true);
 				}
-				job.Complete();
 				if (m_eventProvider != null)
 				{
 					m_eventProvider.OnDownloadUpdateCompleted(this, cancelled: false, null);
@@ -999,6 +1007,10 @@ namespace DorriLor.Core.Library
 					}
 				}
 				Interlocked.Exchange(ref m_downloadUpdateCount, 0);
+				if (m_downloadUpdateAsyncDone != null)
+				{
+					m_downloadUpdateAsyncDone.SetResult(result: false);
+				}
 				if (m_eventProvider != null)
 				{
 					m_eventProvider.OnDownloadUpdateCompleted(this, cancelled: true, null);
@@ -1244,10 +1256,10 @@ namespace DorriLor.Core.Library
 		public Version LatestVersion => m_strategy.FoundVersion;
 
 		/// <summary>
-		/// Reads only the cached value and never triggers a lookup; it is null until a strategy has
-		/// resolved a location.
+		/// Reads only the cached value, expired or not, and never triggers a lookup or renews the
+		/// cache; it is null until a strategy has resolved a location.
 		/// </summary>
-		public string UpdateLocation => GetUpdateLocation(() => (s_cachedUpdateLocation != null) ? s_cachedUpdateLocation.Item1 : null);
+		public string UpdateLocation => GetUpdateLocation(() => null) ?? ((s_cachedUpdateLocation != null) ? s_cachedUpdateLocation.Item1 : null);
 
 		public event EventHandler<CompletedEventArgs> CheckForUpdateCompleted;
 
@@ -1321,7 +1333,7 @@ namespace DorriLor.Core.Library
 			if (m_singleton == null)
 			{
 				CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-				AutoUpdater value = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForUIStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForProxyUIStrategy()));
+				AutoUpdater value = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForUIStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForProxyUIStrategy(cancellationTokenSource.Token)));
 				Interlocked.CompareExchange(ref m_singleton, value, null);
 			}
 			return m_singleton;
