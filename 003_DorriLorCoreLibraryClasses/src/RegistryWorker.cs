@@ -588,6 +588,10 @@ namespace DorriLor.Core.Library.Classes
 
                 tSite2.Close();
 
+                tSite1.Close();
+                tSite3.Close();
+                tSite5.Close();
+
                 magKeyCurrentUser.Close();
 
             }
@@ -634,6 +638,7 @@ namespace DorriLor.Core.Library.Classes
                     // line.
                     tInstalled.Path = magkeyEdge1.GetValue(null).ToString();
                     tInstalled.Name = installed;
+                    magkeyEdge1.Close();
 
                     LogWriter.writeDebugMessageToLog("Found Browser: " + installed + " = " + tInstalled.Path, "RegistryWorker");
 
@@ -707,6 +712,8 @@ namespace DorriLor.Core.Library.Classes
                 magKeyLocalMachine.SetValue("MagellanIDP", "https://idp-host.example");
             }
 
+            magKeyLocalMachine.Close();
+
             // Throws on Debug text other than "True" or "False".
             CoreGlobalVari.IsDebug = Convert.ToBoolean(myString);
         }
@@ -747,6 +754,7 @@ namespace DorriLor.Core.Library.Classes
 
                 magKeyLocalMachine.SetValue("CustomerName", schoolName);
 
+                magKeyLocalMachine.Close();
             }
             catch (Exception ex)
             {
@@ -761,9 +769,16 @@ namespace DorriLor.Core.Library.Classes
         {
             try
             {
-                // When the HKLM key opens, the value goes into HKLM. Otherwise it is created under
-                // HKCU, so it can land in either hive.
-                RegistryKey magKeyCurrentUser = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true);
+                // When the HKLM key opens for writing, the value goes into HKLM. Otherwise (missing,
+                // or no rights to write it) it is created under HKCU, so it can land in either hive.
+                RegistryKey magKeyCurrentUser = null;
+                try
+                {
+                    magKeyCurrentUser = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true);
+                }
+                catch (System.Security.SecurityException)
+                {
+                }
 
                 if (magKeyCurrentUser == null)
                 {
@@ -776,6 +791,8 @@ namespace DorriLor.Core.Library.Classes
                 {
                     magKeyCurrentUser.SetValue("RalviDex.exe", 0x2AF8, RegistryValueKind.DWord);
                 }
+
+                magKeyCurrentUser.Close();
             }
             catch (Exception ex)
             {
