@@ -7,8 +7,7 @@ namespace DorriLor.Core.Library.Classes
     public enum KNOWN_FOLDER_FLAG : int
     {
         /// <summary>
-        /// Each value is a single bit, so flags can be combined without overlapping. The exception
-        /// is KF_FLAG_ALIAS_ONLY, which is written in decimal.
+        /// Each value is a single bit, so flags can be combined without overlapping.
         /// </summary>
         KF_FLAG_CREATE = 0x00008000,
         //Create the folder if it does not already exist. The folder must not be a virtual folder. Note: This flag can also be used with multi-user scenarios, provided permissions allow the folder to be created.This value can be combined with the KF_FLAG_VERIFY value and the CSIDL_FLAG_MASK value.
@@ -34,7 +33,7 @@ namespace DorriLor.Core.Library.Classes
         KF_FLAG_SIMPLE_IDLIST = 0x00000100,
         //Return an item identifier list (IDList) that has no parent-relative component. This value can be combined with the CSIDL_FLAG_MASK value.
 
-        KF_FLAG_ALIAS_ONLY = 214783648
+        KF_FLAG_ALIAS_ONLY = unchecked((int)0x80000000)
         //Return only users known aliases such as %USERPROFILE%. When specified, the KF_FLAG_DEFAULT_PATH value is implied. This value can be combined with the CSIDL_FLAG_MASK value.
     }
 

@@ -21,9 +21,9 @@ namespace DorriLor.Core.Library.Classes
         /// These are the named forms of the literals passed in RefreshWindows, so change both
         /// together.
         /// </summary>
-        private const long SHCNE_ALLEVENTS = 0x7fffffffL;
-        private const long SHCNE_ASSOCCHANGED = 0x8000000L;
-        private const long SHCNE_UPDATEDIR = 0x1000L;
+        private const int SHCNE_ALLEVENTS = 0x7fffffff;
+        private const int SHCNE_ASSOCCHANGED = 0x8000000;
+        private const int SHCNE_UPDATEDIR = 0x1000;
         private const uint SHCNF_DWORD = 3;
         private const uint SHCNF_IDLIST = 0;
 
@@ -222,7 +222,7 @@ namespace DorriLor.Core.Library.Classes
         }
 
         [DllImport("shell32.dll", EntryPoint = "SHChangeNotify", CharSet = CharSet.Auto)]
-        private static extern void SHChangeNotify(long wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
+        private static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
         /// Broadcasts shell change notifications, then refreshes open Explorer windows. Nothing
@@ -232,9 +232,9 @@ namespace DorriLor.Core.Library.Classes
         {
             // These literals equal SHCNE_ALLEVENTS with SHCNF_DWORD, then SHCNE_UPDATEDIR and
             // SHCNE_ASSOCCHANGED with SHCNF_IDLIST, and both items are zero.
-            SHChangeNotify(0x7fffffffL, 3, IntPtr.Zero, IntPtr.Zero);
-            SHChangeNotify(0x1000L, 0, IntPtr.Zero, IntPtr.Zero);
-            SHChangeNotify(0x8000000L, 0, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(0x7fffffff, 3, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(0x1000, 0, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(0x8000000, 0, IntPtr.Zero, IntPtr.Zero);
             RefreshWindowsExplorer();
         }
 
