@@ -373,6 +373,9 @@ namespace DorriLor.Core.Library
 
             bool set = Native.InternetSetOption(IntPtr.Zero, Native.InternetOption.INTERNET_OPTION_PER_CONNECTION_OPTION, ptrTop, size);
 
+            Marshal.FreeHGlobal(items[1].m_Value.m_StringPtr);
+            Marshal.FreeHGlobal(items[2].m_Value.m_StringPtr);
+
             if (!set)
             {
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
