@@ -73,7 +73,9 @@ namespace DorriLor.Core.Library.Classes {
                 // ContentLength must be the UTF-8 byte count, not the character count, and must be
                 // set before GetRequestStream is called.
                 httpWebRequest.ContentLength = data.Length;
-                httpWebRequest.GetRequestStream().Write(data, 0, data.Length);
+                using (var requestStream = httpWebRequest.GetRequestStream()) {
+                    requestStream.Write(data, 0, data.Length);
+                }
                 using (var streamReader = new System.IO.StreamReader(httpWebRequest.GetResponse().GetResponseStream())) {
                     result = streamReader.ReadToEnd();
                 }
@@ -127,7 +129,7 @@ namespace DorriLor.Core.Library.Classes {
         #region GetSageIDwithUserName
         public string GetSageIDwithUserName(string username) {
             try {
-                var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(CoreGlobalVari.MagellanIDP + "/api/trinidad/?id=" + username);
+                var httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(CoreGlobalVari.MagellanIDP + "/api/trinidad/?id=" + Uri.EscapeDataString(username));
                 GetWebProxySettings(httpWebRequest);
                 httpWebRequest.Method = "GET";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
