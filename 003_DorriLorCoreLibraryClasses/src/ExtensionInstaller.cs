@@ -22,12 +22,13 @@ namespace DorriLor.Core.Library.Classes {
                             @"\Extensions\Chrome\ZENMEZO Magellan Browser Extension.crx", RegistryValueKind.String);
 
                         string sCurrentExtensionVersion =
-                            File.OpenText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) +
-                                          @"\Extensions\Chrome\Version.txt").ReadToEnd();
+                            File.ReadAllText(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) +
+                                          @"\Extensions\Chrome\Version.txt");
                         LogWriter.writeDebugMessageToLog("Setting up Chrome Extension: version = " +
                                                          sCurrentExtensionVersion, "ExtensionInstaller");
 
                         chromeKey.SetValue("version", sCurrentExtensionVersion, RegistryValueKind.String);
+                        chromeKey.Close();
                     }
                 }
             }
@@ -51,6 +52,7 @@ namespace DorriLor.Core.Library.Classes {
                         fireKey.SetValue("BrowserExtension@portal.example",
                             Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) +
                             @"\Extensions\Firefox\zenmezo_magellan_browser_extension.xpi", RegistryValueKind.String);
+                        fireKey.Close();
                     }
                 }
             }
