@@ -254,7 +254,7 @@ namespace CoreExample
             updater.UpdateFound += (sender, e) => Console.WriteLine("Update found: " + e.Version + ", posted " + e.PostedDate.ToString("yyyy-MM-dd") + ", " + e.FileSize + " bytes");
             updater.CheckForUpdateCompleted += (sender, e) => Console.WriteLine("Check completed" + (e.Error == null ? "" : ": " + e.Error.Message));
             updater.DownloadUpdateProgressChanged += (sender, e) => Console.WriteLine("Downloading: " + e.ProgressPercentage + "%");
-            updater.DownloadUpdateCompleted += (sender, e) => Console.WriteLine("Download completed" + (e.Cancelled ? " (cancelled or already there)" : "") + (e.Error == null ? "" : ": " + e.Error.Message));
+            updater.DownloadUpdateCompleted += (sender, e) => Console.WriteLine("Download completed" + (e.Cancelled ? " (cancelled)" : "") + (e.Error == null ? "" : ": " + e.Error.Message));
             updater.UpdateStarting += (sender, e) => Console.WriteLine("Update starting");
             updater.UpdateStarted += (sender, e) => { Console.WriteLine("Update started"); started.Set(); };
             return started;
