@@ -206,7 +206,7 @@ namespace ElviTix
                                 // as-is with no decryption.
                                 if (PasswordEncrptedTemp)
                                 {
-                                    ProxyPassword = (string)clsEnc.DecryptStringValue(HKLM.GetValue("ProxyPassword").ToString(), "PASSWORD_ENCRYPTION_KEY_PLACEHOLDER");
+                                    ProxyPassword = clsEnc.DecryptStringValue(HKLM.GetValue("ProxyPassword").ToString(), "PASSWORD_ENCRYPTION_KEY_PLACEHOLDER");
                                 }
                                 else
                                 {
@@ -392,7 +392,7 @@ namespace ElviTix
             }
             else if (!PasswordEncrpted)
             {
-                ProxyPassword = (string)clsEnc.EncryptStringValue(ProxyPassword, "PASSWORD_ENCRYPTION_KEY_PLACEHOLDER");
+                ProxyPassword = clsEnc.EncryptStringValue(ProxyPassword, "PASSWORD_ENCRYPTION_KEY_PLACEHOLDER");
                 HKLM.SetValue("ProxyPassword", ProxyPassword, RegistryValueKind.String);
             }
             else
