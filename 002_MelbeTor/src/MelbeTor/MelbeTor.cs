@@ -63,14 +63,14 @@ namespace MelbeTor
                 pip.StartListeningPipes();
 
                 //00-valid check eventlog
-                anon_eventSource();
+                CheckEventSource();
 
                 //01 start posh service if inactive
-                anon_StartPoshService();
+                StartPoshService();
 
                 //02 start the update task off the start thread, so OnStart does not wait for it, and install the browser extensions
-                Task.Run(() => anon_StartUpdateTask());
-                anon_StartExtensionInstaller();
+                Task.Run(() => StartUpdateTask());
+                StartExtensionInstaller();
 
                 //03 write iebrowseremulation for sent keys into registry
                 RegistryWorker.SetIEAppBrowserEmulation();
@@ -89,7 +89,7 @@ namespace MelbeTor
         /// needs administrative rights, which the LocalSystem account from the installer has. The
         /// entry with event id 100 is written on every start, not only on first creation.
         /// </summary>
-        private void anon_eventSource()
+        private void CheckEventSource()
         {
             // set up values for starting of application
             string _createLogName = "MelbeTor Log Source";
@@ -107,7 +107,7 @@ namespace MelbeTor
         }
 
         //start automatic updates
-        private void anon_StartUpdateTask()
+        private void StartUpdateTask()
         {
             //starts updatecheck
             try
@@ -123,7 +123,7 @@ namespace MelbeTor
         } //end of updatetask
 
         //method checks extension presence
-        private void anon_StartExtensionInstaller()
+        private void StartExtensionInstaller()
         {
             //method checks if extensions are installed and installs them
             try
@@ -144,7 +144,7 @@ namespace MelbeTor
             }
         }
         //method starts posh service
-        private void anon_StartPoshService()
+        private void StartPoshService()
         {
             try
             {
