@@ -85,24 +85,24 @@ namespace MelbeTor
 
         /// <summary>
         /// EventLog.CreateEventSource takes the source first and the log second, so this registers
-        /// a source named by _createLogName inside a log named "MagellanService". Creating a source
+        /// a source named by _sourceName inside a log named "MagellanService". Creating a source
         /// needs administrative rights, which the LocalSystem account from the installer has. The
         /// entry with event id 100 is written on every start, not only on first creation.
         /// </summary>
         private void CheckEventSource()
         {
             // set up values for starting of application
-            string _createLogName = "MelbeTor Log Source";
-            string _createSource = "MagellanService";
+            string _sourceName = "MelbeTor Log Source";
+            string _logName = "MagellanService";
             string _TextEntry = "Service start was successful";
             //check if event source already exists, if not it creats it and writes a log entry to MagellanService. 
-            if (!EventLog.SourceExists(_createLogName))
+            if (!EventLog.SourceExists(_sourceName))
             {
-                EventLog.CreateEventSource(_createLogName, _createSource);
+                EventLog.CreateEventSource(_sourceName, _logName);
 
             } // end of source check
 
-            EventLog.WriteEntry(_createLogName, _TextEntry, EventLogEntryType.Information, 100);
+            EventLog.WriteEntry(_sourceName, _TextEntry, EventLogEntryType.Information, 100);
 
         }
 
