@@ -221,7 +221,7 @@ namespace MelbeTor
         private void store(int Sid)  
         {
             // Intufacing Session 0 issue (https://docs.microsoft.com/en-us/archive/blogs/winsdk/session-0-isolation-and-the-loader-lock)
-            if (Convert.ToInt32(Sid) > 80000)
+            if (Sid > 80000)
                 Sid = 0;
 
             ActiveUsers activeUser = new ActiveUsers()  
@@ -242,7 +242,7 @@ namespace MelbeTor
         {
 
             // Intufacing Session 0 issue (https://docs.microsoft.com/en-us/archive/blogs/winsdk/session-0-isolation-and-the-loader-lock)
-            if (Convert.ToInt32(Sid) > 80000)
+            if (Sid > 80000)
                 Sid = 0;
 
             try
