@@ -250,11 +250,11 @@ namespace MelbeTor
                 // First throws when no entry exists for the session, and the empty catch then ends
                 // the method, so a logoff with no stored logon changes nothing.
                 ActiveUsers activeUser = MyUsers.Where(c => c._SessionID == Sid).First();  
-                bool Bs = MyUsers.Remove(activeUser);
+                MyUsers.Remove(activeUser);
                 // FirstOrDefault yields null when no worker has this session, and Remove(null)
                 // just returns false. The worker is only dropped from the list; StopWork is not
                 // called here.
-                bool Bw = this.workerlist.Remove(this.workerlist.FirstOrDefault(c => c.SessionID == Sid));  
+                this.workerlist.Remove(this.workerlist.FirstOrDefault(c => c.SessionID == Sid));  
                 LogWriter.writeDebugMessageToLog(activeUser._userDomain + " removed and cancelled from list.", "MelbeTor");
             }
             catch
