@@ -112,8 +112,8 @@ namespace MelbeTor
             //starts updatecheck
             try
             {
-                AutoUpdater create = AutoUpdater.Create(_tokenSource.Token);
-                create.Update();
+                AutoUpdater updater = AutoUpdater.Create(_tokenSource.Token);
+                updater.Update();
 
             }
             catch(Exception ex)
