@@ -12,7 +12,7 @@ namespace MelbeTor.Classes
     public class PipeClass
     {
 
-        MelbeTor tempService;
+        MelbeTor service;
         JavaScriptSerializer serializer = new JavaScriptSerializer();
 
         class jsonData
@@ -51,7 +51,7 @@ namespace MelbeTor.Classes
 
         public PipeClass(MelbeTor MySer)
         {
-            tempService = MySer;
+            service = MySer;
         }
 
         public void StartListeningPipes()
@@ -150,9 +150,9 @@ namespace MelbeTor.Classes
                         if (!IsCallerInSession(pipeServer, SessionID))
                             return;
 
-                        if (tempService.workerlist.Where(x => x.SessionID == SessionID).Count() > 0)
+                        if (service.workerlist.Where(x => x.SessionID == SessionID).Count() > 0)
                         {
-                            tempService.workerlist.Where(x => x.SessionID == SessionID).FirstOrDefault().StopWork();
+                            service.workerlist.Where(x => x.SessionID == SessionID).FirstOrDefault().StopWork();
                         }
                     }
                     else if (temp.StartsWith("START_BRUGER_SESS"))
@@ -164,9 +164,9 @@ namespace MelbeTor.Classes
                         if (!IsCallerInSession(pipeServer, SessionID))
                             return;
 
-                        if (tempService.workerlist.Where(x => x.SessionID == SessionID).Count() > 0)
+                        if (service.workerlist.Where(x => x.SessionID == SessionID).Count() > 0)
                         {
-                            Worker worker_startVent = tempService.workerlist.Where(x => x.SessionID == SessionID).FirstOrDefault();
+                            Worker worker_startVent = service.workerlist.Where(x => x.SessionID == SessionID).FirstOrDefault();
                             if (worker_startVent.MonitorDesktopApp == null)
                             {
                                 System.Threading.Thread.Sleep(1000);
@@ -177,7 +177,7 @@ namespace MelbeTor.Classes
                         {
                             System.Threading.Thread.Sleep(1000);
                             Worker NewWork = new Worker(SessionID);
-                            tempService.workerlist.Add(NewWork);
+                            service.workerlist.Add(NewWork);
                         }
                     }
                 }
