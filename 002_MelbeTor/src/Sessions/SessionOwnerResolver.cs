@@ -12,59 +12,59 @@ namespace Sessions
     /// Remaining retry budget for this instance. Each miss spends one and nothing restores it, so
     /// later calls on the same instance get fewer retries.
     /// </summary>
-    private int _waitTime = 20;
+    private int _retriesLeft = 20;
 
     public string FindSessionProcessOwner(int nSessionId)
     {
       Process[] processesByName = Process.GetProcessesByName(StringLookup.GetString(1131));
-      string str = null;
-      int num = -1;
+      string owner = null;
+      int processId = -1;
       for (int index = 0; index < processesByName.Length; ++index)
       {
         if (processesByName[index].SessionId == nSessionId)
         {
           // The first process in the session whose owner resolves wins. Returns null when none
           // does.
-          str = this.GetProcessOwner(processesByName[index].Id);
-          if (str != null)
+          owner = this.GetProcessOwner(processesByName[index].Id);
+          if (owner != null)
           {
-            num = processesByName[index].Id;
-            str = str + StringLookup.GetString(1148) + num.ToString();
+            processId = processesByName[index].Id;
+            owner = owner + StringLookup.GetString(1148) + processId.ToString();
             break;
           }
         }
       }
-      return str;
+      return owner;
     }
 
     public string FindSessionOwnerWithRetry(int nSessionId)
     {
       Process[] processesByName = Process.GetProcessesByName(StringLookup.GetString(1131));
-      string str1 = null;
-      int num1 = -1;
+      string owner = null;
+      int processId = -1;
       for (int index = 0; index < processesByName.Length; ++index)
       {
         if (processesByName[index].SessionId == nSessionId)
         {
-          str1 = this.GetProcessOwner(processesByName[index].Id);
-          if (str1 != null)
+          owner = this.GetProcessOwner(processesByName[index].Id);
+          if (owner != null)
           {
-            num1 = processesByName[index].Id;
+            processId = processesByName[index].Id;
             break;
           }
         }
       }
       // No owner found. With a budget of 20, this allows 20 attempts and 20 three-second waits,
       // about 60 s, before null is returned.
-      if (num1 == -1)
+      if (processId == -1)
       {
-        LogWriter.writeDebugMessageToLog(StringLookup.GetString(1151) + this._waitTime.ToString(), StringLookup.GetString(1281));
+        LogWriter.writeDebugMessageToLog(StringLookup.GetString(1151) + this._retriesLeft.ToString(), StringLookup.GetString(1281));
         Thread.Sleep(3000);
-        --this._waitTime;
-        if (this._waitTime > 0)
-          str1 = this.FindSessionOwnerWithRetry(nSessionId);
+        --this._retriesLeft;
+        if (this._retriesLeft > 0)
+          owner = this.FindSessionOwnerWithRetry(nSessionId);
       }
-      return str1;
+      return owner;
     }
 
     private string GetProcessOwner(int nProcessId)
@@ -91,7 +91,7 @@ namespace Sessions
 
     public static string GetProcessOwnersByName(string strParentProcessName)
     {
-      string str = null;
+      string owners = null;
       try
       {
         ManagementScope managementScope = new ManagementScope();
@@ -107,7 +107,7 @@ namespace Sessions
             string[] strArray = new string[2];
             current.InvokeMethod(StringLookup.GetString(1360), strArray);
             // On an exception, the owners collected so far are still returned.
-            str = str + strArray[0] + StringLookup.GetString(1148);
+            owners = owners + strArray[0] + StringLookup.GetString(1148);
           }
         }
       }
@@ -115,7 +115,7 @@ namespace Sessions
       {
         new LogWriter().LogDebugCheckWrite(StringLookup.GetString(1623) + Environment.NewLine + ex.ToString());
       }
-      return str;
+      return owners;
     }
 
     private static string EscapeWql(string value)
