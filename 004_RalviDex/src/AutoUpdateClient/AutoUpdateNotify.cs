@@ -46,12 +46,12 @@ namespace RalviDex.AutoUpdateClient
                 // CheckUpdateStatus must be called on the UI thread, where a context exists.
                 Task.Run(async () =>
                 {
-                    AutoUpdater gUp;
+                    AutoUpdater updater;
                     while (true)
                     {
                         try
                         {
-                            gUp = AutoUpdater.GetForProxyUI();
+                            updater = AutoUpdater.GetForProxyUI();
                             break;
                         }
                         catch (Exception e)
@@ -62,9 +62,9 @@ namespace RalviDex.AutoUpdateClient
                         // Important to not loop too fast when trying to retrieve the object
                         await Task.Delay(Settings.GetInt("UI_INTERVAL_RETRY_SECOND_STARTUP_OBJECT_IN_MILLSECOND", 5000));
                     }
-                    return gUp;
+                    return updater;
                 }).ContinueWith(
-                    (proxy) =>
+                    (updaterTask) =>
                     {
                         // Checked again because a second call made before the first retry finished
                         // starts another loop. The continuations run one at a time on the UI
@@ -72,7 +72,7 @@ namespace RalviDex.AutoUpdateClient
                         // dropped.
                         if (autoUpdateModel == null)
                         {
-                            autoUpdateModel = new AutoUpdateModel(proxy.Result);
+                            autoUpdateModel = new AutoUpdateModel(updaterTask.Result);
                             autoUpdateModel.UpdateStatusChanged += AutoUpdateModel_UpdateStatusChanged;
                             // The handler is attached before the check starts, so the first status
                             // change is not missed.
@@ -139,25 +139,25 @@ namespace RalviDex.AutoUpdateClient
                     }
                     String updateErrorTitle;
                     String updateErrorDetail;
-                    var eUp = autoUpdateModel.UpdateException;
-                    var eMsg = autoUpdateModel.ErrorMsg;
-                    if (eUp != null)
+                    var updateException = autoUpdateModel.UpdateException;
+                    var errorMsg = autoUpdateModel.ErrorMsg;
+                    if (updateException != null)
                     {
-                        if (eUp.InnerException != null && eUp.InnerException is WebException)
+                        if (updateException.InnerException != null && updateException.InnerException is WebException)
                         {
                             updateErrorTitle = String.Format(UpdateStrings.UPDATE_DISPLAY_FAIL_TO_GET_UPDATE, autoUpdateModel.UpdateLocation);
-                            updateErrorDetail = eUp.InnerException.Message;
+                            updateErrorDetail = updateException.InnerException.Message;
                         }
                         else
                         {
                             updateErrorTitle = UpdateStrings.UPDATE_DISPLAY_COMMON_ERROR;
-                            updateErrorDetail = eUp.Message;
+                            updateErrorDetail = updateException.Message;
                         }
                     }
                     else
                     {
                         updateErrorTitle = UpdateStrings.UPDATE_DISPLAY_COMMON_ERROR;
-                        updateErrorDetail = eMsg;
+                        updateErrorDetail = errorMsg;
                     }
                     break;
                 // Leaves both the icon and the message as they were.
