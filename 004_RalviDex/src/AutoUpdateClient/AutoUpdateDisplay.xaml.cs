@@ -118,7 +118,7 @@ namespace RalviDex.AutoUpdateClient
                 {
                     // Keeps trying to create the updater until it succeeds, waiting the
                     // "AUTOUPDATE_DISPLAY_DELAY" setting (default 5000 ms) between attempts, so
-                    // the continuation below never sees a faulted task and m.Result does not
+                    // the continuation below never sees a faulted task and updaterTask.Result does not
                     // throw.
                     Task.Run(async () =>
                     {
@@ -140,7 +140,7 @@ namespace RalviDex.AutoUpdateClient
 
                             await Task.Delay(Settings.GetInt("AUTOUPDATE_DISPLAY_DELAY", 5000));
                         }
-                    }).ContinueWith(m =>
+                    }).ContinueWith(updaterTask =>
                     {
                         // Checked again here because SetVisible can be called more than once
                         // before the first task finishes; only the first continuation to run
@@ -148,7 +148,7 @@ namespace RalviDex.AutoUpdateClient
                         // second context menu.
                         if (updateModel == null)
                         {
-                            updateModel = new AutoUpdateModel(m.Result);
+                            updateModel = new AutoUpdateModel(updaterTask.Result);
                             m_button.ContextMenu = new UpdateContextMenu(updateModel);
                             // The handler is attached before the first check starts, so the
                             // Checking status raised by CheckForUpdateAsync is shown.
