@@ -280,10 +280,10 @@ namespace RalviDex.AutoUpdateClient
             if (e.Error == null)
             {
                 //No updates were available.
-                AutoUpdater upd = sender as AutoUpdater;
+                AutoUpdater updater = sender as AutoUpdater;
                 // A missing sender, an unknown latest version or one equal to the current version
                 // all count as no update.
-                if (upd == null || upd.LatestVersion == null || upd.LatestVersion.Equals(upd.CurrentVersion))
+                if (updater == null || updater.LatestVersion == null || updater.LatestVersion.Equals(updater.CurrentVersion))
                 {
                     UpdateStatus = Status.NoUpdateAvailable;
                     return;
@@ -307,10 +307,10 @@ namespace RalviDex.AutoUpdateClient
         /// version until it is at least the offered Version, for up to APPLY_UPDATE_RETRY_TIMEOUT
         /// tries. Status changes raised here come on that task's thread.
         /// </summary>
-        private void CheckUpdateFinished(object obj)
+        private void CheckUpdateFinished(object state)
         {
             // When no location string is passed, the executing assembly's location is used.
-            string assemblyLocation = @obj as string;
+            string assemblyLocation = state as string;
             if (assemblyLocation == null)
             {
                 assemblyLocation = Assembly.GetExecutingAssembly().Location;
@@ -318,9 +318,9 @@ namespace RalviDex.AutoUpdateClient
           
             LogWriter.writeDebugMessageToLog(String.Format("Next version will be updated [" + assemblyLocation), "AutoUpdateModel");
 
-            int i = APPLY_UPDATE_RETRY_TIMEOUT;
+            int triesLeft = APPLY_UPDATE_RETRY_TIMEOUT;
             String current_version = null;
-            while (i > 0)
+            while (triesLeft > 0)
             {
                 try
                 {
@@ -337,7 +337,7 @@ namespace RalviDex.AutoUpdateClient
                     if (compare_result != null && compare_result >= 0)
                     {
                         UpdateStatus = Status.UpdateFinished;
-                        // Break leaves i at 1 or more, so the timeout branch below runs only when
+                        // Break leaves triesLeft at 1 or more, so the timeout branch below runs only when
                         // every try has failed.
                         break; 
                     }
@@ -346,10 +346,10 @@ namespace RalviDex.AutoUpdateClient
                 {
                     LogWriter.writeDebugMessageToLog(String.Format("Error while waiting for update check: {0}", ex.ToString()), "AutoUpdateModel");
                 }
-                i--;
+                triesLeft--;
             }
 
-            if (i == 0)
+            if (triesLeft == 0)
             {
                 LogWriter.writeDebugMessageToLog(String.Format("Timeout to update client"), "AutoUpdateModel");
                 LogWriter.writeDebugMessageToLog(String.Format("Expected version {0}, current version {1}", this.Version, current_version), "AutoUpdateModel");
