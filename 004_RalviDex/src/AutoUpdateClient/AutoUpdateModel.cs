@@ -254,7 +254,7 @@ namespace RalviDex.AutoUpdateClient
             {
                 // The task is not awaited, so only synchronous throws are caught here. Failures
                 // inside the task are handled through CheckForUpdateCompletedHandler's e.Error.
-                Task result = controller.CheckForUpdateAsync();
+                controller.CheckForUpdateAsync();
             }
             catch (Exception ex)
             {
@@ -381,7 +381,7 @@ namespace RalviDex.AutoUpdateClient
             {
                 // The task is not awaited, so later download failures are handled through
                 // DownloadUpdateCompletedHandler.
-                var result = controller.DownloadUpdateAsync().ConfigureAwait(true);
+                controller.DownloadUpdateAsync().ConfigureAwait(true);
             }
             catch (Exception ex)
             {
@@ -535,8 +535,7 @@ namespace RalviDex.AutoUpdateClient
                 Version = e.Version.ToString(4);
                 Published = e.PostedDate.ToString(CultureInfo.CurrentCulture);
                 // The size is shown in MiB with two decimals, e.g. 5242880 bytes / 1048576 = 5.00.
-                double res = e.FileSize / 1048576.0;
-                Size = String.Format("{0:0.00}", res); ;
+                Size = String.Format("{0:0.00}", e.FileSize / 1048576.0);
             }
             else
             {
