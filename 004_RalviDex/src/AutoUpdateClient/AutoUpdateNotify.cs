@@ -107,7 +107,7 @@ namespace RalviDex.AutoUpdateClient
                     break;
                 // Only the icon changes here; the message keeps whatever the previous status set.
                 case AutoUpdateModel.Status.Downloading:
-                    UpdateIcon = UpdateStrings.UPDATE_DISPLAY_ICON_LOADING; ;
+                    UpdateIcon = UpdateStrings.UPDATE_DISPLAY_ICON_LOADING;
                     break;
                 case AutoUpdateModel.Status.ReadyToApply:
                     UpdateIcon = UpdateStrings.UPDATE_DISPLAY_ICON_READY_TO_UPDATE;
@@ -122,7 +122,7 @@ namespace RalviDex.AutoUpdateClient
                     UpdateText = UpdateStrings.UPDATE_DISPLAY_UPDATE_FINISH;
                     break;
                 case AutoUpdateModel.Status.Error:
-                    UpdateIcon = UpdateStrings.UPDATE_DISPLAY_ICON_ERROR; ;
+                    UpdateIcon = UpdateStrings.UPDATE_DISPLAY_ICON_ERROR;
                     // Any error type other than a check or download failure gets the generic
                     // message.
                     if (autoUpdateModel.ExceptionType == AutoUpdateModel.ErrorType.CheckError)
