@@ -25,12 +25,12 @@ namespace RalviDex.AutoUpdateClient
         /// <returns>True, if a Thread of a Unit test runs. False, if not.</returns>
         private static bool IsUnitTesting()
         {
-            var ct = System.Threading.Thread.CurrentThread;
+            var currentThread = System.Threading.Thread.CurrentThread;
             // A thread counts as a unit test only if its name starts with "unittest", compared
             // case-sensitively. An unnamed thread (Name null) never does, so the null check has to
             // stay before StartsWith. For example, "unittest-runner" suppresses the box but
             // "UnitTest" does not.
-            return ((ct.Name != null) && (ct.Name.StartsWith("unittest")));
+            return ((currentThread.Name != null) && (currentThread.Name.StartsWith("unittest")));
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace RalviDex.AutoUpdateClient
             LogWriter.writeDebugMessageToLog($"MessageBox.ShowError: text == {text}", LogEntryDevelopmentStates.Debug);
             if (!IsUnitTesting())
             { 
-                DialogResult dialogResult = System.Windows.Forms.MessageBox.Show(owner, text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                System.Windows.Forms.MessageBox.Show(owner, text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -87,7 +87,7 @@ namespace RalviDex.AutoUpdateClient
             LogWriter.writeDebugMessageToLog($"MessageBox.ShowError: text == { text }; e == { e }", LogEntryDevelopmentStates.Debug);
             if (!IsUnitTesting())
             { 
-                DialogResult dialogResult = System.Windows.Forms.MessageBox.Show(owner, fullText, Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                System.Windows.Forms.MessageBox.Show(owner, fullText, Caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -226,7 +226,7 @@ namespace RalviDex.AutoUpdateClient
             LogWriter.writeDebugMessageToLog($"MessageBox.ShowWarning: text == { text }", LogEntryDevelopmentStates.Debug);
             if (!IsUnitTesting())
             {
-                DialogResult dialogResult = System.Windows.Forms.MessageBox.Show(owner, text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                System.Windows.Forms.MessageBox.Show(owner, text, Caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
