@@ -155,12 +155,12 @@ namespace RalviDex.AutoUpdateClient
                     using (FileStream tmpFileStream = new FileStream(saveFileDialog.FileName, FileMode.Create))
                     {
                         int tmpBufSize = (int)tmpStream.Length;
-                        byte[] tmpBuffter = new byte[tmpBufSize];
-                        int tmpDataLength = tmpStream.Read(tmpBuffter, 0, tmpBufSize);
+                        byte[] tmpBuffer = new byte[tmpBufSize];
+                        tmpStream.Read(tmpBuffer, 0, tmpBufSize);
                         tmpStream.Position = 0;
-                        tmpFileStream.Write(tmpBuffter, 0, tmpBufSize);
+                        tmpFileStream.Write(tmpBuffer, 0, tmpBufSize);
                         tmpFileStream.Flush();
-                    };
+                    }
                 }
             }
         }
