@@ -40,23 +40,23 @@ namespace AutoUpdateUi
             m_automaticUpdate.UpdateStatusChanged += UpdateStatusChanged;
             m_updateDialog = new UpdateDetailsDialog(p_automaticUpdate);
 
-            var l_canceltItem = new MenuItem
+            var l_cancelItem = new MenuItem
             {
                 Header = UpdateStrings.CONTEXT_MENU_ITEM_CANCEL_TEXT,
                 Name = CMD_CANCEL,
                 Visibility = Visibility.Visible
             };
-            l_canceltItem.Click += Cancel_ItemClick;
-            Items.Add(l_canceltItem);
+            l_cancelItem.Click += Cancel_ItemClick;
+            Items.Add(l_cancelItem);
 
-            var l_applyItemUpdate = new MenuItem
+            var l_applyUpdateItem = new MenuItem
             {
                 Header = UpdateStrings.CONTEXT_MENU_ITEM_APPLY_UPDATE,
                 Name = CMD_APPLY_UPDATE,
                 Visibility = Visibility.Collapsed
             };
-            l_applyItemUpdate.Click += ApplyUpdate_ItemClick;
-            Items.Add(l_applyItemUpdate);
+            l_applyUpdateItem.Click += ApplyUpdate_ItemClick;
+            Items.Add(l_applyUpdateItem);
 
             var l_retryUpdateItem = new MenuItem
             {
@@ -173,13 +173,13 @@ namespace AutoUpdateUi
             {
                 // The foreach casts every item to MenuItem, so adding a Separator or any other
                 // item type to Items would throw an InvalidCastException here.
-                foreach (MenuItem button in Items)
+                foreach (MenuItem item in Items)
                 {
                     // Name is never null for a MenuItem, so Equals is not reached on a null
                     // reference; the comparison is ordinal and case-sensitive.
-                    if (button.Name.Equals(p_itemName))
+                    if (item.Name.Equals(p_itemName))
                     {
-                        button.Visibility = p_visible ? Visibility.Visible : Visibility.Collapsed;
+                        item.Visibility = p_visible ? Visibility.Visible : Visibility.Collapsed;
                     }
                 }
             }
