@@ -152,7 +152,7 @@ namespace RalviDex
         public void FinishedWork()
         {
             LogWriter.writeDebugMessageToLog("Login Window Finished Work", "LoginWindow.FinishedWork");
-            ValnotixWebRequest mwr = new ValnotixWebRequest(true);
+            ValnotixWebRequest webRequest = new ValnotixWebRequest(true);
 
             // Create new credentials
             bool hadStoredCred = storedCred != null;
@@ -160,13 +160,13 @@ namespace RalviDex
                 storedCred = new CredentialClass.UserPass();
 
             // An existing credential object is reused, so its password is replaced below.
-            storedCred.Username = mwr.GetUserUPN();
+            storedCred.Username = webRequest.GetUserUPN();
             CoreGlobalVari.UsersUPN = storedCred.Username;
 
             bool isFail = false;
             try
             {
-                var pwd = mwr.GetUserPassword();
+                var pwd = webRequest.GetUserPassword();
                 storedCred.Password = new SecureString();
                 Array.ForEach(pwd.ToCharArray(), storedCred.Password.AppendChar);
             }
@@ -176,9 +176,9 @@ namespace RalviDex
                 // stored password is kept, and it sends the flow to retry instead of setup.
                 isFail = true;
                 LogWriter.writeDebugMessageToLog("We can't get the password assoicated with AD setting to something random", "LoginWindow.MyWebLogin_LogonEvent");
-                var temp = "valnotix-random-default-password-12345";
+                var fallbackPassword = "valnotix-random-default-password-12345";
                 storedCred.Password = new SecureString();
-                Array.ForEach(temp.ToCharArray(), storedCred.Password.AppendChar);
+                Array.ForEach(fallbackPassword.ToCharArray(), storedCred.Password.AppendChar);
             }
 
             // Save credentials
