@@ -28,7 +28,7 @@ namespace RalviDex.Classes
 
         private PeriodicCheck periodicCheck;
 
-        PipeListener myPipeSenders = new PipeListener();
+        PipeListener pipeListener = new PipeListener();
 
         MainWindow MyWin;
 
@@ -93,7 +93,7 @@ namespace RalviDex.Classes
             // process from the outset.
             PipeClient.SendApplicationStartedPleaseWatchMe();
 
-            myPipeSenders.StartListeningPipes();
+            pipeListener.StartListeningPipes();
         }
 
         public async Task MyWorkerStart()
@@ -196,13 +196,13 @@ namespace RalviDex.Classes
         {
             // The handler is attached before Close so the Closed event cannot fire unobserved.
             // Settings are fetched only after the detector window has gone.
-            MySiteDetector.Closed += MySitedector_Closed;
+            MySiteDetector.Closed += MySiteDetector_Closed;
             MySiteDetector.Close();
 
          
         }
         
-        private void MySitedector_Closed(object sender, EventArgs e)
+        private void MySiteDetector_Closed(object sender, EventArgs e)
         {
             GetValnotixSettings();
         }
@@ -211,12 +211,12 @@ namespace RalviDex.Classes
 
         public void GetValnotixSettings()
         {
-            string myRes = MyWebRequests.GetApplicationSettings();
+            string settingsJson = MyWebRequests.GetApplicationSettings();
 
             // An empty response keeps whatever settings object was already held.
-            if (!string.IsNullOrEmpty(myRes))
+            if (!string.IsNullOrEmpty(settingsJson))
             {
-                CoreGlobalVari.desktopSettings = JsonConvert.DeserializeObject<DorriLorSettings>(myRes);
+                CoreGlobalVari.desktopSettings = JsonConvert.DeserializeObject<DorriLorSettings>(settingsJson);
             }
 
             // A missing autoStart value falls back to "disabled", so the switch in SetShares takes
@@ -477,10 +477,10 @@ namespace RalviDex.Classes
 
                     if (tempPath.Contains("#"))
                     {
-                        var brokenfrontslash = tempPath.Split(new string[] { "#" }, StringSplitOptions.None);
+                        var hashParts = tempPath.Split(new string[] { "#" }, StringSplitOptions.None);
                         // A preset letter sits between "#" and "%". For "host/site#x%/docs" the
                         // letter is "x", and the "#x%/" marker is then cut out of the path.
-                        shareMapped.Letter = brokenfrontslash[1].Split('%')[0];
+                        shareMapped.Letter = hashParts[1].Split('%')[0];
                         tempPath = tempPath.Replace("#" + shareMapped.Letter + "%/", "");
 
                     }
@@ -685,13 +685,13 @@ namespace RalviDex.Classes
                     }
 
                     //Onedrive has a label associated to it stored in the registry 
-                    OneDriveSyncedOnPC ChosenOD = CoreGlobalVari.OneDriveSynced.FirstOrDefault(UR => UR.UrlNamespace == compare);
+                    OneDriveSyncedOnPC syncedOneDrive = CoreGlobalVari.OneDriveSynced.FirstOrDefault(UR => UR.UrlNamespace == compare);
 
                     Uri officeUri = new Uri(MyShareT.Path);
 
                     // The label and the IE cookie are written before mapping, so the mapping can
                     // authenticate and shows the right name.
-                    bool cookieWorked = NetworkDriveLabel.CreateDriveLabel(MyShareT.Name, MyShareT.Path);
+                    bool labelCreated = NetworkDriveLabel.CreateDriveLabel(MyShareT.Name, MyShareT.Path);
                     bool uriCookie = CookieHelper.SetSPOIDCRLCookieToIE(officeUri);
 
 
@@ -702,13 +702,13 @@ namespace RalviDex.Classes
 
                     // When the library is also synced by OneDrive, the mapping is recorded as a
                     // subst on the local mount point. Removal and redirect then use that path.
-                    if (ChosenOD != null)
+                    if (syncedOneDrive != null)
                     {
-                        LogWriter.writeDebugMessageToLog("Onedrive path mountpoint " + ChosenOD.MountPoint, "MyMain");
+                        LogWriter.writeDebugMessageToLog("Onedrive path mountpoint " + syncedOneDrive.MountPoint, "MyMain");
 
                         if (worked)
                         {
-                            bool cookieWorkedSubst = NetworkDriveLabel.ChangeLabelSubst(MyShareT.Name, MyShareT.Letter);
+                            bool labelChanged = NetworkDriveLabel.ChangeLabelSubst(MyShareT.Name, MyShareT.Letter);
 
                             LogWriter.writeDebugMessageToLog("Changed Substed HKEY_CURRENT_USER Path", "MyMain");
 
@@ -720,7 +720,7 @@ namespace RalviDex.Classes
                                 ShareID = MyShareT.ShareID,
                                 redirectDocuments = MyShareT.redirectDocuments,
                                 isSubst = true,
-                                SubstPath = ChosenOD.MountPoint
+                                SubstPath = syncedOneDrive.MountPoint
                             }
                             );
                         }
@@ -735,7 +735,7 @@ namespace RalviDex.Classes
                         if (worked)
                         {
 
-                            bool cookieWorkedSubst = NetworkDriveLabel.ChangeLabel(MyShareT.Name, MyShareT.Letter, MyShareT.Path);
+                            bool labelChanged = NetworkDriveLabel.ChangeLabel(MyShareT.Name, MyShareT.Letter, MyShareT.Path);
 
                             LogWriter.writeDebugMessageToLog("Changed ", "MyMain");
 
@@ -914,30 +914,30 @@ namespace RalviDex.Classes
             }
         }
 
-        public void removeDriveMapping(ShareMapped ob)
+        public void removeDriveMapping(ShareMapped share)
         {
 
             // Subst drives and network mappings are undone in different ways, and each has its own
             // label to delete.
-            if (ob.isSubst == true)
+            if (share.isSubst == true)
             {
-                LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter, "MyMain");
-                bool removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(ob.Letter + ":");
-                NetworkDriveLabel.DeleteLabelSubst(ob.Name, ob.Letter);
-                LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + ob.Letter + " result = " + removed.ToString(), "MyMain");
+                LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + share.Letter, "MyMain");
+                bool removed = AutoUpdateUi.DriveStatusChecker.RemoveLink(share.Letter + ":");
+                NetworkDriveLabel.DeleteLabelSubst(share.Name, share.Letter);
+                LogWriter.writeDebugMessageToLog("Removing Substed Drive with HKEY_CURRENT_USER DELETE " + share.Letter + " result = " + removed.ToString(), "MyMain");
             }
             else
             {
-                LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter, "MyMain");
-                bool disconnected = DriveMapper.DisconnectMapDrivePowerShell(ob.Letter, ob.Path);
-                NetworkDriveLabel.DeleteLabel(ob.Letter, ob.Path);
-                LogWriter.writeDebugMessageToLog("Removing Drive " + ob.Letter + " result = " + disconnected.ToString(), "MyMain");
+                LogWriter.writeDebugMessageToLog("Removing Drive " + share.Letter, "MyMain");
+                bool disconnected = DriveMapper.DisconnectMapDrivePowerShell(share.Letter, share.Path);
+                NetworkDriveLabel.DeleteLabel(share.Letter, share.Path);
+                LogWriter.writeDebugMessageToLog("Removing Drive " + share.Letter + " result = " + disconnected.ToString(), "MyMain");
             }
 
 
             // The registry record is removed after the drive, so a failed run still leaves the
             // record for cleanup at the next start.
-            RegistryWorker.RemoveLeftOverShare(ob);
+            RegistryWorker.RemoveLeftOverShare(share);
         }
 
 
