@@ -419,7 +419,7 @@ namespace RalviDex.Classes
         }
 
         
-        #region Source 642 Internet Checking
+        #region Internet Checking
 
         public static bool checkInternet()
         {
@@ -897,7 +897,7 @@ namespace RalviDex.Classes
         }
 
 
-        #region Source 1033 Removing Mapping
+        #region Removing Mapping
 
         void MyApplication_Exit(object sender, ExitEventArgs e)
         {
