@@ -645,9 +645,9 @@ namespace RalviDex.Classes
                 LogWriter.writeDebugMessageToLog("Webclint Started", "MyMain");
             }
 
-            foreach (var MyShareT in CoreGlobalVari.Office365toMap)
+            foreach (var shareToMap in CoreGlobalVari.Office365toMap)
             {
-                string compare = MyShareT.Path.ToLower();
+                string compare = shareToMap.Path.ToLower();
 
                 // A trailing slash makes this value line up with the OneDrive UrlNamespace entries
                 // read from the registry.
@@ -657,48 +657,48 @@ namespace RalviDex.Classes
 
                 }
 
-                LogWriter.writeDebugMessageToLog("Path = " + MyShareT.Path, "MyMain");
+                LogWriter.writeDebugMessageToLog("Path = " + shareToMap.Path, "MyMain");
 
                 // Shares already mapped, matched by ShareID, are skipped, so repeated sign-ins do
                 // not map them twice.
-                if (CoreGlobalVari.MyMappings.Exists(ml => ml.ShareID == MyShareT.ShareID) == false)
+                if (CoreGlobalVari.MyMappings.Exists(ml => ml.ShareID == shareToMap.ShareID) == false)
                 {
-                    if (string.IsNullOrEmpty(MyShareT.Letter))
+                    if (string.IsNullOrEmpty(shareToMap.Letter))
                     {
-                        MyShareT.Letter = availLettersRaw[i].ToString();
+                        shareToMap.Letter = availLettersRaw[i].ToString();
                         i++;
                     }
 
                     // A preset letter that is already taken is swapped for the next free one.
-                    if (availLettersRaw.Contains(Convert.ToChar(MyShareT.Letter)) == false)
+                    if (availLettersRaw.Contains(Convert.ToChar(shareToMap.Letter)) == false)
                     {
                         LogWriter.writeDebugMessageToLog("Preset Drive Not Available Re-map", "MyMain" );
-                        MyShareT.Letter = availLettersRaw[i].ToString();
+                        shareToMap.Letter = availLettersRaw[i].ToString();
                         i++;
                     }
 
                     // A preset letter that is kept leaves the letters still to give out, so a
                     // later share without a preset letter is not given it too.
-                    if (Array.IndexOf(availLettersRaw, Convert.ToChar(MyShareT.Letter)) >= i)
+                    if (Array.IndexOf(availLettersRaw, Convert.ToChar(shareToMap.Letter)) >= i)
                     {
-                        availLettersRaw = availLettersRaw.Where(l => l != Convert.ToChar(MyShareT.Letter)).ToArray();
+                        availLettersRaw = availLettersRaw.Where(l => l != Convert.ToChar(shareToMap.Letter)).ToArray();
                     }
 
                     //Onedrive has a label associated to it stored in the registry 
                     OneDriveSyncedOnPC syncedOneDrive = CoreGlobalVari.OneDriveSynced.FirstOrDefault(UR => UR.UrlNamespace == compare);
 
-                    Uri officeUri = new Uri(MyShareT.Path);
+                    Uri officeUri = new Uri(shareToMap.Path);
 
                     // The label and the IE cookie are written before mapping, so the mapping can
                     // authenticate and shows the right name.
-                    bool labelCreated = NetworkDriveLabel.CreateDriveLabel(MyShareT.Name, MyShareT.Path);
+                    bool labelCreated = NetworkDriveLabel.CreateDriveLabel(shareToMap.Name, shareToMap.Path);
                     bool uriCookie = CookieHelper.SetSPOIDCRLCookieToIE(officeUri);
 
 
-                    LogWriter.writeDebugMessageToLog("Onedrive path found or not = " + MyShareT.Path, "MyMain");
+                    LogWriter.writeDebugMessageToLog("Onedrive path found or not = " + shareToMap.Path, "MyMain");
 
 
-                    bool worked = DriveMapper.MapDrivePowerShell(MyShareT.Letter, MyShareT.Path, MyShareT.Name);
+                    bool worked = DriveMapper.MapDrivePowerShell(shareToMap.Letter, shareToMap.Path, shareToMap.Name);
 
                     // When the library is also synced by OneDrive, the mapping is recorded as a
                     // subst on the local mount point. Removal and redirect then use that path.
@@ -708,17 +708,17 @@ namespace RalviDex.Classes
 
                         if (worked)
                         {
-                            bool labelChanged = NetworkDriveLabel.ChangeLabelSubst(MyShareT.Name, MyShareT.Letter);
+                            bool labelChanged = NetworkDriveLabel.ChangeLabelSubst(shareToMap.Name, shareToMap.Letter);
 
                             LogWriter.writeDebugMessageToLog("Changed Substed HKEY_CURRENT_USER Path", "MyMain");
 
                             CoreGlobalVari.MyMappings.Add(new ShareMapped
                             {
                                 Name = "MagDrive", 
-                                Letter = MyShareT.Letter,
-                                Path = MyShareT.Path,
-                                ShareID = MyShareT.ShareID,
-                                redirectDocuments = MyShareT.redirectDocuments,
+                                Letter = shareToMap.Letter,
+                                Path = shareToMap.Path,
+                                ShareID = shareToMap.ShareID,
+                                redirectDocuments = shareToMap.redirectDocuments,
                                 isSubst = true,
                                 SubstPath = syncedOneDrive.MountPoint
                             }
@@ -735,17 +735,17 @@ namespace RalviDex.Classes
                         if (worked)
                         {
 
-                            bool labelChanged = NetworkDriveLabel.ChangeLabel(MyShareT.Name, MyShareT.Letter, MyShareT.Path);
+                            bool labelChanged = NetworkDriveLabel.ChangeLabel(shareToMap.Name, shareToMap.Letter, shareToMap.Path);
 
                             LogWriter.writeDebugMessageToLog("Changed ", "MyMain");
 
                             CoreGlobalVari.MyMappings.Add(new ShareMapped
                             {
                                 Name = "MagDrive", 
-                                Letter = MyShareT.Letter,
-                                Path = MyShareT.Path,
-                                ShareID = MyShareT.ShareID,
-                                redirectDocuments = MyShareT.redirectDocuments,
+                                Letter = shareToMap.Letter,
+                                Path = shareToMap.Path,
+                                ShareID = shareToMap.ShareID,
+                                redirectDocuments = shareToMap.redirectDocuments,
                                 isSubst = false  
                             }
                             );
@@ -759,7 +759,7 @@ namespace RalviDex.Classes
                 }
                 else
                 {
-                    LogWriter.writeDebugMessageToLog("Path Already Mapped " + MyShareT.Path, "MyMain");
+                    LogWriter.writeDebugMessageToLog("Path Already Mapped " + shareToMap.Path, "MyMain");
                 }
 
 
