@@ -12,7 +12,7 @@ namespace RalviDex.Classes
     /// </summary>
     public class PeriodicCheck
     {
-        private Timer blinkTime;
+        private Timer checkTimer;
 
         public PeriodicCheck()
         {
@@ -21,24 +21,24 @@ namespace RalviDex.Classes
         public void startTimer()
         {
             // The old timer is only stopped, not disposed, and its Elapsed handler stays attached.
-            if (blinkTime != null)
+            if (checkTimer != null)
             {
-                blinkTime.Stop();
+                checkTimer.Stop();
             }
 
             // 3,600,000 ms = 1 hour.
-            blinkTime = new Timer(3600000);
+            checkTimer = new Timer(3600000);
 
-            blinkTime.Elapsed += BlinkTime_Elapsed;
-            blinkTime.Start();
+            checkTimer.Elapsed += CheckTimer_Elapsed;
+            checkTimer.Start();
 
         }
 
         public void stopTimer()
         {
-            if (blinkTime != null)
+            if (checkTimer != null)
             {
-                blinkTime.Stop();
+                checkTimer.Stop();
             }
         }
 
@@ -46,7 +46,7 @@ namespace RalviDex.Classes
         /// System.Timers raises Elapsed on a thread-pool thread, so any window has to be created
         /// through the Dispatcher.
         /// </summary>
-        private void BlinkTime_Elapsed(Object sender, ElapsedEventArgs e)
+        private void CheckTimer_Elapsed(Object sender, ElapsedEventArgs e)
         {
             LogWriter.writeDebugMessageToLog("PeriodicCheck", "Processing...");
             if (NetworkChecker.checkConnectionStatus())
@@ -57,12 +57,12 @@ namespace RalviDex.Classes
                     // Blocks this timer thread, polling every 3 seconds with no limit, until the
                     // internet is reachable again. The timer is stopped meanwhile, so the hours
                     // that pass add no more waiting threads; it starts again once the wait ends.
-                    blinkTime.Stop();
+                    checkTimer.Stop();
                     while (!NetworkChecker.checkInternet())
                     {
                         System.Threading.Thread.Sleep(3000);
                     }
-                    blinkTime.Start();
+                    checkTimer.Start();
                     CoreGlobalVari.networkIsAvailable = true;
                     ApplicationGlobalVari.Notification.SetNotificationOnline();             
                 }
