@@ -20,7 +20,7 @@ namespace RalviDex.Classes
         /// </summary>
         public NetworkChecker()
         {
-            NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(GlobalVari_NetworkAvailabilityChanged);
+            NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(NetworkChange_NetworkAvailabilityChanged);
         }
 
         public static bool checkInternet()
@@ -44,7 +44,7 @@ namespace RalviDex.Classes
         /// <summary>
         /// When the Network availability changes this is fired and the network flag and tray icon are updated.
         /// </summary>
-        void GlobalVari_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
+        void NetworkChange_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
         {
             // NetworkChange raises this event on a background thread. Exceptions are logged and
             // swallowed here so that thread does not fault.
