@@ -204,7 +204,7 @@ namespace RalviDex.Classes
                 {
                     foreach (Cookie cookie in cc.GetCookies(u))
                     {
-                        if (magAuthCookies(cookie.Name))
+                        if (IsMagellanAuthCookie(cookie.Name))
                         {
                             AddMagellanCookie(cookie);
                         }
@@ -218,7 +218,7 @@ namespace RalviDex.Classes
                 {
                     foreach (Cookie cookie in cc2.GetCookies(u2))
                     {
-                        if (magAuthCookies(cookie.Name))
+                        if (IsMagellanAuthCookie(cookie.Name))
                         {
                             AddMagellanCookie(cookie);
                         }
@@ -233,7 +233,7 @@ namespace RalviDex.Classes
                     foreach (Cookie cookie in cc3.GetCookies(u3))
                     {
 
-                        if (magAuthCookies(cookie.Name))
+                        if (IsMagellanAuthCookie(cookie.Name))
                         {
                             AddMagellanCookie(cookie);
                         }
@@ -311,32 +311,32 @@ namespace RalviDex.Classes
         /// Whitelist of auth cookie names, matched case-insensitively. Names are matched in full or
         /// by prefix as written; everything else is ignored.
         /// </summary>
-        private static bool magAuthCookies(string whatCookie)
+        private static bool IsMagellanAuthCookie(string cookieName)
         {
 
-            whatCookie = whatCookie.ToLower();
-            if (whatCookie == "fedauth")
+            cookieName = cookieName.ToLower();
+            if (cookieName == "fedauth")
             {
                 return true;
             }
-            if (whatCookie == "fedauth1")
+            if (cookieName == "fedauth1")
             {
                 return true;
             }
-            if (whatCookie == "wsessionid")
+            if (cookieName == "wsessionid")
             {
                 return false;
             }
 
-            if (whatCookie.StartsWith("gaming_stexam"))
+            if (cookieName.StartsWith("gaming_stexam"))
             {
                 return true;
             }
-            if (whatCookie.StartsWith("testturbo_com"))
+            if (cookieName.StartsWith("testturbo_com"))
             {
                 return true;
             }
-            if (whatCookie.StartsWith("hrx_s1_usnac"))
+            if (cookieName.StartsWith("hrx_s1_usnac"))
             {
                 return true;
             }
