@@ -140,22 +140,22 @@ namespace RalviDex.Classes
 
         private void myBrowser_Navigated_AuthCheck(object sender, WebBrowserNavigatedEventArgs e)
         {
-            string oTitle = (sender as WebBrowser).DocumentTitle;
+            string documentTitle = (sender as WebBrowser).DocumentTitle;
 
             // The title is tested on Navigated, before the document completes, so an
             // "Unauthorized" page fails fast.
-            if (oTitle == "Unauthorized")
+            if (documentTitle == "Unauthorized")
             {
-                ReportNavigationError(sender, oTitle, " strange redirect detected");
+                ReportNavigationError(sender, documentTitle, " strange redirect detected");
             }
         }
         private void myBrowser_Navigated2_AuthCheck(object sender, WebBrowserNavigatedEventArgs e)
         {
-            string oTitle = (sender as WebBrowser).DocumentTitle;
+            string documentTitle = (sender as WebBrowser).DocumentTitle;
 
-            if (oTitle == "Unauthorized")
+            if (documentTitle == "Unauthorized")
             {
-                ReportNavigationError(sender, oTitle, " strange redirect detected");
+                ReportNavigationError(sender, documentTitle, " strange redirect detected");
             }
         }
 
