@@ -252,24 +252,24 @@ namespace RalviDex.Classes
         /// <summary>
         /// Keeps at most one cookie per name in the shared list, replacing stale or changed ones.
         /// </summary>
-        void AddMagellanCookie(Cookie c)
+        void AddMagellanCookie(Cookie cookie)
         {
             try
             {
                 // check if cookie already exists
-                List<Cookie> matchingCookiesByName = CoreGlobalVari.MagellanCookies.Where(item => item.Name == c.Name).ToList();
+                List<Cookie> matchingCookiesByName = CoreGlobalVari.MagellanCookies.Where(item => item.Name == cookie.Name).ToList();
                 // so first remove cookies different from current
-                foreach (Cookie cookies in matchingCookiesByName)
+                foreach (Cookie storedCookie in matchingCookiesByName)
                 {
                     bool removeCookie = false;
                     // An entry expiring within 55 minutes is dropped even if its value matches;
                     // new entries get 60 minutes, so a reused one lasts about 5 minutes before it
                     // is refreshed.
-                    if (cookies.Expires < DateTime.Now.AddMinutes(55))
+                    if (storedCookie.Expires < DateTime.Now.AddMinutes(55))
                     {
                         removeCookie = true;
                     }
-                    if (cookies.Value != c.Value)
+                    if (storedCookie.Value != cookie.Value)
                     {
                         removeCookie = true;
                     }
@@ -277,19 +277,19 @@ namespace RalviDex.Classes
                     {
                         // Removing from the list inside foreach is allowed here because the loop
                         // walks the ToList copy.
-                        bool x = CoreGlobalVari.MagellanCookies.Remove(cookies);
+                        CoreGlobalVari.MagellanCookies.Remove(storedCookie);
                     }
                 }
 
                 // Adds only when no cookie of this name remains; a same-value cookie still valid
                 // past 55 minutes is kept as is.
-                if (!(CoreGlobalVari.MagellanCookies.Exists(element => element.Name == c.Name)))
+                if (!(CoreGlobalVari.MagellanCookies.Exists(element => element.Name == cookie.Name)))
                 {
                     // Adding a fake time limit here - as this is used for the logon cookies we want t check if $creds work
                     // and we need these cookies again if they do.
-                    c.Expires = DateTime.Now.AddMinutes(60);
-                    CoreGlobalVari.MagellanCookies.Add(c);
-                    LogWriter.writeDebugMessageToLog("Isstillauth:Added Magellan Cookie: " + c.Name + " Domain: " + c.Domain + " Path: " + c.Path, "IsStillAuthenticated:myBrowser_DocumentCompleted");
+                    cookie.Expires = DateTime.Now.AddMinutes(60);
+                    CoreGlobalVari.MagellanCookies.Add(cookie);
+                    LogWriter.writeDebugMessageToLog("Isstillauth:Added Magellan Cookie: " + cookie.Name + " Domain: " + cookie.Domain + " Path: " + cookie.Path, "IsStillAuthenticated:myBrowser_DocumentCompleted");
                 }
             }
             catch (Exception ex)
