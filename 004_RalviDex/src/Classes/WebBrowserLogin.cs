@@ -140,11 +140,11 @@ namespace RalviDex.Classes
 
                                 //submit the login form
                                 if (usernameTextBox != null)
-                                    foreach (System.Windows.Forms.HtmlElement ikl in ((System.Windows.Forms.WebBrowser)sender).Document.GetElementsByTagName("input"))
+                                    foreach (System.Windows.Forms.HtmlElement inputElement in ((System.Windows.Forms.WebBrowser)sender).Document.GetElementsByTagName("input"))
                                     {
-                                        if (ikl.GetAttribute("type") == "submit")
+                                        if (inputElement.GetAttribute("type") == "submit")
                                         {
-                                            object tin = ikl.InvokeMember("click");
+                                            inputElement.InvokeMember("click");
 
                                             LogWriter.writemessageToLog("InvokeMember(\"click\") .. " + myUser, "Classes.WebBrowserLogin.StartLoginWork()");
                                             // MagellanLoggedIn is set as soon as the click is
