@@ -85,9 +85,9 @@ namespace RalviDex.Classes
                 {
                     StreamWriter sw = new StreamWriter(pipe);
                     sw.AutoFlush = true;
-                    ReturnCookiecontainer cookie = new ReturnCookiecontainer();
-                    cookie.cookies = CoreGlobalVari.MagellanCookies;
-                    sw.WriteLine(js.Serialize(cookie));
+                    ReturnCookiecontainer reply = new ReturnCookiecontainer();
+                    reply.cookies = CoreGlobalVari.MagellanCookies;
+                    sw.WriteLine(js.Serialize(reply));
                     sw.Close();
                 }
                 else if (item.text.StartsWith("wopiaction"))
@@ -114,16 +114,16 @@ namespace RalviDex.Classes
 
         class PipeStreamObject
         {
-            private String t;
+            private String _text;
 
-            public string text { get => t; set => t = value; }
+            public string text { get => _text; set => _text = value; }
         }
 
         class ReturnCookiecontainer
         {
-            private List<System.Net.Cookie> c;
+            private List<System.Net.Cookie> _cookies;
 
-            public List<System.Net.Cookie> cookies { get => c; set => c = value; }
+            public List<System.Net.Cookie> cookies { get => _cookies; set => _cookies = value; }
         }
 
 
