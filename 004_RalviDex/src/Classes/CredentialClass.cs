@@ -44,8 +44,7 @@ namespace RalviDex.Classes
                 Username = _cred.Username,
                 Password = DesktopEncryption.Encrypt(_cred.Password.ConvertToUnsecureString())
             };
-            var result = cred.Save();
-            return result;
+            return cred.Save();
         }
         /// <summary>
         /// Session persistence keeps the entry only until the user logs off.
@@ -59,8 +58,7 @@ namespace RalviDex.Classes
                 Username = _cred.Username,
                 Password = DesktopEncryption.Encrypt(_cred.Password.ConvertToUnsecureString())
             };
-            var result = cred.Save();
-            return result;
+            return cred.Save();
         }
 
         /// <summary>
@@ -126,7 +124,7 @@ namespace RalviDex.Classes
                 return null;
             }
 
-            bool cresult = cred.Load();
+            cred.Load();
 
             var _cred = new UserPass()
             {
@@ -144,7 +142,7 @@ namespace RalviDex.Classes
             {
                 Target = "DorriLorOpret2",
             };
-            var cresult = cred.Delete();
+            cred.Delete();
         }
 
         /// <summary>
