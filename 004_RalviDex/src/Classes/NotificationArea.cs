@@ -30,11 +30,6 @@ namespace RalviDex.Classes
         public MenuItem myOpenMagellan = new MenuItem();
         public ContextMenu mymenu = new ContextMenu();
 
-        private string path;
-        private string path2;
-        private string path3;
-        private string path4;
-
         public bool keepAnimating;
 
         /// <summary>
