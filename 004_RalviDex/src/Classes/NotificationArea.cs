@@ -108,15 +108,15 @@ namespace RalviDex.Classes
         /// </summary>
         public void SetNotificationOnline()
         {
-            var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            var directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if(CoreGlobalVari.LoginStatus == AppStatus.LoginNotSuccessfully)
             {
-                string path6 = path + "/Resources/blueMatrix.ico";
-                TrayIcon.Icon = new System.Drawing.Icon(path6);
+                string plainIconPath = directory + "/Resources/blueMatrix.ico";
+                TrayIcon.Icon = new System.Drawing.Icon(plainIconPath);
                 return;
             }
-            string path5 = path + "/Resources/blueMatrixSample0003.ico";
-            TrayIcon.Icon = new System.Drawing.Icon(path5);
+            string onlineIconPath = directory + "/Resources/blueMatrixSample0003.ico";
+            TrayIcon.Icon = new System.Drawing.Icon(onlineIconPath);
         }
 
         /// <summary>
