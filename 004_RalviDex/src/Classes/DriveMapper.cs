@@ -165,10 +165,10 @@ namespace RalviDex.Classes
                 // @SSL marker after its name, any other scheme a plain backslash, and every
                 // forward slash becomes a backslash. The path must be an absolute URI or the Uri
                 // constructor throws, which lands in the catch and returns false.
-                string sCleanUneEncoded = sNetworkPath.Replace("%3A", ":").Replace("%20", " ").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host+ (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps? "@SSL\\":"\\")).Replace("/", @"\");
+                string uncPath = sNetworkPath.Replace("%3A", ":").Replace("%20", " ").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host+ (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps? "@SSL\\":"\\")).Replace("/", @"\");
                 string script =
                     @"$DriveLetter = '" + sDriveLetter + @"'
-                    $UncPath = '" + EscapeForPowerShell(sCleanUneEncoded) + @"'
+                    $UncPath = '" + EscapeForPowerShell(uncPath) + @"'
                     (New-Object -ComObject WScript.Network).MapNetworkDrive($DriveLetter, $UncPath, $false, '" + (credentials == null ? string.Empty : EscapeForPowerShell(credentials.Username)) + @"', '" + (credentials == null ? string.Empty : EscapeForPowerShell(CredentialClass.ConvertToUnsecureString(credentials.Password))) + @"')
                     $shell = New-Object -ComObject Shell.Application
                     $shell.NameSpace('" + sDriveLetter + @"').Self.Name = '" + EscapeForPowerShell(sName) + @"'";
@@ -177,7 +177,7 @@ namespace RalviDex.Classes
                 // written to the debug log, while the full script is what actually runs.
                 string scriptCommand = string.Concat(
                     @"$DriveLetter = '" + sDriveLetter + @"'
-                    $UncPath = '" + EscapeForPowerShell(sCleanUneEncoded) + @"'
+                    $UncPath = '" + EscapeForPowerShell(uncPath) + @"'
                     (New-Object -ComObject WScript.Network).MapNetworkDrive($DriveLetter, $UncPath, $false, '" + (credentials == null ? string.Empty : EscapeForPowerShell(credentials.Username)) + @"', '",
                     string.Empty,
                     @"')
@@ -224,7 +224,7 @@ namespace RalviDex.Classes
                 sDriveLetter += @":";
                 if (sNetworkPath.EndsWith(@"/"))
                     sNetworkPath = sNetworkPath.Substring(0, sNetworkPath.Length - 1);
-                string sCleanUneEncoded = sNetworkPath.Replace("%3A", ":").Replace("%20", " ").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host + (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps ? "@SSL\\" : "\\")).Replace("/", @"\");
+                string uncPath = sNetworkPath.Replace("%3A", ":").Replace("%20", " ").Replace(new Uri(sNetworkPath).Host, new Uri(sNetworkPath).Host + (new Uri(sNetworkPath).Scheme == Uri.UriSchemeHttps ? "@SSL\\" : "\\")).Replace("/", @"\");
                 
                 // Each subkey of HKCU\Network is named after a remembered drive letter. Its
                 // RemotePath is normalised the same way as the target path before comparing, so
@@ -235,7 +235,7 @@ namespace RalviDex.Classes
                                     $ls.ForEach({
                                         $val = $_.GetValue('RemotePath')
                                         $val = $val.Replace('%3A', ':')
-                                        $val2 = '" + EscapeForPowerShell(sCleanUneEncoded) + @"'
+                                        $val2 = '" + EscapeForPowerShell(uncPath) + @"'
                                         if($val.EndsWith('/')){ $val = $val.Substring(0, $val.Length - 1)}
                                         $val = $val.Replace('/','\')
                                         if($val -eq $val2)
