@@ -316,8 +316,8 @@ namespace RalviDex.Classes
             string driveAlphabets = "abcdefghijklmnopqrstuvwxyz";
             //Tell the system what drives are in use.
             // DriveInfo is From .Net 2.0
-            DriveInfo[] _driveInfoGet = DriveInfo.GetDrives();
-            foreach (DriveInfo drive in _driveInfoGet)
+            DriveInfo[] drives = DriveInfo.GetDrives();
+            foreach (DriveInfo drive in drives)
             {
                 // A drive name such as "D:\" is reduced to "d" before being removed from the list.
                 var letter = drive.Name.Replace(@":\", "");
