@@ -297,7 +297,7 @@ namespace RalviDex.Classes
             {
                 // Environment.GetLogicalDrives returns names like "C:\" in upper case and the
                 // comparison is case-sensitive, so only an upper-case letter can match.
-                if (sDriveLetter + @":\" == (allDrives[i].ToString()))
+                if (sDriveLetter + @":\" == allDrives[i])
                 {
                     return true;
                 }
