@@ -31,7 +31,7 @@ namespace RalviDex.Classes
         /// <returns></returns>
         public static bool ChangeLabel(string driveLabel, string driveLetter, string driveUri)
         {
-            bool flag = false;
+            bool markedKeyFound = false;
             RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(DRIVE2POINT, RegistryKeyPermissionCheck.ReadWriteSubTree);
             if (rootKey != null)
             {
@@ -55,7 +55,7 @@ namespace RalviDex.Classes
                         // written but leaves the result false.
                         if (keyItem.Contains(DRIVE2SSLLASHPOINTSSLASH))
                         {
-                            flag = true;
+                            markedKeyFound = true;
                         }
                         // Every matching key is relabelled, not just the first, because one
                         // address can map to several subkeys.
@@ -67,7 +67,7 @@ namespace RalviDex.Classes
                 rootKey.Close();
                 // Returns false when the root key is absent, or when no matching key carried the
                 // marker.
-                return flag;
+                return markedKeyFound;
             }
             return false;
         }
