@@ -18,7 +18,7 @@ namespace RalviDex.Classes
             try
             {
                 LogWriter.writeDebugMessageToLog("Conncect to tcp started", "SendRegSettings");
-                var adressObject = new RegistrationSettings
+                var registrationSettings = new RegistrationSettings
                 {
                     address = _address,
                     sageID = _sageid,
@@ -28,7 +28,7 @@ namespace RalviDex.Classes
                 var js = new JavaScriptSerializer();
                 // The service strips the "GET_APP_ADRESS" prefix from this line. The rest is the
                 // settings object as JSON.
-                string requestMessage = "GET_APP_ADRESS" + js.Serialize(adressObject);
+                string requestMessage = "GET_APP_ADRESS" + js.Serialize(registrationSettings);
                 using (var pipeClient = new NamedPipeClientStream(".", "FixTimePipe", PipeDirection.InOut))
                 {
                     // Waits up to 3 seconds for the server. On timeout an exception is thrown,
