@@ -20,8 +20,8 @@ namespace RalviDex.Classes
             {
                 var msOnlineCredentials = new SharePointOnlineCredentials(username, password);
                 context.Credentials = msOnlineCredentials;
-                Uri u = new Uri(url);
-                string authCookie = msOnlineCredentials.GetAuthenticationCookie(u);
+                Uri siteUri = new Uri(url);
+                string authCookie = msOnlineCredentials.GetAuthenticationCookie(siteUri);
                 Microsoft.SharePoint.Client.Web oWeb = context.Web;
                 context.Load(oWeb);
                 context.ExecuteQuery();
