@@ -196,13 +196,13 @@ namespace RalviDex.Classes
             try
             {
                 // get Magellan Cookie
-                Uri u = new Uri(CoreGlobalVari.MagellanIDP + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
+                Uri idpHandlerUri = new Uri(CoreGlobalVari.MagellanIDP + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
                 // 8192 is passed as the WinINet flag that includes HttpOnly cookies, not as a
                 // buffer size.
-                CookieContainer cc = GetUriCookieContainer(u, 8192);
-                if (cc != null)
+                CookieContainer idpHandlerCookies = GetUriCookieContainer(idpHandlerUri, 8192);
+                if (idpHandlerCookies != null)
                 {
-                    foreach (Cookie cookie in cc.GetCookies(u))
+                    foreach (Cookie cookie in idpHandlerCookies.GetCookies(idpHandlerUri))
                     {
                         if (IsMagellanAuthCookie(cookie.Name))
                         {
@@ -212,11 +212,11 @@ namespace RalviDex.Classes
                 }
                 // get Sharepoint Cookies
 
-                Uri u2 = new Uri(CoreGlobalVari.MagellanIDP);
-                CookieContainer cc2 = GetUriCookieContainer(u2, 8192);
-                if (cc2 != null)
+                Uri idpUri = new Uri(CoreGlobalVari.MagellanIDP);
+                CookieContainer idpCookies = GetUriCookieContainer(idpUri, 8192);
+                if (idpCookies != null)
                 {
-                    foreach (Cookie cookie in cc2.GetCookies(u2))
+                    foreach (Cookie cookie in idpCookies.GetCookies(idpUri))
                     {
                         if (IsMagellanAuthCookie(cookie.Name))
                         {
@@ -226,11 +226,11 @@ namespace RalviDex.Classes
                 }
 
                 // saml url
-                Uri u3 = new Uri("https://" + CoreGlobalVari.CustomerURL + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
-                CookieContainer cc3 = GetUriCookieContainer(u3, 8192);
-                if (cc3 != null)
+                Uri portalHandlerUri = new Uri("https://" + CoreGlobalVari.CustomerURL + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
+                CookieContainer portalHandlerCookies = GetUriCookieContainer(portalHandlerUri, 8192);
+                if (portalHandlerCookies != null)
                 {
-                    foreach (Cookie cookie in cc3.GetCookies(u3))
+                    foreach (Cookie cookie in portalHandlerCookies.GetCookies(portalHandlerUri))
                     {
 
                         if (IsMagellanAuthCookie(cookie.Name))
