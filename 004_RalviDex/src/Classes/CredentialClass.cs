@@ -79,10 +79,8 @@ namespace RalviDex.Classes
             cred2.PersistanceType = PersistanceType.LocalComputer;
             cred2.Password = _cred.Password.ConvertToUnsecureString();
 
-            var result = cred.Save();
-            var result2 = cred2.Save();
-
-            return result2;
+            cred.Save();
+            return cred2.Save();
         }
 
         public static UserPass GetCredentials()
