@@ -15,7 +15,7 @@ namespace RalviDex.Classes
     /// </summary>
     public class DriveMapper
     {
-        #region Usings
+        #region Imports
         // to use these functions we prepare the wrapper
         [DllImport("mpr.dll")]
         private static extern int WNetAddConnection2(ref NetResource lpNetResource, string lpPassword, string lpUsername, int dwFlags);
