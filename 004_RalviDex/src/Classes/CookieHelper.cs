@@ -12,7 +12,7 @@ namespace RalviDex.Classes
     /// </summary>
     public static class CookieHelper
     {
-        private const int INTERNET_COOKIE_HTTPONLY = 0x2000;
+        internal const int INTERNET_COOKIE_HTTPONLY = 0x2000;
 
         [DllImport("wininet.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int InternetSetCookieEx(string url, string cookieName, string cookieData, int dwFlags, IntPtr dwReserved);

@@ -199,7 +199,7 @@ namespace RalviDex.Classes
                 Uri idpHandlerUri = new Uri(CoreGlobalVari.MagellanIDP + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
                 // 8192 is passed as the WinINet flag that includes HttpOnly cookies, not as a
                 // buffer size.
-                CookieContainer idpHandlerCookies = GetUriCookieContainer(idpHandlerUri, 8192);
+                CookieContainer idpHandlerCookies = GetUriCookieContainer(idpHandlerUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                 if (idpHandlerCookies != null)
                 {
                     foreach (Cookie cookie in idpHandlerCookies.GetCookies(idpHandlerUri))
@@ -213,7 +213,7 @@ namespace RalviDex.Classes
                 // get Sharepoint Cookies
 
                 Uri idpUri = new Uri(CoreGlobalVari.MagellanIDP);
-                CookieContainer idpCookies = GetUriCookieContainer(idpUri, 8192);
+                CookieContainer idpCookies = GetUriCookieContainer(idpUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                 if (idpCookies != null)
                 {
                     foreach (Cookie cookie in idpCookies.GetCookies(idpUri))
@@ -227,7 +227,7 @@ namespace RalviDex.Classes
 
                 // saml url
                 Uri portalHandlerUri = new Uri("https://" + CoreGlobalVari.CustomerURL + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
-                CookieContainer portalHandlerCookies = GetUriCookieContainer(portalHandlerUri, 8192);
+                CookieContainer portalHandlerCookies = GetUriCookieContainer(portalHandlerUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                 if (portalHandlerCookies != null)
                 {
                     foreach (Cookie cookie in portalHandlerCookies.GetCookies(portalHandlerUri))

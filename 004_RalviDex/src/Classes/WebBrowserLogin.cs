@@ -226,7 +226,7 @@ namespace RalviDex.Classes
                     // text above notes they cannot be taken on load.
                     Uri MyCreateUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
                     var ValnotixIDPCookiewithDomain =
-                        GetUriCookieContainer(MyCreateUri, 0x2000);
+                        GetUriCookieContainer(MyCreateUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                     var MagCookies = ValnotixIDPCookiewithDomain.GetCookies(MyCreateUri);
 
                     foreach (Cookie foundCookie in MagCookies)
@@ -263,7 +263,7 @@ namespace RalviDex.Classes
                 {
                     Uri MyCreateUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
                     var ValnotixIDPCookiewithDomain =
-                        GetUriCookieContainer(MyCreateUri, 0x2000);
+                        GetUriCookieContainer(MyCreateUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                     if (ValnotixIDPCookiewithDomain != null)
                     {
 
@@ -288,7 +288,7 @@ namespace RalviDex.Classes
                     // the cookies scoped to the URL asked for.
                     Uri CreateUri = new Uri("https://" + CoreGlobalVari.CustomerURL + ("/Home/Login"));
                     CookieContainer cookiewithDomain =
-                        GetUriCookieContainer(CreateUri, 0x2000);
+                        GetUriCookieContainer(CreateUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                     if (cookiewithDomain != null)
                     {
 
