@@ -140,22 +140,22 @@ namespace RalviDex.Classes
 
         private void myBrowser_Navigated_AuthCheck(object sender, WebBrowserNavigatedEventArgs e)
         {
-            string oTitle = (sender as WebBrowser).DocumentTitle;
+            string documentTitle = (sender as WebBrowser).DocumentTitle;
 
             // The title is tested on Navigated, before the document completes, so an
             // "Unauthorized" page fails fast.
-            if (oTitle == "Unauthorized")
+            if (documentTitle == "Unauthorized")
             {
-                ReportNavigationError(sender, oTitle, " strange redirect detected");
+                ReportNavigationError(sender, documentTitle, " strange redirect detected");
             }
         }
         private void myBrowser_Navigated2_AuthCheck(object sender, WebBrowserNavigatedEventArgs e)
         {
-            string oTitle = (sender as WebBrowser).DocumentTitle;
+            string documentTitle = (sender as WebBrowser).DocumentTitle;
 
-            if (oTitle == "Unauthorized")
+            if (documentTitle == "Unauthorized")
             {
-                ReportNavigationError(sender, oTitle, " strange redirect detected");
+                ReportNavigationError(sender, documentTitle, " strange redirect detected");
             }
         }
 
@@ -196,15 +196,15 @@ namespace RalviDex.Classes
             try
             {
                 // get Magellan Cookie
-                Uri u = new Uri(CoreGlobalVari.MagellanIDP + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
+                Uri idpHandlerUri = new Uri(CoreGlobalVari.MagellanIDP + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
                 // 8192 is passed as the WinINet flag that includes HttpOnly cookies, not as a
                 // buffer size.
-                CookieContainer cc = GetUriCookieContainer(u, 8192);
-                if (cc != null)
+                CookieContainer idpHandlerCookies = GetUriCookieContainer(idpHandlerUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
+                if (idpHandlerCookies != null)
                 {
-                    foreach (Cookie cookie in cc.GetCookies(u))
+                    foreach (Cookie cookie in idpHandlerCookies.GetCookies(idpHandlerUri))
                     {
-                        if (magAuthCookies(cookie.Name))
+                        if (IsMagellanAuthCookie(cookie.Name))
                         {
                             AddMagellanCookie(cookie);
                         }
@@ -212,13 +212,13 @@ namespace RalviDex.Classes
                 }
                 // get Sharepoint Cookies
 
-                Uri u2 = new Uri(CoreGlobalVari.MagellanIDP);
-                CookieContainer cc2 = GetUriCookieContainer(u2, 8192);
-                if (cc2 != null)
+                Uri idpUri = new Uri(CoreGlobalVari.MagellanIDP);
+                CookieContainer idpCookies = GetUriCookieContainer(idpUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
+                if (idpCookies != null)
                 {
-                    foreach (Cookie cookie in cc2.GetCookies(u2))
+                    foreach (Cookie cookie in idpCookies.GetCookies(idpUri))
                     {
-                        if (magAuthCookies(cookie.Name))
+                        if (IsMagellanAuthCookie(cookie.Name))
                         {
                             AddMagellanCookie(cookie);
                         }
@@ -226,14 +226,14 @@ namespace RalviDex.Classes
                 }
 
                 // saml url
-                Uri u3 = new Uri("https://" + CoreGlobalVari.CustomerURL + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
-                CookieContainer cc3 = GetUriCookieContainer(u3, 8192);
-                if (cc3 != null)
+                Uri portalHandlerUri = new Uri("https://" + CoreGlobalVari.CustomerURL + "/_layouts/15/authenticateauthnhandler.aspx?v=HRX");
+                CookieContainer portalHandlerCookies = GetUriCookieContainer(portalHandlerUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
+                if (portalHandlerCookies != null)
                 {
-                    foreach (Cookie cookie in cc3.GetCookies(u3))
+                    foreach (Cookie cookie in portalHandlerCookies.GetCookies(portalHandlerUri))
                     {
 
-                        if (magAuthCookies(cookie.Name))
+                        if (IsMagellanAuthCookie(cookie.Name))
                         {
                             AddMagellanCookie(cookie);
                         }
@@ -252,24 +252,24 @@ namespace RalviDex.Classes
         /// <summary>
         /// Keeps at most one cookie per name in the shared list, replacing stale or changed ones.
         /// </summary>
-        void AddMagellanCookie(Cookie c)
+        void AddMagellanCookie(Cookie cookie)
         {
             try
             {
                 // check if cookie already exists
-                List<Cookie> matchingCookiesByName = CoreGlobalVari.MagellanCookies.Where(item => item.Name == c.Name).ToList();
+                List<Cookie> matchingCookiesByName = CoreGlobalVari.MagellanCookies.Where(item => item.Name == cookie.Name).ToList();
                 // so first remove cookies different from current
-                foreach (Cookie cookies in matchingCookiesByName)
+                foreach (Cookie storedCookie in matchingCookiesByName)
                 {
                     bool removeCookie = false;
                     // An entry expiring within 55 minutes is dropped even if its value matches;
                     // new entries get 60 minutes, so a reused one lasts about 5 minutes before it
                     // is refreshed.
-                    if (cookies.Expires < DateTime.Now.AddMinutes(55))
+                    if (storedCookie.Expires < DateTime.Now.AddMinutes(55))
                     {
                         removeCookie = true;
                     }
-                    if (cookies.Value != c.Value)
+                    if (storedCookie.Value != cookie.Value)
                     {
                         removeCookie = true;
                     }
@@ -277,19 +277,19 @@ namespace RalviDex.Classes
                     {
                         // Removing from the list inside foreach is allowed here because the loop
                         // walks the ToList copy.
-                        bool x = CoreGlobalVari.MagellanCookies.Remove(cookies);
+                        CoreGlobalVari.MagellanCookies.Remove(storedCookie);
                     }
                 }
 
                 // Adds only when no cookie of this name remains; a same-value cookie still valid
                 // past 55 minutes is kept as is.
-                if (!(CoreGlobalVari.MagellanCookies.Exists(element => element.Name == c.Name)))
+                if (!(CoreGlobalVari.MagellanCookies.Exists(element => element.Name == cookie.Name)))
                 {
                     // Adding a fake time limit here - as this is used for the logon cookies we want t check if $creds work
                     // and we need these cookies again if they do.
-                    c.Expires = DateTime.Now.AddMinutes(60);
-                    CoreGlobalVari.MagellanCookies.Add(c);
-                    LogWriter.writeDebugMessageToLog("Isstillauth:Added Magellan Cookie: " + c.Name + " Domain: " + c.Domain + " Path: " + c.Path, "IsStillAuthenticated:myBrowser_DocumentCompleted");
+                    cookie.Expires = DateTime.Now.AddMinutes(60);
+                    CoreGlobalVari.MagellanCookies.Add(cookie);
+                    LogWriter.writeDebugMessageToLog("Isstillauth:Added Magellan Cookie: " + cookie.Name + " Domain: " + cookie.Domain + " Path: " + cookie.Path, "IsStillAuthenticated:myBrowser_DocumentCompleted");
                 }
             }
             catch (Exception ex)
@@ -311,32 +311,32 @@ namespace RalviDex.Classes
         /// Whitelist of auth cookie names, matched case-insensitively. Names are matched in full or
         /// by prefix as written; everything else is ignored.
         /// </summary>
-        private static bool magAuthCookies(string whatCookie)
+        private static bool IsMagellanAuthCookie(string cookieName)
         {
 
-            whatCookie = whatCookie.ToLower();
-            if (whatCookie == "fedauth")
+            cookieName = cookieName.ToLower();
+            if (cookieName == "fedauth")
             {
                 return true;
             }
-            if (whatCookie == "fedauth1")
+            if (cookieName == "fedauth1")
             {
                 return true;
             }
-            if (whatCookie == "wsessionid")
+            if (cookieName == "wsessionid")
             {
                 return false;
             }
 
-            if (whatCookie.StartsWith("gaming_stexam"))
+            if (cookieName.StartsWith("gaming_stexam"))
             {
                 return true;
             }
-            if (whatCookie.StartsWith("testturbo_com"))
+            if (cookieName.StartsWith("testturbo_com"))
             {
                 return true;
             }
-            if (whatCookie.StartsWith("hrx_s1_usnac"))
+            if (cookieName.StartsWith("hrx_s1_usnac"))
             {
                 return true;
             }

@@ -30,11 +30,6 @@ namespace RalviDex.Classes
         public MenuItem myOpenMagellan = new MenuItem();
         public ContextMenu mymenu = new ContextMenu();
 
-        private string path;
-        private string path2;
-        private string path3;
-        private string path4;
-
         public bool keepAnimating;
 
         /// <summary>
@@ -113,15 +108,15 @@ namespace RalviDex.Classes
         /// </summary>
         public void SetNotificationOnline()
         {
-            var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            var directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             if(CoreGlobalVari.LoginStatus == AppStatus.LoginNotSuccessfully)
             {
-                string path6 = path + "/Resources/blueMatrix.ico";
-                TrayIcon.Icon = new System.Drawing.Icon(path6);
+                string plainIconPath = directory + "/Resources/blueMatrix.ico";
+                TrayIcon.Icon = new System.Drawing.Icon(plainIconPath);
                 return;
             }
-            string path5 = path + "/Resources/blueMatrixSample0003.ico";
-            TrayIcon.Icon = new System.Drawing.Icon(path5);
+            string onlineIconPath = directory + "/Resources/blueMatrixSample0003.ico";
+            TrayIcon.Icon = new System.Drawing.Icon(onlineIconPath);
         }
 
         /// <summary>
