@@ -17,10 +17,6 @@ namespace DorriLor.Core.Library.Classes
     /// </summary>
     public class KnownFolderRedirect
     {
-        /// <summary>
-        /// These are the named forms of the literals passed in RefreshWindows, so change both
-        /// together.
-        /// </summary>
         private const int SHCNE_ALLEVENTS = 0x7fffffff;
         private const int SHCNE_ASSOCCHANGED = 0x8000000;
         private const int SHCNE_UPDATEDIR = 0x1000;
@@ -230,11 +226,9 @@ namespace DorriLor.Core.Library.Classes
         /// </summary>
         public static void RefreshWindows()
         {
-            // These literals equal SHCNE_ALLEVENTS with SHCNF_DWORD, then SHCNE_UPDATEDIR and
-            // SHCNE_ASSOCCHANGED with SHCNF_IDLIST, and both items are zero.
-            SHChangeNotify(0x7fffffff, 3, IntPtr.Zero, IntPtr.Zero);
-            SHChangeNotify(0x1000, 0, IntPtr.Zero, IntPtr.Zero);
-            SHChangeNotify(0x8000000, 0, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_ALLEVENTS, SHCNF_DWORD, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_UPDATEDIR, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
             RefreshWindowsExplorer();
         }
 
