@@ -236,22 +236,22 @@ namespace DorriLor.Core.Library.Classes
         {
             // Passing true makes this throw if the CLSID isn't registered. The object is used only
             // through late binding: Windows(), Count, Item(i), Name and Refresh.
-            Type typeFromCLSID = Type.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000"), true);
-            object obj2 = Activator.CreateInstance(typeFromCLSID);
-            object obj3 = typeFromCLSID.InvokeMember("Windows", BindingFlags.InvokeMethod, null, obj2, new object[0]);
-            Type type = obj3.GetType();
+            Type shellType = Type.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000"), true);
+            object shell = Activator.CreateInstance(shellType);
+            object windows = shellType.InvokeMember("Windows", BindingFlags.InvokeMethod, null, shell, new object[0]);
+            Type windowsType = windows.GetType();
             // Count is read once, so the loop covers only the windows open at this moment.
-            object obj4 = type.InvokeMember("Count", BindingFlags.GetProperty, null, obj3, null);
-            for (int i = 0; i < ((int) obj4); i++)
+            object windowCount = windowsType.InvokeMember("Count", BindingFlags.GetProperty, null, windows, null);
+            for (int i = 0; i < ((int) windowCount); i++)
             {
-                object obj5 = type.InvokeMember("Item", BindingFlags.InvokeMethod, null, obj3, new object[] { i });
-                Type type2 = obj5.GetType();
-                string str = (string) type2.InvokeMember("Name", BindingFlags.GetProperty, null, obj5, null);
+                object window = windowsType.InvokeMember("Item", BindingFlags.InvokeMethod, null, windows, new object[] { i });
+                Type windowType = window.GetType();
+                string windowName = (string) windowType.InvokeMember("Name", BindingFlags.GetProperty, null, window, null);
                 // This is an exact, case-sensitive match on the display name, so a window
                 // reporting any other name is not refreshed.
-                if (str == "File Explorer")
+                if (windowName == "File Explorer")
                 {
-                    type2.InvokeMember("Refresh", BindingFlags.InvokeMethod, null, obj5, null);
+                    windowType.InvokeMember("Refresh", BindingFlags.InvokeMethod, null, window, null);
                 }
             }
         }
