@@ -34,10 +34,10 @@ namespace DorriLor.Core.Library.Classes
             {
                 KnownFolderManager m = new KnownFolderManager();
 
-                var doucmentsFolder = m.GetFolderByName("Personal");
+                var documentsFolder = m.GetFolderByName("Personal");
 
                 var picturesFolder = m.GetFolderByName("My Pictures");
-                var desktoptsFolder = m.GetFolderByName("Desktop");
+                var desktopFolder = m.GetFolderByName("Desktop");
                 var musicFolder = m.GetFolderByName("My Music");
                 var favouritesFolder = m.GetFolderByName("Favorites");
                 var downloadsFolder = m.GetFolderByName("Downloads");
@@ -46,9 +46,9 @@ namespace DorriLor.Core.Library.Classes
 
                 // KnownName is the definition name, which ResetRedirects later matches against
                 // "Personal", "My Pictures" and the other names used in the lookups above.
-                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = doucmentsFolder.Definition.Name, KnownOrigialPath = doucmentsFolder.Path });
+                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = documentsFolder.Definition.Name, KnownOrigialPath = documentsFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = picturesFolder.Definition.Name, KnownOrigialPath = picturesFolder.Path });
-                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = desktoptsFolder.Definition.Name, KnownOrigialPath = desktoptsFolder.Path });
+                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = desktopFolder.Definition.Name, KnownOrigialPath = desktopFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = musicFolder.Definition.Name, KnownOrigialPath = musicFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = favouritesFolder.Definition.Name, KnownOrigialPath = favouritesFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = downloadsFolder.Definition.Name, KnownOrigialPath = downloadsFolder.Path });
@@ -72,10 +72,10 @@ namespace DorriLor.Core.Library.Classes
             {
                 KnownFolderManager m = new KnownFolderManager();
 
-                var doucmentsFolder = m.GetFolderByName("Personal");
+                var documentsFolder = m.GetFolderByName("Personal");
 
                 var picturesFolder = m.GetFolderByName("My Pictures");
-                var desktoptsFolder = m.GetFolderByName("Desktop");
+                var desktopFolder = m.GetFolderByName("Desktop");
                 var musicFolder = m.GetFolderByName("My Music");
                 var favouritesFolder = m.GetFolderByName("Favorites");
                 var downloadsFolder = m.GetFolderByName("Downloads");
@@ -91,9 +91,9 @@ namespace DorriLor.Core.Library.Classes
                 doDirectoryCheckandCreate(path);
 
                 // Documents goes first, and the other seven targets sit inside it.
-                m.Redirect(doucmentsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents", null);
+                m.Redirect(documentsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents", null);
                 m.Redirect(picturesFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Pictures", null);
-                m.Redirect(desktoptsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Desktop", null);
+                m.Redirect(desktopFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Desktop", null);
                 m.Redirect(musicFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Music", null);
                 m.Redirect(favouritesFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Favorites", null);
                 m.Redirect(downloadsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Downloads", null);
@@ -167,10 +167,10 @@ namespace DorriLor.Core.Library.Classes
             {
                 KnownFolderManager m = new KnownFolderManager();
 
-                var doucmentsFolder = m.GetFolderByName("Personal");
+                var documentsFolder = m.GetFolderByName("Personal");
 
                 var picturesFolder = m.GetFolderByName("My Pictures");
-                var desktoptsFolder = m.GetFolderByName("Desktop");
+                var desktopFolder = m.GetFolderByName("Desktop");
                 var musicFolder = m.GetFolderByName("My Music");
                 var favouritesFolder = m.GetFolderByName("Favorites");
                 var downloadsFolder = m.GetFolderByName("Downloads");
@@ -179,13 +179,13 @@ namespace DorriLor.Core.Library.Classes
 
                 KnownFolderManager.RedirectFlags redirectFlags = KnownFolderManager.RedirectFlags.Unpin | KnownFolderManager.RedirectFlags.Pin;
 
-                m.Redirect(doucmentsFolder.Id, new IntPtr(0), redirectFlags,
+                m.Redirect(documentsFolder.Id, new IntPtr(0), redirectFlags,
                     CoreGlobalVari.MyKnownFolderOriginals.First(p => p.KnownName == "Personal").KnownOrigialPath, null);
 
                 m.Redirect(picturesFolder.Id, new IntPtr(0), redirectFlags,
                     CoreGlobalVari.MyKnownFolderOriginals.First(p => p.KnownName == "My Pictures").KnownOrigialPath, null);
 
-                m.Redirect(desktoptsFolder.Id, new IntPtr(0), redirectFlags,
+                m.Redirect(desktopFolder.Id, new IntPtr(0), redirectFlags,
                     CoreGlobalVari.MyKnownFolderOriginals.First(p => p.KnownName == "Desktop").KnownOrigialPath, null);
 
                 m.Redirect(musicFolder.Id, new IntPtr(0), redirectFlags,
