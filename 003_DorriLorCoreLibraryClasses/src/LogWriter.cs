@@ -71,13 +71,13 @@ namespace DorriLor.Core.Library.Classes
                 if (File.Exists(path + m_logfilename + ".txt"))
                 {
                     FileInfo fi = new FileInfo(path + m_logfilename + ".txt");
-                    long fs = fi.Length;
+                    long fileSize = fi.Length;
                     // This counts whole kilobytes, rounded down. Once the file reaches 1025 KB
                     // (1,049,600 bytes) it is deleted rather than trimmed, and the append below
                     // starts a new one.
-                    long fsmb = fs / 1024;
+                    long fileSizeKb = fileSize / 1024;
 
-                    if (fsmb > 1024)
+                    if (fileSizeKb > 1024)
                     {
                         File.Delete(path + m_logfilename + ".txt");
                     }
@@ -134,10 +134,10 @@ namespace DorriLor.Core.Library.Classes
                     if (File.Exists(path + m_logfilename + ".txt"))
                     {
                         FileInfo fi = new FileInfo(path + m_logfilename + ".txt");
-                        long fs = fi.Length;
-                        long fsmb = fs / 1024;
+                        long fileSize = fi.Length;
+                        long fileSizeKb = fileSize / 1024;
 
-                        if (fsmb > 1024)
+                        if (fileSizeKb > 1024)
                         {
                             File.Delete(path + m_logfilename + ".txt");
                         }
