@@ -771,28 +771,28 @@ namespace DorriLor.Core.Library.Classes
             {
                 // When the HKLM key opens for writing, the value goes into HKLM. Otherwise (missing,
                 // or no rights to write it) it is created under HKCU, so it can land in either hive.
-                RegistryKey magKeyCurrentUser = null;
+                RegistryKey emulationKey = null;
                 try
                 {
-                    magKeyCurrentUser = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true);
+                    emulationKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true);
                 }
                 catch (System.Security.SecurityException)
                 {
                 }
 
-                if (magKeyCurrentUser == null)
+                if (emulationKey == null)
                 {
-                    magKeyCurrentUser = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION");
+                    emulationKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION");
                 }
 
                 // An existing value is never overwritten, which keeps any value already set for
                 // this executable.
-                if (magKeyCurrentUser.GetValue("RalviDex.exe") == null)
+                if (emulationKey.GetValue("RalviDex.exe") == null)
                 {
-                    magKeyCurrentUser.SetValue("RalviDex.exe", 0x2AF8, RegistryValueKind.DWord);
+                    emulationKey.SetValue("RalviDex.exe", 0x2AF8, RegistryValueKind.DWord);
                 }
 
-                magKeyCurrentUser.Close();
+                emulationKey.Close();
             }
             catch (Exception ex)
             {
