@@ -615,37 +615,37 @@ namespace DorriLor.Core.Library.Classes
                 // absent.
                 string browserRoot = @"SOFTWARE\WOW6432Node\Clients\StartMenuInternet";
 
-                RegistryKey magkeyEdge = Registry.LocalMachine.OpenSubKey(browserRoot);
+                RegistryKey browsersKey = Registry.LocalMachine.OpenSubKey(browserRoot);
 
-                if (magkeyEdge == null)
+                if (browsersKey == null)
                 {
                     browserRoot = @"SOFTWARE\Clients\StartMenuInternet";
 
-                    magkeyEdge = Registry.LocalMachine.OpenSubKey(browserRoot);
+                    browsersKey = Registry.LocalMachine.OpenSubKey(browserRoot);
                 }
 
-                var getnames = magkeyEdge.GetSubKeyNames();
+                var browserNames = browsersKey.GetSubKeyNames();
 
-                foreach (string installed in getnames.ToList())
+                foreach (string installed in browserNames.ToList())
                 {
                     // A browser without a shell\open\command key makes this null, and the next
                     // line throws and ends the loop.
-                    RegistryKey magkeyEdge1 = Registry.LocalMachine.OpenSubKey(browserRoot + @"\" + installed + @"\shell\open\command");
+                    RegistryKey commandKey = Registry.LocalMachine.OpenSubKey(browserRoot + @"\" + installed + @"\shell\open\command");
 
                     InstalledBrowsers tInstalled = new InstalledBrowsers();
 
                     // A null name reads the key's default value, which holds the launch command
                     // line.
-                    tInstalled.Path = magkeyEdge1.GetValue(null).ToString();
+                    tInstalled.Path = commandKey.GetValue(null).ToString();
                     tInstalled.Name = installed;
-                    magkeyEdge1.Close();
+                    commandKey.Close();
 
                     LogWriter.writeDebugMessageToLog("Found Browser: " + installed + " = " + tInstalled.Path, "RegistryWorker");
 
                     CoreGlobalVari.InstalledBrowers.Add(tInstalled);
                 }
 
-                magkeyEdge.Close();
+                browsersKey.Close();
 
 
             }
