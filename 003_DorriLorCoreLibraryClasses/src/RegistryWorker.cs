@@ -673,14 +673,14 @@ namespace DorriLor.Core.Library.Classes
 
             // Seeds each missing or empty value with a default so later reads can call ToString
             // without a null check.
-            string myString = magKeyLocalMachine.GetValue("Debug", "").ToString();
+            string debugValue = magKeyLocalMachine.GetValue("Debug", "").ToString();
 
-            if (String.IsNullOrEmpty(myString))
+            if (String.IsNullOrEmpty(debugValue))
             {
-                // myString is kept in step with what was written, so the Convert below sees
+                // debugValue is kept in step with what was written, so the Convert below sees
                 // "false".
                 magKeyLocalMachine.SetValue("Debug", "false");
-                myString = "false";
+                debugValue = "false";
             }
 
             if (String.IsNullOrEmpty(magKeyLocalMachine.GetValue("CustomerAddress", "").ToString()))
@@ -715,7 +715,7 @@ namespace DorriLor.Core.Library.Classes
             magKeyLocalMachine.Close();
 
             // Throws on Debug text other than "True" or "False".
-            CoreGlobalVari.IsDebug = Convert.ToBoolean(myString);
+            CoreGlobalVari.IsDebug = Convert.ToBoolean(debugValue);
         }
 
 
