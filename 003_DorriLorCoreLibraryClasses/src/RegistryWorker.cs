@@ -405,16 +405,16 @@ namespace DorriLor.Core.Library.Classes
                 LogWriter.writeDebugMessageToLog("Get Stored ZENMEZO Current User Left Over Shares : Finding Values.", "RegistryWorker");
 
 
-                foreach (var sharress in magKeyCurrentUser.GetValueNames())
+                foreach (var valueName in magKeyCurrentUser.GetValueNames())
                 {
                     // Only values named "Share<ID>" are read. That is the format SetLeftOverShare
                     // writes.
-                    if (sharress.StartsWith("Share"))
+                    if (valueName.StartsWith("Share"))
                     {
                         // A value that is not valid JSON throws and stops the loop. Shares read
                         // before it remain in the list.
-                        var meShares = JsonConvert.DeserializeObject<ShareMapped>(magKeyCurrentUser.GetValue(sharress).ToString());
-                        CoreGlobalVari.MySharesLeftOver.Add(meShares);
+                        var leftOverShare = JsonConvert.DeserializeObject<ShareMapped>(magKeyCurrentUser.GetValue(valueName).ToString());
+                        CoreGlobalVari.MySharesLeftOver.Add(leftOverShare);
                     }
                 }
 
