@@ -564,33 +564,33 @@ namespace DorriLor.Core.Library.Classes
                 RegistryKey magKeyCurrentUser = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains\", true);
 
 
-                var tSite1 = magKeyCurrentUser.CreateSubKey("tile-site.example", true);
+                var tileSiteKey = magKeyCurrentUser.CreateSubKey("tile-site.example", true);
                 // "*" covers every subdomain of the host. It applies to https only, because that
                 // is the only protocol value written.
-                var tSite2 = tSite1.CreateSubKey("*");
+                var tileSiteAnyKey = tileSiteKey.CreateSubKey("*");
 
-                tSite2.SetValue("https", 2, RegistryValueKind.DWord);
+                tileSiteAnyKey.SetValue("https", 2, RegistryValueKind.DWord);
 
-                var tSite3 = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
-                var tSite4 = tSite3.CreateSubKey("*");
+                var idpHostKey = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
+                var idpHostAnyKey = idpHostKey.CreateSubKey("*");
 
-                tSite4.SetValue("https", 2, RegistryValueKind.DWord);
+                idpHostAnyKey.SetValue("https", 2, RegistryValueKind.DWord);
 
-                // This opens the same key as tSite3, so the host gets both the "*" and "www"
+                // This opens the same key as idpHostKey, so the host gets both the "*" and "www"
                 // subkeys.
-                var tSite5 = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
-                var tSite6 = tSite5.CreateSubKey("www");
+                var idpHostKeyForWww = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
+                var idpHostWwwKey = idpHostKeyForWww.CreateSubKey("www");
 
-                tSite6.SetValue("https", 2, RegistryValueKind.DWord);
+                idpHostWwwKey.SetValue("https", 2, RegistryValueKind.DWord);
 
-                tSite4.Close();
-                tSite6.Close();
+                idpHostAnyKey.Close();
+                idpHostWwwKey.Close();
 
-                tSite2.Close();
+                tileSiteAnyKey.Close();
 
-                tSite1.Close();
-                tSite3.Close();
-                tSite5.Close();
+                tileSiteKey.Close();
+                idpHostKey.Close();
+                idpHostKeyForWww.Close();
 
                 magKeyCurrentUser.Close();
 
