@@ -330,9 +330,9 @@ namespace DorriLor.Core.Library.Classes
                     {
                         LogWriter.writeDebugMessageToLog("Get Stored ZENMEZO Current User Document Paths : Values don't exist creating.", "RegistryWorker");
 
-                        foreach (KnownFolderRedirect.OriginalFolderDetails orignalpath in CoreGlobalVari.MyKnownFolderOriginals)
+                        foreach (KnownFolderRedirect.OriginalFolderDetails originalFolder in CoreGlobalVari.MyKnownFolderOriginals)
                         {
-                            magKeyCurrentUser.SetValue(orignalpath.KnownName, orignalpath.KnownOrigialPath);
+                            magKeyCurrentUser.SetValue(originalFolder.KnownName, originalFolder.KnownOrigialPath);
                         }
                     }
 
@@ -350,9 +350,9 @@ namespace DorriLor.Core.Library.Classes
                         {
                             LogWriter.writeDebugMessageToLog("Get Stored ZENMEZO Current User Document Paths : Values don't exist creating.", "RegistryWorker");
 
-                            foreach (KnownFolderRedirect.OriginalFolderDetails orignalpath in CoreGlobalVari.MyKnownFolderOriginals)
+                            foreach (KnownFolderRedirect.OriginalFolderDetails originalFolder in CoreGlobalVari.MyKnownFolderOriginals)
                             {
-                                magKeyCurrentUser.SetValue(orignalpath.KnownName, orignalpath.KnownOrigialPath);
+                                magKeyCurrentUser.SetValue(originalFolder.KnownName, originalFolder.KnownOrigialPath);
                             }
                         }                     
                     }
