@@ -166,7 +166,7 @@ namespace DorriLor.Core.Library
 				// thrown by the controller.
 				string customData = m_updateController.CurrentUpdate.CustomData;
 				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
-				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
 					return false;
@@ -197,7 +197,7 @@ namespace DorriLor.Core.Library
 					LogWriter.writeDebugMessageToLog("An update is found, but no brand or platform info are found. The update will be ignored.", "AutoUpdater");
 					return Task.FromResult(result: false);
 				}
-				if (customData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				if (customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
 					return Task.FromResult(result: false);
@@ -281,7 +281,7 @@ namespace DorriLor.Core.Library
 				DateTime postedDate = selectedUpdate.PostedDate;
 				long fileSize = selectedUpdate.FileSize;
 				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
-				if (selectedUpdate.CustomData == null || selectedUpdate.CustomData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || selectedUpdate.CustomData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				if (selectedUpdate.CustomData == null || selectedUpdate.CustomData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || selectedUpdate.CustomData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					// A mismatched update is still reported to listeners, but with size 0, and
 					// DownloadUpdateAsync refuses to download it later.
@@ -600,7 +600,7 @@ namespace DorriLor.Core.Library
 				Interlocked.Increment(ref m_checkUpdateCount);
 				try
 				{
-					XElement xElement = XElement.Load(GetUri("Director.Xml").AbsoluteUri);
+					XElement xElement = XElement.Load(GetUri(MANIFEST_FILENAME).AbsoluteUri);
 					result = CheckForUpdate(xElement);
 				}
 				catch (Exception ex)
@@ -684,7 +684,7 @@ namespace DorriLor.Core.Library
 					{
 						// GetUri runs on a worker thread because resolving the update location may
 						// make a blocking web request.
-						Uri resource = await Task.Run(() => GetUri("Director.Xml")).ConfigureAwait(continueOnCapturedContext: true);
+						Uri resource = await Task.Run(() => GetUri(MANIFEST_FILENAME)).ConfigureAwait(continueOnCapturedContext: true);
 						s = await webClient.DownloadStringTaskAsync(resource).ConfigureAwait(continueOnCapturedContext: true);
 					}
 					result = CheckForUpdate(XElement.Parse(s));
@@ -835,7 +835,7 @@ namespace DorriLor.Core.Library
 					foreach (KeyValuePair<Guid, BitsJob> item in GetBitsManager().EnumJobs(Settings.GetBool("AutoUpdate.ShareJobBetweenUsers", defaultValue: false) ? JobOwner.AllUsers : JobOwner.CurrentUser))
 					{
 						BitsJob value = item.Value;
-						if (!"Download auto-update package for ZENMEZO".Equals(value.DisplayName))
+						if (!DOWNLOAD_JOB_DISPLAY_NAME.Equals(value.DisplayName))
 						{
 							continue;
 						}
@@ -1035,7 +1035,7 @@ namespace DorriLor.Core.Library
 					Interlocked.Exchange(ref m_downloadUpdateCount, 1);
 					lock (m_bitsLock)
 					{
-						BitsJob bitsJob = GetBitsManager().CreateJob("Download auto-update package for ZENMEZO", JobType.Download);
+						BitsJob bitsJob = GetBitsManager().CreateJob(DOWNLOAD_JOB_DISPLAY_NAME, JobType.Download);
 						bitsJob.AddFile(GetDownloadPath(), GetUpdateFileLocalPath());
 						m_downloadUpdateJob = bitsJob;
 						// Proxy settings are applied after m_downloadUpdateJob is assigned because
@@ -1398,7 +1398,7 @@ namespace DorriLor.Core.Library
 			{
 				dictionary.Add("x64", "true");
 			}
-			dictionary.Add("Brand", "RalviDex");
+			dictionary.Add("Brand", BRAND);
 			Interlocked.CompareExchange(ref s_getUpdateLocationParameters, dictionary, null);
 			return s_getUpdateLocationParameters;
 		}
