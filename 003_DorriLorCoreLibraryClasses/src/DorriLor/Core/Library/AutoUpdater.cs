@@ -165,8 +165,8 @@ namespace DorriLor.Core.Library
 				// this process's bitness, or nothing is downloaded; errors show only as exceptions
 				// thrown by the controller.
 				string customData = m_updateController.CurrentUpdate.CustomData;
-				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
-				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				string platform = ((IntPtr.Size == 8) ? "x64" : "x86");
+				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(platform, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
 					return false;
@@ -191,13 +191,13 @@ namespace DorriLor.Core.Library
 				// ("x64" or "x86"); otherwise nothing is downloaded, so a 32-bit process never
 				// installs a 64-bit package.
 				string customData = m_updateController.CurrentUpdate.CustomData;
-				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
+				string platform = ((IntPtr.Size == 8) ? "x64" : "x86");
 				if (string.IsNullOrWhiteSpace(customData))
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but no brand or platform info are found. The update will be ignored.", "AutoUpdater");
 					return Task.FromResult(result: false);
 				}
-				if (customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				if (customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(platform, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
 					return Task.FromResult(result: false);
@@ -280,8 +280,8 @@ namespace DorriLor.Core.Library
 				Version version = selectedUpdate.Version;
 				DateTime postedDate = selectedUpdate.PostedDate;
 				long fileSize = selectedUpdate.FileSize;
-				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
-				if (selectedUpdate.CustomData == null || selectedUpdate.CustomData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || selectedUpdate.CustomData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				string platform = ((IntPtr.Size == 8) ? "x64" : "x86");
+				if (selectedUpdate.CustomData == null || selectedUpdate.CustomData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || selectedUpdate.CustomData.IndexOf(platform, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					// A mismatched update is still reported to listeners, but with size 0, and
 					// DownloadUpdateAsync refuses to download it later.
