@@ -504,12 +504,12 @@ namespace DorriLor.Core.Library
 			/// </summary>
 			private void ApplyUpdate(string path)
 			{
-				string path2 = Path.Combine(Path.GetTempPath(), "ZENMEZOAutoUpdate");
-				path2 = Path.Combine(path2, "installer.log");
+				string installerLogPath = Path.Combine(Path.GetTempPath(), "ZENMEZOAutoUpdate");
+				installerLogPath = Path.Combine(installerLogPath, "installer.log");
 				ProcessStartInfo processStartInfo = new ProcessStartInfo
 				{
 					FileName = path,
-					Arguments = Settings.GetString("AutoUpdate.InstallerArguments", "MSIRMSHUTDOWN=2 MSIDISABLERMRESTART=1 /qn /norestart /l*v \"" + path2 + "\"")
+					Arguments = Settings.GetString("AutoUpdate.InstallerArguments", "MSIRMSHUTDOWN=2 MSIDISABLERMRESTART=1 /qn /norestart /l*v \"" + installerLogPath + "\"")
 				};
 				LogWriter.writeDebugMessageToLog("Applying update from " + processStartInfo.FileName + " with arguments: " + processStartInfo.Arguments, "AutoUpdater");
 				Process.Start(processStartInfo);
