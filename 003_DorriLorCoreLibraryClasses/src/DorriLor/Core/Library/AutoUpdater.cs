@@ -545,10 +545,10 @@ namespace DorriLor.Core.Library
 								// Both counts are cast to float before dividing, so very large
 								// byte counts lose precision; BytesTotal may be zero early in a
 								// transfer, which is reported as 0 percent.
-								double num = (downloadUpdateJob.Progress.BytesTotal == 0) ? 0.0 : ((double)(float)downloadUpdateJob.Progress.BytesTransferred / (double)(float)downloadUpdateJob.Progress.BytesTotal);
+								double transferredFraction = (downloadUpdateJob.Progress.BytesTotal == 0) ? 0.0 : ((double)(float)downloadUpdateJob.Progress.BytesTransferred / (double)(float)downloadUpdateJob.Progress.BytesTotal);
 								if (m_eventProvider != null)
 								{
-									m_eventProvider.OnDownloadProgressChanged(this, (int)(num * 100.0));
+									m_eventProvider.OnDownloadProgressChanged(this, (int)(transferredFraction * 100.0));
 								}
 								break;
 							}
