@@ -626,38 +626,38 @@ namespace DorriLor.Core.Library
 			private bool CheckForUpdate(XElement root)
 			{
 				Version version = null;
-				long result = 0L;
-				DateTime result2 = DateTime.MinValue;
+				long fileSize = 0L;
+				DateTime postedDate = DateTime.MinValue;
 				XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(new NameTable());
 				// The default namespace is bound to prefix "u" because XPath cannot match a
 				// default namespace without a prefix; the default selector "//u:Version" relies on
 				// it.
 				xmlNamespaceManager.AddNamespace("u", root.GetDefaultNamespace().NamespaceName);
-				string @string = Settings.GetString("AutoUpdate.VersionSelector", "//u:Version");
-				foreach (XElement item in root.XPathSelectElements(@string, xmlNamespaceManager))
+				string versionSelector = Settings.GetString("AutoUpdate.VersionSelector", "//u:Version");
+				foreach (XElement item in root.XPathSelectElements(versionSelector, xmlNamespaceManager))
 				{
-					XAttribute xAttribute = item.Attribute("number");
-					XAttribute xAttribute2 = item.Attribute("postdate");
-					XAttribute xAttribute3 = item.Attribute("fileSize");
-					if (xAttribute != null)
+					XAttribute numberAttribute = item.Attribute("number");
+					XAttribute postDateAttribute = item.Attribute("postdate");
+					XAttribute fileSizeAttribute = item.Attribute("fileSize");
+					if (numberAttribute != null)
 					{
-						Version version2 = new Version(xAttribute.Value);
-						if (version == null || version2 > version)
+						Version itemVersion = new Version(numberAttribute.Value);
+						if (version == null || itemVersion > version)
 						{
-							version = version2;
-							if (xAttribute2 != null)
+							version = itemVersion;
+							if (postDateAttribute != null)
 							{
-								DateTime.TryParse(xAttribute2.Value, out result2);
+								DateTime.TryParse(postDateAttribute.Value, out postedDate);
 							}
-							if (xAttribute3 != null)
+							if (fileSizeAttribute != null)
 							{
-								long.TryParse(xAttribute3.Value, out result);
+								long.TryParse(fileSizeAttribute.Value, out fileSize);
 							}
 						}
 					}
 				}
-				bool flag = version != null && version > GetCurrentVersion();
-				if (flag)
+				bool updateFound = version != null && version > GetCurrentVersion();
+				if (updateFound)
 				{
 					LogWriter.writeDebugMessageToLog($"Update version found: {version}", "AutoUpdater");
 					m_foundVersion = version;
@@ -665,10 +665,10 @@ namespace DorriLor.Core.Library
 					m_updateFileLocalPath = null;
 					if (m_eventProvider != null)
 					{
-						m_eventProvider.OnUpdateFound(this, version, result2, result);
+						m_eventProvider.OnUpdateFound(this, version, postedDate, fileSize);
 					}
 				}
-				return flag;
+				return updateFound;
 			}
 
 			public async Task<bool> CheckForUpdateAsync()
