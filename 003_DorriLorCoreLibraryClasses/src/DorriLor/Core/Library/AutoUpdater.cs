@@ -600,8 +600,7 @@ namespace DorriLor.Core.Library
 				Interlocked.Increment(ref m_checkUpdateCount);
 				try
 				{
-					XElement xElement = XElement.Load(GetUri(MANIFEST_FILENAME).AbsoluteUri);
-					result = CheckForUpdate(xElement);
+					result = CheckForUpdate(XElement.Load(GetUri(MANIFEST_FILENAME).AbsoluteUri));
 				}
 				catch (Exception ex)
 				{
@@ -679,15 +678,15 @@ namespace DorriLor.Core.Library
 				Interlocked.Increment(ref m_checkUpdateCount);
 				try
 				{
-					string s = default(string);
+					string manifestXml = null;
 					using (WebClient webClient = new WebClient())
 					{
 						// GetUri runs on a worker thread because resolving the update location may
 						// make a blocking web request.
-						Uri resource = await Task.Run(() => GetUri(MANIFEST_FILENAME)).ConfigureAwait(continueOnCapturedContext: true);
-						s = await webClient.DownloadStringTaskAsync(resource).ConfigureAwait(continueOnCapturedContext: true);
+						Uri manifestUri = await Task.Run(() => GetUri(MANIFEST_FILENAME)).ConfigureAwait(continueOnCapturedContext: true);
+						manifestXml = await webClient.DownloadStringTaskAsync(manifestUri).ConfigureAwait(continueOnCapturedContext: true);
 					}
-					result = CheckForUpdate(XElement.Parse(s));
+					result = CheckForUpdate(XElement.Parse(manifestXml));
 				}
 				catch (Exception ex)
 				{
