@@ -833,22 +833,22 @@ namespace DorriLor.Core.Library
 					// administrator rights.
 					foreach (KeyValuePair<Guid, BitsJob> item in GetBitsManager().EnumJobs(Settings.GetBool("AutoUpdate.ShareJobBetweenUsers", defaultValue: false) ? JobOwner.AllUsers : JobOwner.CurrentUser))
 					{
-						BitsJob value = item.Value;
-						if (!DOWNLOAD_JOB_DISPLAY_NAME.Equals(value.DisplayName))
+						BitsJob job = item.Value;
+						if (!DOWNLOAD_JOB_DISPLAY_NAME.Equals(job.DisplayName))
 						{
 							continue;
 						}
-						IEnumerable<BitsFile> enumerable = value.EnumFiles() ?? Enumerable.Empty<BitsFile>();
-						foreach (BitsFile item2 in enumerable)
+						IEnumerable<BitsFile> files = job.EnumFiles() ?? Enumerable.Empty<BitsFile>();
+						foreach (BitsFile file in files)
 						{
-							if (item2.RemoteName != GetDownloadPath())
+							if (file.RemoteName != GetDownloadPath())
 							{
-								LogWriter.writeDebugMessageToLog("Download job downloading " + item2.RemoteName + " => " + item2.LocalName, "AutoUpdater");
+								LogWriter.writeDebugMessageToLog("Download job downloading " + file.RemoteName + " => " + file.LocalName, "AutoUpdater");
 								continue;
 							}
-							LogWriter.writeDebugMessageToLog($"Found existing download job [{item.Key}] {item2.RemoteName} -> {item2.LocalName}", "AutoUpdater");
-							m_downloadUpdateJob = value;
-							m_updateFileLocalPath = item2.LocalName;
+							LogWriter.writeDebugMessageToLog($"Found existing download job [{item.Key}] {file.RemoteName} -> {file.LocalName}", "AutoUpdater");
+							m_downloadUpdateJob = job;
+							m_updateFileLocalPath = file.LocalName;
 							return;
 						}
 						// A job with the same display name but a different remote file, usually
@@ -857,7 +857,7 @@ namespace DorriLor.Core.Library
 						if (Settings.GetBool("AutoUpdate.KillDownloadJobsWithSameName", defaultValue: true))
 						{
 							LogWriter.writeDebugMessageToLog("Cancelling job with same display name but not the files we want: " + item.Key, "AutoUpdater");
-							value.Cancel();
+							job.Cancel();
 						}
 					}
 				}
