@@ -889,13 +889,13 @@ namespace DorriLor.Core.Library
 			{
 				if (m_updateFileLocalPath == null)
 				{
-					string text = Path.GetTempPath();
-					text = Path.Combine(text, "ZENMEZOAutoUpdate");
-					Directory.CreateDirectory(text);
+					string updateFolder = Path.GetTempPath();
+					updateFolder = Path.Combine(updateFolder, "ZENMEZOAutoUpdate");
+					Directory.CreateDirectory(updateFolder);
 					Version foundVersion = m_foundVersion;
 					if (foundVersion != null)
 					{
-						m_updateFileLocalPath = Path.Combine(text, foundVersion + ".exe");
+						m_updateFileLocalPath = Path.Combine(updateFolder, foundVersion + ".exe");
 					}
 				}
 				return m_updateFileLocalPath;
