@@ -1307,8 +1307,8 @@ namespace DorriLor.Core.Library
 				// A linked source lets CancelAsync stop this updater without cancelling the
 				// caller's token.
 				CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken);
-				AutoUpdater value = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForServiceStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForServiceStrategy(cancellationTokenSource.Token)));
-				Interlocked.CompareExchange(ref m_singleton, value, null);
+				AutoUpdater updater = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForServiceStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForServiceStrategy(cancellationTokenSource.Token)));
+				Interlocked.CompareExchange(ref m_singleton, updater, null);
 			}
 			return m_singleton;
 		}
@@ -1332,8 +1332,8 @@ namespace DorriLor.Core.Library
 			if (m_singleton == null)
 			{
 				CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-				AutoUpdater value = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForUIStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForProxyUIStrategy(cancellationTokenSource.Token)));
-				Interlocked.CompareExchange(ref m_singleton, value, null);
+				AutoUpdater updater = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForUIStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForProxyUIStrategy(cancellationTokenSource.Token)));
+				Interlocked.CompareExchange(ref m_singleton, updater, null);
 			}
 			return m_singleton;
 		}
