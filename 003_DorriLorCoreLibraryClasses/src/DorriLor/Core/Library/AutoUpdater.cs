@@ -1392,13 +1392,13 @@ namespace DorriLor.Core.Library
 			{
 				return s_getUpdateLocationParameters;
 			}
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> parameters = new Dictionary<string, string>();
 			if (IntPtr.Size == 8)
 			{
-				dictionary.Add("x64", "true");
+				parameters.Add("x64", "true");
 			}
-			dictionary.Add("Brand", BRAND);
-			Interlocked.CompareExchange(ref s_getUpdateLocationParameters, dictionary, null);
+			parameters.Add("Brand", BRAND);
+			Interlocked.CompareExchange(ref s_getUpdateLocationParameters, parameters, null);
 			return s_getUpdateLocationParameters;
 		}
 
