@@ -1345,21 +1345,21 @@ namespace DorriLor.Core.Library
 		/// </summary>
 		private static string GetUpdateLocation(Func<string> getUpdateLocation)
 		{
-			string defaultAutoUpdateLocation = Settings.DefaultAutoUpdateLocation;
-			if (!string.IsNullOrEmpty(defaultAutoUpdateLocation))
+			string updateLocation = Settings.DefaultAutoUpdateLocation;
+			if (!string.IsNullOrEmpty(updateLocation))
 			{
-				return defaultAutoUpdateLocation;
+				return updateLocation;
 			}
 			if (s_cachedUpdateLocation != null && DateTime.UtcNow - s_cachedUpdateLocation.Item2 < TimeSpan.FromSeconds(Settings.GetInt("AutoUpdate.UpdateLocationCacheTTLSeconds", 28800)))
 			{
 				return s_cachedUpdateLocation.Item1;
 			}
-			defaultAutoUpdateLocation = getUpdateLocation();
-			if (defaultAutoUpdateLocation != null)
+			updateLocation = getUpdateLocation();
+			if (updateLocation != null)
 			{
-				s_cachedUpdateLocation = Tuple.Create(defaultAutoUpdateLocation, DateTime.UtcNow);
+				s_cachedUpdateLocation = Tuple.Create(updateLocation, DateTime.UtcNow);
 			}
-			return defaultAutoUpdateLocation;
+			return updateLocation;
 		}
 
 		private static string GetUpdateLocationFromCloud()
