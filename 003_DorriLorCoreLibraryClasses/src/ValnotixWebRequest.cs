@@ -40,13 +40,13 @@ namespace DorriLor.Core.Library.Classes {
             var webProxy = System.Net.WebRequest.DefaultWebProxy;
             if (webProxy != null) {
                 var uri = request.RequestUri;
-                var proxuri = webProxy.GetProxy(uri);
+                var proxyUri = webProxy.GetProxy(uri);
                 if (webProxy.IsBypassed(uri)) {
                     LogWriter.writeDebugMessageToLog($"Local web-proxy bypasses the uri: {uri}", "ValnotixWebRequest");
 
                 } else {
                     LogWriter.writeDebugMessageToLog($"Web proxy is used when connecting to {uri}", "ValnotixWebRequest");
-                    LogWriter.writeDebugMessageToLog($"Host: {proxuri.Host}, port: {proxuri.Port}", "ValnotixWebRequest");
+                    LogWriter.writeDebugMessageToLog($"Host: {proxyUri.Host}, port: {proxyUri.Port}", "ValnotixWebRequest");
                 }
             } else {
                 LogWriter.writeDebugMessageToLog($"No proxy configured locally", "ValnotixWebRequest");
@@ -401,8 +401,8 @@ namespace DorriLor.Core.Library.Classes {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
 
-                var hreponse = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
-                using (var streamReader = new System.IO.StreamReader(hreponse.GetResponseStream())) {
+                var response = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
+                using (var streamReader = new System.IO.StreamReader(response.GetResponseStream())) {
                     // The body is read and thrown away. Only the response's Set-Cookie header
                     // matters here.
                     streamReader.ReadToEnd();
@@ -410,7 +410,7 @@ namespace DorriLor.Core.Library.Classes {
 
                 // Returns null when the response sets no FedAuth cookie, the same result as a
                 // failure.
-                return hreponse.Cookies["FedAuth"];
+                return response.Cookies["FedAuth"];
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting Sharepoint Context Cookie : " + ex.Message, "ValnotixWebRequest");
