@@ -174,15 +174,15 @@ namespace DorriLor.Core.Library.Classes {
                 }
                 // Removes one wrapping quote from each end of the JSON string before decrypting.
                 // An empty response makes First() throw.
-                var hashStr = result.ToList();
+                var cipherChars = result.ToList();
                 // List.Remove deletes the first matching character, which here is index 0.
-                if (hashStr.First().ToString() == "\"") { hashStr.Remove(hashStr.First()); }
+                if (cipherChars.First().ToString() == "\"") { cipherChars.Remove(cipherChars.First()); }
                 // Remove(Last()) deletes the first character equal to the last one, not
                 // necessarily the last character. This is correct only after the leading quote has
                 // been removed, so this step must stay after the one above.
-                if (hashStr.Last().ToString() == "\"") { hashStr.Remove(hashStr.Last()); }
+                if (cipherChars.Last().ToString() == "\"") { cipherChars.Remove(cipherChars.Last()); }
 
-                return DesktopEncryption.Decrypt(String.Join("", hashStr.ToArray()));
+                return DesktopEncryption.Decrypt(String.Join("", cipherChars.ToArray()));
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting GetUserDetails : " + ex.Message, "ValnotixWebRequest");
@@ -207,12 +207,12 @@ namespace DorriLor.Core.Library.Classes {
                 using (var streamReader = new System.IO.StreamReader(httpWebRequest.GetResponse().GetResponseStream())) {
                     result = streamReader.ReadToEnd();
                 }
-                var hashStr = result.ToList();
+                var cipherChars = result.ToList();
                 // Uses the same quote stripping as GetUserPassword, so the two steps must stay in
                 // this order here as well.
-                if (hashStr.First().ToString() == "\"") { hashStr.Remove(hashStr.First()); }
-                if (hashStr.Last().ToString() == "\"") { hashStr.Remove(hashStr.Last()); }
-                return DesktopEncryption.Decrypt(String.Join("", hashStr.ToArray()));
+                if (cipherChars.First().ToString() == "\"") { cipherChars.Remove(cipherChars.First()); }
+                if (cipherChars.Last().ToString() == "\"") { cipherChars.Remove(cipherChars.Last()); }
+                return DesktopEncryption.Decrypt(String.Join("", cipherChars.ToArray()));
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting GetUserUPN : " + ex.Message, "ValnotixWebRequest");
