@@ -66,9 +66,9 @@ namespace DorriLor.Core.Library
             }
             else
             {
-                var bytearencrypted = Convert.FromBase64String(base64encryptedvalue);
-                var plaintext = ProtectedData.Unprotect(bytearencrypted, null, DataProtectionScope.LocalMachine);
-                return Encoding.Default.GetString(plaintext);
+                var encryptedBytes = Convert.FromBase64String(base64encryptedvalue);
+                var plainBytes = ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine);
+                return Encoding.Default.GetString(plainBytes);
             }
         }
 
@@ -225,9 +225,9 @@ namespace DorriLor.Core.Library
 
         public static void SetSecureString(string name, string value)
         {
-            var bytarray = Encoding.Default.GetBytes(value);
-            var res = ProtectedData.Protect(bytarray, null, DataProtectionScope.LocalMachine);
-            var base64cypher = Convert.ToBase64String(res);
+            var plainBytes = Encoding.Default.GetBytes(value);
+            var encryptedBytes = ProtectedData.Protect(plainBytes, null, DataProtectionScope.LocalMachine);
+            var base64cypher = Convert.ToBase64String(encryptedBytes);
 
             OpenKeyForWrite();
 
