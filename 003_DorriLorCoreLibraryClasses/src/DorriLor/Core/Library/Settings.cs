@@ -40,7 +40,7 @@ namespace DorriLor.Core.Library
 
             if (m_readerKey == null) { return defaultValue; }
 
-            return (int)m_readerKey.GetValue(name, defaultValue); ;
+            return (int)m_readerKey.GetValue(name, defaultValue);
         }
 
         public static string GetString(string name, string defaultValue)
