@@ -14,14 +14,14 @@ namespace DorriLor.Core.Library.Classes {
         /// <returns>Completed and Encrypted string</returns>
         public static string Encrypt(string plainText) {
             string passPhrase = "<PASS_PHRASE>";        // can be any string
-            string saltBase64Encoded = "<SALT>";             // can be any string
+            string saltValue = "<SALT>";             // can be any string
             string hashAlgorithm = "SHA256";             // can be "MD5"
             int passwordIterations = 1000;                // can be any number
             string initVector = "IV_PLACEHOLDER16"; // must be 16 bytes
             int keySize = 256;                // can be 192 or 128
 
             byte[] initVectorBytes = Encoding.ASCII.GetBytes(initVector);
-            byte[] saltValueBytes = Encoding.ASCII.GetBytes(saltBase64Encoded);
+            byte[] saltValueBytes = Encoding.ASCII.GetBytes(saltValue);
 
 
             byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainText);
@@ -56,14 +56,14 @@ namespace DorriLor.Core.Library.Classes {
         /// <returns>Decrypted string</returns>
         public static string Decrypt(string cipherText) {
             string passPhrase = "<PASS_PHRASE>";        // can be any string
-            string saltBase64Encoded = "<SALT>";             // can be any string
+            string saltValue = "<SALT>";             // can be any string
             string hashAlgorithm = "SHA256";             // can be "MD5"
             int passwordIterations = 1000;              // can be any number
             string initVector = "IV_PLACEHOLDER16"; // must be 16 bytes
             int keySize = 256;                // can be 192 or 128
 
             byte[] initVectorBytes = Encoding.ASCII.GetBytes(initVector);
-            byte[] saltValueBytes = Encoding.ASCII.GetBytes(saltBase64Encoded);
+            byte[] saltValueBytes = Encoding.ASCII.GetBytes(saltValue);
             byte[] cipherTextBytes = Convert.FromBase64String(cipherText);
 
             var password = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
