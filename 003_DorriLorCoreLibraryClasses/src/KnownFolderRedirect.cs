@@ -17,10 +17,6 @@ namespace DorriLor.Core.Library.Classes
     /// </summary>
     public class KnownFolderRedirect
     {
-        /// <summary>
-        /// These are the named forms of the literals passed in RefreshWindows, so change both
-        /// together.
-        /// </summary>
         private const int SHCNE_ALLEVENTS = 0x7fffffff;
         private const int SHCNE_ASSOCCHANGED = 0x8000000;
         private const int SHCNE_UPDATEDIR = 0x1000;
@@ -38,10 +34,10 @@ namespace DorriLor.Core.Library.Classes
             {
                 KnownFolderManager m = new KnownFolderManager();
 
-                var doucmentsFolder = m.GetFolderByName("Personal");
+                var documentsFolder = m.GetFolderByName("Personal");
 
                 var picturesFolder = m.GetFolderByName("My Pictures");
-                var desktoptsFolder = m.GetFolderByName("Desktop");
+                var desktopFolder = m.GetFolderByName("Desktop");
                 var musicFolder = m.GetFolderByName("My Music");
                 var favouritesFolder = m.GetFolderByName("Favorites");
                 var downloadsFolder = m.GetFolderByName("Downloads");
@@ -50,9 +46,9 @@ namespace DorriLor.Core.Library.Classes
 
                 // KnownName is the definition name, which ResetRedirects later matches against
                 // "Personal", "My Pictures" and the other names used in the lookups above.
-                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = doucmentsFolder.Definition.Name, KnownOrigialPath = doucmentsFolder.Path });
+                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = documentsFolder.Definition.Name, KnownOrigialPath = documentsFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = picturesFolder.Definition.Name, KnownOrigialPath = picturesFolder.Path });
-                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = desktoptsFolder.Definition.Name, KnownOrigialPath = desktoptsFolder.Path });
+                CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = desktopFolder.Definition.Name, KnownOrigialPath = desktopFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = musicFolder.Definition.Name, KnownOrigialPath = musicFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = favouritesFolder.Definition.Name, KnownOrigialPath = favouritesFolder.Path });
                 CoreGlobalVari.MyKnownFolderOriginals.Add(new OriginalFolderDetails { KnownName = downloadsFolder.Definition.Name, KnownOrigialPath = downloadsFolder.Path });
@@ -76,10 +72,10 @@ namespace DorriLor.Core.Library.Classes
             {
                 KnownFolderManager m = new KnownFolderManager();
 
-                var doucmentsFolder = m.GetFolderByName("Personal");
+                var documentsFolder = m.GetFolderByName("Personal");
 
                 var picturesFolder = m.GetFolderByName("My Pictures");
-                var desktoptsFolder = m.GetFolderByName("Desktop");
+                var desktopFolder = m.GetFolderByName("Desktop");
                 var musicFolder = m.GetFolderByName("My Music");
                 var favouritesFolder = m.GetFolderByName("Favorites");
                 var downloadsFolder = m.GetFolderByName("Downloads");
@@ -95,9 +91,9 @@ namespace DorriLor.Core.Library.Classes
                 doDirectoryCheckandCreate(path);
 
                 // Documents goes first, and the other seven targets sit inside it.
-                m.Redirect(doucmentsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents", null);
+                m.Redirect(documentsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents", null);
                 m.Redirect(picturesFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Pictures", null);
-                m.Redirect(desktoptsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Desktop", null);
+                m.Redirect(desktopFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Desktop", null);
                 m.Redirect(musicFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Music", null);
                 m.Redirect(favouritesFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Favorites", null);
                 m.Redirect(downloadsFolder.Id, new IntPtr(0), redirectFlags, path + @"\Documents\Downloads", null);
@@ -171,10 +167,10 @@ namespace DorriLor.Core.Library.Classes
             {
                 KnownFolderManager m = new KnownFolderManager();
 
-                var doucmentsFolder = m.GetFolderByName("Personal");
+                var documentsFolder = m.GetFolderByName("Personal");
 
                 var picturesFolder = m.GetFolderByName("My Pictures");
-                var desktoptsFolder = m.GetFolderByName("Desktop");
+                var desktopFolder = m.GetFolderByName("Desktop");
                 var musicFolder = m.GetFolderByName("My Music");
                 var favouritesFolder = m.GetFolderByName("Favorites");
                 var downloadsFolder = m.GetFolderByName("Downloads");
@@ -183,13 +179,13 @@ namespace DorriLor.Core.Library.Classes
 
                 KnownFolderManager.RedirectFlags redirectFlags = KnownFolderManager.RedirectFlags.Unpin | KnownFolderManager.RedirectFlags.Pin;
 
-                m.Redirect(doucmentsFolder.Id, new IntPtr(0), redirectFlags,
+                m.Redirect(documentsFolder.Id, new IntPtr(0), redirectFlags,
                     CoreGlobalVari.MyKnownFolderOriginals.First(p => p.KnownName == "Personal").KnownOrigialPath, null);
 
                 m.Redirect(picturesFolder.Id, new IntPtr(0), redirectFlags,
                     CoreGlobalVari.MyKnownFolderOriginals.First(p => p.KnownName == "My Pictures").KnownOrigialPath, null);
 
-                m.Redirect(desktoptsFolder.Id, new IntPtr(0), redirectFlags,
+                m.Redirect(desktopFolder.Id, new IntPtr(0), redirectFlags,
                     CoreGlobalVari.MyKnownFolderOriginals.First(p => p.KnownName == "Desktop").KnownOrigialPath, null);
 
                 m.Redirect(musicFolder.Id, new IntPtr(0), redirectFlags,
@@ -230,11 +226,9 @@ namespace DorriLor.Core.Library.Classes
         /// </summary>
         public static void RefreshWindows()
         {
-            // These literals equal SHCNE_ALLEVENTS with SHCNF_DWORD, then SHCNE_UPDATEDIR and
-            // SHCNE_ASSOCCHANGED with SHCNF_IDLIST, and both items are zero.
-            SHChangeNotify(0x7fffffff, 3, IntPtr.Zero, IntPtr.Zero);
-            SHChangeNotify(0x1000, 0, IntPtr.Zero, IntPtr.Zero);
-            SHChangeNotify(0x8000000, 0, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_ALLEVENTS, SHCNF_DWORD, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_UPDATEDIR, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
+            SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
             RefreshWindowsExplorer();
         }
 
@@ -242,22 +236,22 @@ namespace DorriLor.Core.Library.Classes
         {
             // Passing true makes this throw if the CLSID isn't registered. The object is used only
             // through late binding: Windows(), Count, Item(i), Name and Refresh.
-            Type typeFromCLSID = Type.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000"), true);
-            object obj2 = Activator.CreateInstance(typeFromCLSID);
-            object obj3 = typeFromCLSID.InvokeMember("Windows", BindingFlags.InvokeMethod, null, obj2, new object[0]);
-            Type type = obj3.GetType();
+            Type shellType = Type.GetTypeFromCLSID(new Guid("13709620-C279-11CE-A49E-444553540000"), true);
+            object shell = Activator.CreateInstance(shellType);
+            object windows = shellType.InvokeMember("Windows", BindingFlags.InvokeMethod, null, shell, new object[0]);
+            Type windowsType = windows.GetType();
             // Count is read once, so the loop covers only the windows open at this moment.
-            object obj4 = type.InvokeMember("Count", BindingFlags.GetProperty, null, obj3, null);
-            for (int i = 0; i < ((int) obj4); i++)
+            object windowCount = windowsType.InvokeMember("Count", BindingFlags.GetProperty, null, windows, null);
+            for (int i = 0; i < ((int) windowCount); i++)
             {
-                object obj5 = type.InvokeMember("Item", BindingFlags.InvokeMethod, null, obj3, new object[] { i });
-                Type type2 = obj5.GetType();
-                string str = (string) type2.InvokeMember("Name", BindingFlags.GetProperty, null, obj5, null);
+                object window = windowsType.InvokeMember("Item", BindingFlags.InvokeMethod, null, windows, new object[] { i });
+                Type windowType = window.GetType();
+                string windowName = (string) windowType.InvokeMember("Name", BindingFlags.GetProperty, null, window, null);
                 // This is an exact, case-sensitive match on the display name, so a window
                 // reporting any other name is not refreshed.
-                if (str == "File Explorer")
+                if (windowName == "File Explorer")
                 {
-                    type2.InvokeMember("Refresh", BindingFlags.InvokeMethod, null, obj5, null);
+                    windowType.InvokeMember("Refresh", BindingFlags.InvokeMethod, null, window, null);
                 }
             }
         }

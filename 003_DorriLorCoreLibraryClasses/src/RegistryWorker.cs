@@ -330,9 +330,9 @@ namespace DorriLor.Core.Library.Classes
                     {
                         LogWriter.writeDebugMessageToLog("Get Stored ZENMEZO Current User Document Paths : Values don't exist creating.", "RegistryWorker");
 
-                        foreach (KnownFolderRedirect.OriginalFolderDetails orignalpath in CoreGlobalVari.MyKnownFolderOriginals)
+                        foreach (KnownFolderRedirect.OriginalFolderDetails originalFolder in CoreGlobalVari.MyKnownFolderOriginals)
                         {
-                            magKeyCurrentUser.SetValue(orignalpath.KnownName, orignalpath.KnownOrigialPath);
+                            magKeyCurrentUser.SetValue(originalFolder.KnownName, originalFolder.KnownOrigialPath);
                         }
                     }
 
@@ -350,9 +350,9 @@ namespace DorriLor.Core.Library.Classes
                         {
                             LogWriter.writeDebugMessageToLog("Get Stored ZENMEZO Current User Document Paths : Values don't exist creating.", "RegistryWorker");
 
-                            foreach (KnownFolderRedirect.OriginalFolderDetails orignalpath in CoreGlobalVari.MyKnownFolderOriginals)
+                            foreach (KnownFolderRedirect.OriginalFolderDetails originalFolder in CoreGlobalVari.MyKnownFolderOriginals)
                             {
-                                magKeyCurrentUser.SetValue(orignalpath.KnownName, orignalpath.KnownOrigialPath);
+                                magKeyCurrentUser.SetValue(originalFolder.KnownName, originalFolder.KnownOrigialPath);
                             }
                         }                     
                     }
@@ -405,16 +405,16 @@ namespace DorriLor.Core.Library.Classes
                 LogWriter.writeDebugMessageToLog("Get Stored ZENMEZO Current User Left Over Shares : Finding Values.", "RegistryWorker");
 
 
-                foreach (var sharress in magKeyCurrentUser.GetValueNames())
+                foreach (var valueName in magKeyCurrentUser.GetValueNames())
                 {
                     // Only values named "Share<ID>" are read. That is the format SetLeftOverShare
                     // writes.
-                    if (sharress.StartsWith("Share"))
+                    if (valueName.StartsWith("Share"))
                     {
                         // A value that is not valid JSON throws and stops the loop. Shares read
                         // before it remain in the list.
-                        var meShares = JsonConvert.DeserializeObject<ShareMapped>(magKeyCurrentUser.GetValue(sharress).ToString());
-                        CoreGlobalVari.MySharesLeftOver.Add(meShares);
+                        var leftOverShare = JsonConvert.DeserializeObject<ShareMapped>(magKeyCurrentUser.GetValue(valueName).ToString());
+                        CoreGlobalVari.MySharesLeftOver.Add(leftOverShare);
                     }
                 }
 
@@ -564,33 +564,33 @@ namespace DorriLor.Core.Library.Classes
                 RegistryKey magKeyCurrentUser = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains\", true);
 
 
-                var tSite1 = magKeyCurrentUser.CreateSubKey("tile-site.example", true);
+                var tileSiteKey = magKeyCurrentUser.CreateSubKey("tile-site.example", true);
                 // "*" covers every subdomain of the host. It applies to https only, because that
                 // is the only protocol value written.
-                var tSite2 = tSite1.CreateSubKey("*");
+                var tileSiteAnyKey = tileSiteKey.CreateSubKey("*");
 
-                tSite2.SetValue("https", 2, RegistryValueKind.DWord);
+                tileSiteAnyKey.SetValue("https", 2, RegistryValueKind.DWord);
 
-                var tSite3 = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
-                var tSite4 = tSite3.CreateSubKey("*");
+                var idpHostKey = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
+                var idpHostAnyKey = idpHostKey.CreateSubKey("*");
 
-                tSite4.SetValue("https", 2, RegistryValueKind.DWord);
+                idpHostAnyKey.SetValue("https", 2, RegistryValueKind.DWord);
 
-                // This opens the same key as tSite3, so the host gets both the "*" and "www"
+                // This opens the same key as idpHostKey, so the host gets both the "*" and "www"
                 // subkeys.
-                var tSite5 = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
-                var tSite6 = tSite5.CreateSubKey("www");
+                var idpHostKeyForWww = magKeyCurrentUser.CreateSubKey("idp-host.example", true);
+                var idpHostWwwKey = idpHostKeyForWww.CreateSubKey("www");
 
-                tSite6.SetValue("https", 2, RegistryValueKind.DWord);
+                idpHostWwwKey.SetValue("https", 2, RegistryValueKind.DWord);
 
-                tSite4.Close();
-                tSite6.Close();
+                idpHostAnyKey.Close();
+                idpHostWwwKey.Close();
 
-                tSite2.Close();
+                tileSiteAnyKey.Close();
 
-                tSite1.Close();
-                tSite3.Close();
-                tSite5.Close();
+                tileSiteKey.Close();
+                idpHostKey.Close();
+                idpHostKeyForWww.Close();
 
                 magKeyCurrentUser.Close();
 
@@ -615,37 +615,37 @@ namespace DorriLor.Core.Library.Classes
                 // absent.
                 string browserRoot = @"SOFTWARE\WOW6432Node\Clients\StartMenuInternet";
 
-                RegistryKey magkeyEdge = Registry.LocalMachine.OpenSubKey(browserRoot);
+                RegistryKey browsersKey = Registry.LocalMachine.OpenSubKey(browserRoot);
 
-                if (magkeyEdge == null)
+                if (browsersKey == null)
                 {
                     browserRoot = @"SOFTWARE\Clients\StartMenuInternet";
 
-                    magkeyEdge = Registry.LocalMachine.OpenSubKey(browserRoot);
+                    browsersKey = Registry.LocalMachine.OpenSubKey(browserRoot);
                 }
 
-                var getnames = magkeyEdge.GetSubKeyNames();
+                var browserNames = browsersKey.GetSubKeyNames();
 
-                foreach (string installed in getnames.ToList())
+                foreach (string installed in browserNames.ToList())
                 {
                     // A browser without a shell\open\command key makes this null, and the next
                     // line throws and ends the loop.
-                    RegistryKey magkeyEdge1 = Registry.LocalMachine.OpenSubKey(browserRoot + @"\" + installed + @"\shell\open\command");
+                    RegistryKey commandKey = Registry.LocalMachine.OpenSubKey(browserRoot + @"\" + installed + @"\shell\open\command");
 
                     InstalledBrowsers tInstalled = new InstalledBrowsers();
 
                     // A null name reads the key's default value, which holds the launch command
                     // line.
-                    tInstalled.Path = magkeyEdge1.GetValue(null).ToString();
+                    tInstalled.Path = commandKey.GetValue(null).ToString();
                     tInstalled.Name = installed;
-                    magkeyEdge1.Close();
+                    commandKey.Close();
 
                     LogWriter.writeDebugMessageToLog("Found Browser: " + installed + " = " + tInstalled.Path, "RegistryWorker");
 
                     CoreGlobalVari.InstalledBrowers.Add(tInstalled);
                 }
 
-                magkeyEdge.Close();
+                browsersKey.Close();
 
 
             }
@@ -673,14 +673,14 @@ namespace DorriLor.Core.Library.Classes
 
             // Seeds each missing or empty value with a default so later reads can call ToString
             // without a null check.
-            string myString = magKeyLocalMachine.GetValue("Debug", "").ToString();
+            string debugValue = magKeyLocalMachine.GetValue("Debug", "").ToString();
 
-            if (String.IsNullOrEmpty(myString))
+            if (String.IsNullOrEmpty(debugValue))
             {
-                // myString is kept in step with what was written, so the Convert below sees
+                // debugValue is kept in step with what was written, so the Convert below sees
                 // "false".
                 magKeyLocalMachine.SetValue("Debug", "false");
-                myString = "false";
+                debugValue = "false";
             }
 
             if (String.IsNullOrEmpty(magKeyLocalMachine.GetValue("CustomerAddress", "").ToString()))
@@ -715,7 +715,7 @@ namespace DorriLor.Core.Library.Classes
             magKeyLocalMachine.Close();
 
             // Throws on Debug text other than "True" or "False".
-            CoreGlobalVari.IsDebug = Convert.ToBoolean(myString);
+            CoreGlobalVari.IsDebug = Convert.ToBoolean(debugValue);
         }
 
 
@@ -771,28 +771,28 @@ namespace DorriLor.Core.Library.Classes
             {
                 // When the HKLM key opens for writing, the value goes into HKLM. Otherwise (missing,
                 // or no rights to write it) it is created under HKCU, so it can land in either hive.
-                RegistryKey magKeyCurrentUser = null;
+                RegistryKey emulationKey = null;
                 try
                 {
-                    magKeyCurrentUser = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true);
+                    emulationKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true);
                 }
                 catch (System.Security.SecurityException)
                 {
                 }
 
-                if (magKeyCurrentUser == null)
+                if (emulationKey == null)
                 {
-                    magKeyCurrentUser = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION");
+                    emulationKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION");
                 }
 
                 // An existing value is never overwritten, which keeps any value already set for
                 // this executable.
-                if (magKeyCurrentUser.GetValue("RalviDex.exe") == null)
+                if (emulationKey.GetValue("RalviDex.exe") == null)
                 {
-                    magKeyCurrentUser.SetValue("RalviDex.exe", 0x2AF8, RegistryValueKind.DWord);
+                    emulationKey.SetValue("RalviDex.exe", 0x2AF8, RegistryValueKind.DWord);
                 }
 
-                magKeyCurrentUser.Close();
+                emulationKey.Close();
             }
             catch (Exception ex)
             {

@@ -40,13 +40,13 @@ namespace DorriLor.Core.Library.Classes {
             var webProxy = System.Net.WebRequest.DefaultWebProxy;
             if (webProxy != null) {
                 var uri = request.RequestUri;
-                var proxuri = webProxy.GetProxy(uri);
+                var proxyUri = webProxy.GetProxy(uri);
                 if (webProxy.IsBypassed(uri)) {
                     LogWriter.writeDebugMessageToLog($"Local web-proxy bypasses the uri: {uri}", "ValnotixWebRequest");
 
                 } else {
                     LogWriter.writeDebugMessageToLog($"Web proxy is used when connecting to {uri}", "ValnotixWebRequest");
-                    LogWriter.writeDebugMessageToLog($"Host: {proxuri.Host}, port: {proxuri.Port}", "ValnotixWebRequest");
+                    LogWriter.writeDebugMessageToLog($"Host: {proxyUri.Host}, port: {proxyUri.Port}", "ValnotixWebRequest");
                 }
             } else {
                 LogWriter.writeDebugMessageToLog($"No proxy configured locally", "ValnotixWebRequest");
@@ -174,15 +174,15 @@ namespace DorriLor.Core.Library.Classes {
                 }
                 // Removes one wrapping quote from each end of the JSON string before decrypting.
                 // An empty response makes First() throw.
-                var hashStr = result.ToList();
+                var cipherChars = result.ToList();
                 // List.Remove deletes the first matching character, which here is index 0.
-                if (hashStr.First().ToString() == "\"") { hashStr.Remove(hashStr.First()); }
+                if (cipherChars.First().ToString() == "\"") { cipherChars.Remove(cipherChars.First()); }
                 // Remove(Last()) deletes the first character equal to the last one, not
                 // necessarily the last character. This is correct only after the leading quote has
                 // been removed, so this step must stay after the one above.
-                if (hashStr.Last().ToString() == "\"") { hashStr.Remove(hashStr.Last()); }
+                if (cipherChars.Last().ToString() == "\"") { cipherChars.Remove(cipherChars.Last()); }
 
-                return DesktopEncryption.Decrypt(String.Join("", hashStr.ToArray()));
+                return DesktopEncryption.Decrypt(String.Join("", cipherChars.ToArray()));
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting GetUserDetails : " + ex.Message, "ValnotixWebRequest");
@@ -207,12 +207,12 @@ namespace DorriLor.Core.Library.Classes {
                 using (var streamReader = new System.IO.StreamReader(httpWebRequest.GetResponse().GetResponseStream())) {
                     result = streamReader.ReadToEnd();
                 }
-                var hashStr = result.ToList();
+                var cipherChars = result.ToList();
                 // Uses the same quote stripping as GetUserPassword, so the two steps must stay in
                 // this order here as well.
-                if (hashStr.First().ToString() == "\"") { hashStr.Remove(hashStr.First()); }
-                if (hashStr.Last().ToString() == "\"") { hashStr.Remove(hashStr.Last()); }
-                return DesktopEncryption.Decrypt(String.Join("", hashStr.ToArray()));
+                if (cipherChars.First().ToString() == "\"") { cipherChars.Remove(cipherChars.First()); }
+                if (cipherChars.Last().ToString() == "\"") { cipherChars.Remove(cipherChars.Last()); }
+                return DesktopEncryption.Decrypt(String.Join("", cipherChars.ToArray()));
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting GetUserUPN : " + ex.Message, "ValnotixWebRequest");
@@ -401,8 +401,8 @@ namespace DorriLor.Core.Library.Classes {
                     httpWebRequest.CookieContainer.Add(valnotixCookie);
                 }
 
-                var hreponse = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
-                using (var streamReader = new System.IO.StreamReader(hreponse.GetResponseStream())) {
+                var response = (System.Net.HttpWebResponse)httpWebRequest.GetResponse();
+                using (var streamReader = new System.IO.StreamReader(response.GetResponseStream())) {
                     // The body is read and thrown away. Only the response's Set-Cookie header
                     // matters here.
                     streamReader.ReadToEnd();
@@ -410,7 +410,7 @@ namespace DorriLor.Core.Library.Classes {
 
                 // Returns null when the response sets no FedAuth cookie, the same result as a
                 // failure.
-                return hreponse.Cookies["FedAuth"];
+                return response.Cookies["FedAuth"];
             } catch (Exception ex) {
 
                 LogWriter.writemessageToLog("Error Getting Sharepoint Context Cookie : " + ex.Message, "ValnotixWebRequest");

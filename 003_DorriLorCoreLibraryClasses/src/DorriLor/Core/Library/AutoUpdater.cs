@@ -165,8 +165,8 @@ namespace DorriLor.Core.Library
 				// this process's bitness, or nothing is downloaded; errors show only as exceptions
 				// thrown by the controller.
 				string customData = m_updateController.CurrentUpdate.CustomData;
-				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
-				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				string platform = ((IntPtr.Size == 8) ? "x64" : "x86");
+				if (string.IsNullOrWhiteSpace(customData) || customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(platform, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
 					return false;
@@ -191,13 +191,13 @@ namespace DorriLor.Core.Library
 				// ("x64" or "x86"); otherwise nothing is downloaded, so a 32-bit process never
 				// installs a 64-bit package.
 				string customData = m_updateController.CurrentUpdate.CustomData;
-				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
+				string platform = ((IntPtr.Size == 8) ? "x64" : "x86");
 				if (string.IsNullOrWhiteSpace(customData))
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but no brand or platform info are found. The update will be ignored.", "AutoUpdater");
 					return Task.FromResult(result: false);
 				}
-				if (customData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				if (customData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || customData.IndexOf(platform, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					LogWriter.writeDebugMessageToLog("An update is found, but the brand or platform don't match with the current proxy. The update will be ignored. Update info: " + customData, "AutoUpdater");
 					return Task.FromResult(result: false);
@@ -280,8 +280,8 @@ namespace DorriLor.Core.Library
 				Version version = selectedUpdate.Version;
 				DateTime postedDate = selectedUpdate.PostedDate;
 				long fileSize = selectedUpdate.FileSize;
-				string text = ((IntPtr.Size == 8) ? "x64" : "x86");
-				if (selectedUpdate.CustomData == null || selectedUpdate.CustomData.IndexOf("RalviDex", StringComparison.OrdinalIgnoreCase) == -1 || selectedUpdate.CustomData.IndexOf(text, StringComparison.OrdinalIgnoreCase) == -1)
+				string platform = ((IntPtr.Size == 8) ? "x64" : "x86");
+				if (selectedUpdate.CustomData == null || selectedUpdate.CustomData.IndexOf(BRAND, StringComparison.OrdinalIgnoreCase) == -1 || selectedUpdate.CustomData.IndexOf(platform, StringComparison.OrdinalIgnoreCase) == -1)
 				{
 					// A mismatched update is still reported to listeners, but with size 0, and
 					// DownloadUpdateAsync refuses to download it later.
@@ -504,12 +504,12 @@ namespace DorriLor.Core.Library
 			/// </summary>
 			private void ApplyUpdate(string path)
 			{
-				string path2 = Path.Combine(Path.GetTempPath(), "ZENMEZOAutoUpdate");
-				path2 = Path.Combine(path2, "installer.log");
+				string installerLogPath = Path.Combine(Path.GetTempPath(), "ZENMEZOAutoUpdate");
+				installerLogPath = Path.Combine(installerLogPath, "installer.log");
 				ProcessStartInfo processStartInfo = new ProcessStartInfo
 				{
 					FileName = path,
-					Arguments = Settings.GetString("AutoUpdate.InstallerArguments", "MSIRMSHUTDOWN=2 MSIDISABLERMRESTART=1 /qn /norestart /l*v \"" + path2 + "\"")
+					Arguments = Settings.GetString("AutoUpdate.InstallerArguments", "MSIRMSHUTDOWN=2 MSIDISABLERMRESTART=1 /qn /norestart /l*v \"" + installerLogPath + "\"")
 				};
 				LogWriter.writeDebugMessageToLog("Applying update from " + processStartInfo.FileName + " with arguments: " + processStartInfo.Arguments, "AutoUpdater");
 				Process.Start(processStartInfo);
@@ -545,10 +545,10 @@ namespace DorriLor.Core.Library
 								// Both counts are cast to float before dividing, so very large
 								// byte counts lose precision; BytesTotal may be zero early in a
 								// transfer, which is reported as 0 percent.
-								double num = (downloadUpdateJob.Progress.BytesTotal == 0) ? 0.0 : ((double)(float)downloadUpdateJob.Progress.BytesTransferred / (double)(float)downloadUpdateJob.Progress.BytesTotal);
+								double transferredFraction = (downloadUpdateJob.Progress.BytesTotal == 0) ? 0.0 : ((double)(float)downloadUpdateJob.Progress.BytesTransferred / (double)(float)downloadUpdateJob.Progress.BytesTotal);
 								if (m_eventProvider != null)
 								{
-									m_eventProvider.OnDownloadProgressChanged(this, (int)(num * 100.0));
+									m_eventProvider.OnDownloadProgressChanged(this, (int)(transferredFraction * 100.0));
 								}
 								break;
 							}
@@ -600,8 +600,7 @@ namespace DorriLor.Core.Library
 				Interlocked.Increment(ref m_checkUpdateCount);
 				try
 				{
-					XElement xElement = XElement.Load(GetUri("Director.Xml").AbsoluteUri);
-					result = CheckForUpdate(xElement);
+					result = CheckForUpdate(XElement.Load(GetUri(MANIFEST_FILENAME).AbsoluteUri));
 				}
 				catch (Exception ex)
 				{
@@ -626,38 +625,38 @@ namespace DorriLor.Core.Library
 			private bool CheckForUpdate(XElement root)
 			{
 				Version version = null;
-				long result = 0L;
-				DateTime result2 = DateTime.MinValue;
+				long fileSize = 0L;
+				DateTime postedDate = DateTime.MinValue;
 				XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(new NameTable());
 				// The default namespace is bound to prefix "u" because XPath cannot match a
 				// default namespace without a prefix; the default selector "//u:Version" relies on
 				// it.
 				xmlNamespaceManager.AddNamespace("u", root.GetDefaultNamespace().NamespaceName);
-				string @string = Settings.GetString("AutoUpdate.VersionSelector", "//u:Version");
-				foreach (XElement item in root.XPathSelectElements(@string, xmlNamespaceManager))
+				string versionSelector = Settings.GetString("AutoUpdate.VersionSelector", "//u:Version");
+				foreach (XElement item in root.XPathSelectElements(versionSelector, xmlNamespaceManager))
 				{
-					XAttribute xAttribute = item.Attribute("number");
-					XAttribute xAttribute2 = item.Attribute("postdate");
-					XAttribute xAttribute3 = item.Attribute("fileSize");
-					if (xAttribute != null)
+					XAttribute numberAttribute = item.Attribute("number");
+					XAttribute postDateAttribute = item.Attribute("postdate");
+					XAttribute fileSizeAttribute = item.Attribute("fileSize");
+					if (numberAttribute != null)
 					{
-						Version version2 = new Version(xAttribute.Value);
-						if (version == null || version2 > version)
+						Version itemVersion = new Version(numberAttribute.Value);
+						if (version == null || itemVersion > version)
 						{
-							version = version2;
-							if (xAttribute2 != null)
+							version = itemVersion;
+							if (postDateAttribute != null)
 							{
-								DateTime.TryParse(xAttribute2.Value, out result2);
+								DateTime.TryParse(postDateAttribute.Value, out postedDate);
 							}
-							if (xAttribute3 != null)
+							if (fileSizeAttribute != null)
 							{
-								long.TryParse(xAttribute3.Value, out result);
+								long.TryParse(fileSizeAttribute.Value, out fileSize);
 							}
 						}
 					}
 				}
-				bool flag = version != null && version > GetCurrentVersion();
-				if (flag)
+				bool updateFound = version != null && version > GetCurrentVersion();
+				if (updateFound)
 				{
 					LogWriter.writeDebugMessageToLog($"Update version found: {version}", "AutoUpdater");
 					m_foundVersion = version;
@@ -665,10 +664,10 @@ namespace DorriLor.Core.Library
 					m_updateFileLocalPath = null;
 					if (m_eventProvider != null)
 					{
-						m_eventProvider.OnUpdateFound(this, version, result2, result);
+						m_eventProvider.OnUpdateFound(this, version, postedDate, fileSize);
 					}
 				}
-				return flag;
+				return updateFound;
 			}
 
 			public async Task<bool> CheckForUpdateAsync()
@@ -679,15 +678,15 @@ namespace DorriLor.Core.Library
 				Interlocked.Increment(ref m_checkUpdateCount);
 				try
 				{
-					string s = default(string);
+					string manifestXml = null;
 					using (WebClient webClient = new WebClient())
 					{
 						// GetUri runs on a worker thread because resolving the update location may
 						// make a blocking web request.
-						Uri resource = await Task.Run(() => GetUri("Director.Xml")).ConfigureAwait(continueOnCapturedContext: true);
-						s = await webClient.DownloadStringTaskAsync(resource).ConfigureAwait(continueOnCapturedContext: true);
+						Uri manifestUri = await Task.Run(() => GetUri(MANIFEST_FILENAME)).ConfigureAwait(continueOnCapturedContext: true);
+						manifestXml = await webClient.DownloadStringTaskAsync(manifestUri).ConfigureAwait(continueOnCapturedContext: true);
 					}
-					result = CheckForUpdate(XElement.Parse(s));
+					result = CheckForUpdate(XElement.Parse(manifestXml));
 				}
 				catch (Exception ex)
 				{
@@ -834,22 +833,22 @@ namespace DorriLor.Core.Library
 					// administrator rights.
 					foreach (KeyValuePair<Guid, BitsJob> item in GetBitsManager().EnumJobs(Settings.GetBool("AutoUpdate.ShareJobBetweenUsers", defaultValue: false) ? JobOwner.AllUsers : JobOwner.CurrentUser))
 					{
-						BitsJob value = item.Value;
-						if (!"Download auto-update package for ZENMEZO".Equals(value.DisplayName))
+						BitsJob job = item.Value;
+						if (!DOWNLOAD_JOB_DISPLAY_NAME.Equals(job.DisplayName))
 						{
 							continue;
 						}
-						IEnumerable<BitsFile> enumerable = value.EnumFiles() ?? Enumerable.Empty<BitsFile>();
-						foreach (BitsFile item2 in enumerable)
+						IEnumerable<BitsFile> files = job.EnumFiles() ?? Enumerable.Empty<BitsFile>();
+						foreach (BitsFile file in files)
 						{
-							if (item2.RemoteName != GetDownloadPath())
+							if (file.RemoteName != GetDownloadPath())
 							{
-								LogWriter.writeDebugMessageToLog("Download job downloading " + item2.RemoteName + " => " + item2.LocalName, "AutoUpdater");
+								LogWriter.writeDebugMessageToLog("Download job downloading " + file.RemoteName + " => " + file.LocalName, "AutoUpdater");
 								continue;
 							}
-							LogWriter.writeDebugMessageToLog($"Found existing download job [{item.Key}] {item2.RemoteName} -> {item2.LocalName}", "AutoUpdater");
-							m_downloadUpdateJob = value;
-							m_updateFileLocalPath = item2.LocalName;
+							LogWriter.writeDebugMessageToLog($"Found existing download job [{item.Key}] {file.RemoteName} -> {file.LocalName}", "AutoUpdater");
+							m_downloadUpdateJob = job;
+							m_updateFileLocalPath = file.LocalName;
 							return;
 						}
 						// A job with the same display name but a different remote file, usually
@@ -858,7 +857,7 @@ namespace DorriLor.Core.Library
 						if (Settings.GetBool("AutoUpdate.KillDownloadJobsWithSameName", defaultValue: true))
 						{
 							LogWriter.writeDebugMessageToLog("Cancelling job with same display name but not the files we want: " + item.Key, "AutoUpdater");
-							value.Cancel();
+							job.Cancel();
 						}
 					}
 				}
@@ -890,13 +889,13 @@ namespace DorriLor.Core.Library
 			{
 				if (m_updateFileLocalPath == null)
 				{
-					string text = Path.GetTempPath();
-					text = Path.Combine(text, "ZENMEZOAutoUpdate");
-					Directory.CreateDirectory(text);
+					string updateFolder = Path.GetTempPath();
+					updateFolder = Path.Combine(updateFolder, "ZENMEZOAutoUpdate");
+					Directory.CreateDirectory(updateFolder);
 					Version foundVersion = m_foundVersion;
 					if (foundVersion != null)
 					{
-						m_updateFileLocalPath = Path.Combine(text, foundVersion + ".exe");
+						m_updateFileLocalPath = Path.Combine(updateFolder, foundVersion + ".exe");
 					}
 				}
 				return m_updateFileLocalPath;
@@ -1035,7 +1034,7 @@ namespace DorriLor.Core.Library
 					Interlocked.Exchange(ref m_downloadUpdateCount, 1);
 					lock (m_bitsLock)
 					{
-						BitsJob bitsJob = GetBitsManager().CreateJob("Download auto-update package for ZENMEZO", JobType.Download);
+						BitsJob bitsJob = GetBitsManager().CreateJob(DOWNLOAD_JOB_DISPLAY_NAME, JobType.Download);
 						bitsJob.AddFile(GetDownloadPath(), GetUpdateFileLocalPath());
 						m_downloadUpdateJob = bitsJob;
 						// Proxy settings are applied after m_downloadUpdateJob is assigned because
@@ -1308,8 +1307,8 @@ namespace DorriLor.Core.Library
 				// A linked source lets CancelAsync stop this updater without cancelling the
 				// caller's token.
 				CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancelToken);
-				AutoUpdater value = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForServiceStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForServiceStrategy(cancellationTokenSource.Token)));
-				Interlocked.CompareExchange(ref m_singleton, value, null);
+				AutoUpdater updater = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForServiceStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForServiceStrategy(cancellationTokenSource.Token)));
+				Interlocked.CompareExchange(ref m_singleton, updater, null);
 			}
 			return m_singleton;
 		}
@@ -1333,8 +1332,8 @@ namespace DorriLor.Core.Library
 			if (m_singleton == null)
 			{
 				CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
-				AutoUpdater value = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForUIStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForProxyUIStrategy(cancellationTokenSource.Token)));
-				Interlocked.CompareExchange(ref m_singleton, value, null);
+				AutoUpdater updater = (UseStrategyV2() ? new AutoUpdater(cancellationTokenSource, new InstallerUpdateForUIStrategy(cancellationTokenSource.Token)) : new AutoUpdater(cancellationTokenSource, new AppLifeUpdateForProxyUIStrategy(cancellationTokenSource.Token)));
+				Interlocked.CompareExchange(ref m_singleton, updater, null);
 			}
 			return m_singleton;
 		}
@@ -1346,21 +1345,21 @@ namespace DorriLor.Core.Library
 		/// </summary>
 		private static string GetUpdateLocation(Func<string> getUpdateLocation)
 		{
-			string defaultAutoUpdateLocation = Settings.DefaultAutoUpdateLocation;
-			if (!string.IsNullOrEmpty(defaultAutoUpdateLocation))
+			string updateLocation = Settings.DefaultAutoUpdateLocation;
+			if (!string.IsNullOrEmpty(updateLocation))
 			{
-				return defaultAutoUpdateLocation;
+				return updateLocation;
 			}
 			if (s_cachedUpdateLocation != null && DateTime.UtcNow - s_cachedUpdateLocation.Item2 < TimeSpan.FromSeconds(Settings.GetInt("AutoUpdate.UpdateLocationCacheTTLSeconds", 28800)))
 			{
 				return s_cachedUpdateLocation.Item1;
 			}
-			defaultAutoUpdateLocation = getUpdateLocation();
-			if (defaultAutoUpdateLocation != null)
+			updateLocation = getUpdateLocation();
+			if (updateLocation != null)
 			{
-				s_cachedUpdateLocation = Tuple.Create(defaultAutoUpdateLocation, DateTime.UtcNow);
+				s_cachedUpdateLocation = Tuple.Create(updateLocation, DateTime.UtcNow);
 			}
-			return defaultAutoUpdateLocation;
+			return updateLocation;
 		}
 
 		private static string GetUpdateLocationFromCloud()
@@ -1393,13 +1392,13 @@ namespace DorriLor.Core.Library
 			{
 				return s_getUpdateLocationParameters;
 			}
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
+			Dictionary<string, string> parameters = new Dictionary<string, string>();
 			if (IntPtr.Size == 8)
 			{
-				dictionary.Add("x64", "true");
+				parameters.Add("x64", "true");
 			}
-			dictionary.Add("Brand", "RalviDex");
-			Interlocked.CompareExchange(ref s_getUpdateLocationParameters, dictionary, null);
+			parameters.Add("Brand", BRAND);
+			Interlocked.CompareExchange(ref s_getUpdateLocationParameters, parameters, null);
 			return s_getUpdateLocationParameters;
 		}
 
