@@ -669,8 +669,9 @@ namespace RalviDex.Classes
                         i++;
                     }
 
-                    // A preset letter that is already taken is swapped for the next free one.
-                    if (availLettersRaw.Contains(Convert.ToChar(shareToMap.Letter)) == false)
+                    // A preset letter that is already taken, or given to an earlier share in
+                    // this pass, is swapped for the next free one.
+                    else if (Array.IndexOf(availLettersRaw, Convert.ToChar(shareToMap.Letter)) < i)
                     {
                         LogWriter.writeDebugMessageToLog("Preset Drive Not Available Re-map", "MyMain" );
                         shareToMap.Letter = availLettersRaw[i].ToString();
