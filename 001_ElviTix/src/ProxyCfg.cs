@@ -235,8 +235,7 @@ namespace ElviTix
                 // The address is rebuilt as "server:port". When no port was read, this gives
                 // "server:0". The bypass array holds only the non-local entries, and
                 // ProxyByPassEnabled supplies the local-address flag.
-                IWebProxy myProxy = new WebProxy(ProxyServer + ":" + ProxyServerPort.ToString(), ProxyByPassEnabled, strBypass, credentials);
-                return myProxy;
+                return new WebProxy(ProxyServer + ":" + ProxyServerPort.ToString(), ProxyByPassEnabled, strBypass, credentials);
             }
             return null;
         }
