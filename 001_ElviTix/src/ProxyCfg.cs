@@ -371,7 +371,6 @@ namespace ElviTix
             // Trimming ':' only affects a value that starts or ends with it, such as a server that
             // itself ends in ':'.
             HKLM.SetValue("ProxyServer", strProxy.Trim(':'), RegistryValueKind.String);
-            strBypass = "";
             strBypass = ProxyByPassAddress;
             // "<local>" is appended as the last entry. With an empty address list, the TrimStart
             // below reduces ";<local>" to "<local>", which is the form the readers look for.
