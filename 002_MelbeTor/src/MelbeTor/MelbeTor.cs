@@ -59,8 +59,7 @@ namespace MelbeTor
                 LogWriter.writeDebugMessageToLog("Debugmod on", "MelbeTor");
 
                 //start listing to the magellan pipe
-                PipeClass pip = new PipeClass(this);
-                pip.StartListeningPipes();
+                new PipeClass(this).StartListeningPipes();
 
                 //00-valid check eventlog
                 CheckEventSource();
