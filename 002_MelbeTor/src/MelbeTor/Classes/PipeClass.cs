@@ -176,8 +176,7 @@ namespace MelbeTor.Classes
                         else
                         {
                             System.Threading.Thread.Sleep(1000);
-                            Worker NewWork = new Worker(SessionID);
-                            service.workerlist.Add(NewWork);
+                            service.workerlist.Add(new Worker(SessionID));
                         }
                     }
                 }
