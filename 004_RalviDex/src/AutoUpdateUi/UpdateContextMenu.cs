@@ -188,7 +188,7 @@ namespace AutoUpdateUi
                 // Queues the same call on the UI thread without waiting, so the change lands after
                 // this method returns. Successive calls keep their order because they share the
                 // same priority.
-                Dispatcher.BeginInvoke(new Action(() => ChangeVisibilityOfMenuItem(p_itemName, p_visible)), Array.Empty<object>());
+                Dispatcher.BeginInvoke(new Action(() => ChangeVisibilityOfMenuItem(p_itemName, p_visible)));
             }
         }
         #endregion
