@@ -1001,8 +1001,7 @@ namespace DorriLor.Core.Library
 				{
 					lock (m_bitsLock)
 					{
-						BitsJob downloadUpdateJob = m_downloadUpdateJob;
-						downloadUpdateJob?.Cancel();
+						m_downloadUpdateJob?.Cancel();
 					}
 				}
 				Interlocked.Exchange(ref m_downloadUpdateCount, 0);
