@@ -1366,8 +1366,7 @@ namespace DorriLor.Core.Library
 			LogWriter.writeDebugMessageToLog("GetUpdateLocationFromCloud", "AutoUpdater");
 			return GetUpdateLocation(delegate
 			{
-				Dictionary<string, string> updateLocationParameters = GetUpdateLocationParameters();
-				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(updateLocationParameters);
+				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(GetUpdateLocationParameters());
 			});
 		}
 
@@ -1376,8 +1375,7 @@ namespace DorriLor.Core.Library
 			LogWriter.writeDebugMessageToLog("GetUpdateLocationFromProxy", "AutoUpdater");
 			return GetUpdateLocation(delegate
 			{
-				Dictionary<string, string> updateLocationParameters = GetUpdateLocationParameters();
-				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(updateLocationParameters);
+				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(GetUpdateLocationParameters());
 			});
 		}
 
