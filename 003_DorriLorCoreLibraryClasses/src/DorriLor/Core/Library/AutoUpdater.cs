@@ -991,7 +991,7 @@ namespace DorriLor.Core.Library
 						m_downloadProgressCheckTimer = new Timer(delegate
 						{
 							ScheduleCheckDownloadJobProgress();
-						}, null, Settings.GetInt("AutoUpdate.DownloadAsyncProgressCheckIntervalSeconds", 5) * 1000, -1);
+						}, null, Settings.GetInt("AutoUpdate.DownloadAsyncProgressCheckIntervalSeconds", 5) * 1000, Timeout.Infinite);
 					}
 					return;
 				}
@@ -1049,7 +1049,7 @@ namespace DorriLor.Core.Library
 			{
 				if (m_downloadProgressCheckTimer != null)
 				{
-					m_downloadProgressCheckTimer.Change(-1, -1);
+					m_downloadProgressCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
 					m_downloadProgressCheckTimer.Dispose();
 					m_downloadProgressCheckTimer = null;
 				}
