@@ -991,7 +991,7 @@ namespace DorriLor.Core.Library
 						m_downloadProgressCheckTimer = new Timer(delegate
 						{
 							ScheduleCheckDownloadJobProgress();
-						}, null, Settings.GetInt("AutoUpdate.DownloadAsyncProgressCheckIntervalSeconds", 5) * 1000, -1);
+						}, null, Settings.GetInt("AutoUpdate.DownloadAsyncProgressCheckIntervalSeconds", 5) * 1000, Timeout.Infinite);
 					}
 					return;
 				}
@@ -1001,8 +1001,7 @@ namespace DorriLor.Core.Library
 				{
 					lock (m_bitsLock)
 					{
-						BitsJob downloadUpdateJob = m_downloadUpdateJob;
-						downloadUpdateJob?.Cancel();
+						m_downloadUpdateJob?.Cancel();
 					}
 				}
 				Interlocked.Exchange(ref m_downloadUpdateCount, 0);
@@ -1050,7 +1049,7 @@ namespace DorriLor.Core.Library
 			{
 				if (m_downloadProgressCheckTimer != null)
 				{
-					m_downloadProgressCheckTimer.Change(-1, -1);
+					m_downloadProgressCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
 					m_downloadProgressCheckTimer.Dispose();
 					m_downloadProgressCheckTimer = null;
 				}
@@ -1367,8 +1366,7 @@ namespace DorriLor.Core.Library
 			LogWriter.writeDebugMessageToLog("GetUpdateLocationFromCloud", "AutoUpdater");
 			return GetUpdateLocation(delegate
 			{
-				Dictionary<string, string> updateLocationParameters = GetUpdateLocationParameters();
-				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(updateLocationParameters);
+				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(GetUpdateLocationParameters());
 			});
 		}
 
@@ -1377,8 +1375,7 @@ namespace DorriLor.Core.Library
 			LogWriter.writeDebugMessageToLog("GetUpdateLocationFromProxy", "AutoUpdater");
 			return GetUpdateLocation(delegate
 			{
-				Dictionary<string, string> updateLocationParameters = GetUpdateLocationParameters();
-				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(updateLocationParameters);
+				return new ValnotixWebRequest(true).GetSoftwareUpdateLocation(GetUpdateLocationParameters());
 			});
 		}
 
