@@ -54,7 +54,7 @@ namespace RalviDex.Classes
         {
             ApplicationGlobalVari.NetworkChecker = new NetworkChecker();
 
-            PowerEvents MyPowerEvents = new PowerEvents();
+            new PowerEvents();
 
             System.Windows.Application.Current.Exit += MyApplication_Exit;
 
@@ -692,8 +692,8 @@ namespace RalviDex.Classes
 
                     // The label and the IE cookie are written before mapping, so the mapping can
                     // authenticate and shows the right name.
-                    bool labelCreated = NetworkDriveLabel.CreateDriveLabel(shareToMap.Name, shareToMap.Path);
-                    bool uriCookie = CookieHelper.SetSPOIDCRLCookieToIE(officeUri);
+                    NetworkDriveLabel.CreateDriveLabel(shareToMap.Name, shareToMap.Path);
+                    CookieHelper.SetSPOIDCRLCookieToIE(officeUri);
 
 
                     LogWriter.writeDebugMessageToLog("Onedrive path found or not = " + shareToMap.Path, "MyMain");
@@ -709,7 +709,7 @@ namespace RalviDex.Classes
 
                         if (worked)
                         {
-                            bool labelChanged = NetworkDriveLabel.ChangeLabelSubst(shareToMap.Name, shareToMap.Letter);
+                            NetworkDriveLabel.ChangeLabelSubst(shareToMap.Name, shareToMap.Letter);
 
                             LogWriter.writeDebugMessageToLog("Changed Substed HKEY_CURRENT_USER Path", "MyMain");
 
@@ -736,7 +736,7 @@ namespace RalviDex.Classes
                         if (worked)
                         {
 
-                            bool labelChanged = NetworkDriveLabel.ChangeLabel(shareToMap.Name, shareToMap.Letter, shareToMap.Path);
+                            NetworkDriveLabel.ChangeLabel(shareToMap.Name, shareToMap.Letter, shareToMap.Path);
 
                             LogWriter.writeDebugMessageToLog("Changed ", "MyMain");
 
