@@ -159,9 +159,7 @@ namespace RalviDex.Classes
         {
             //Do a quick Online Check, so we dont wait 30 seconds for the web request to timeout
 
-            bool onlineCheck = NetworkChecker.checkInternet();
-
-            if (onlineCheck)
+            if (NetworkChecker.checkInternet())
             {
 
 
