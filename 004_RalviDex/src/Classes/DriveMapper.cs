@@ -1,6 +1,5 @@
 using CredentialManagement;
 using DorriLor.Core.Library.Classes;
-using System.Collections.ObjectModel;
 using System;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
@@ -195,7 +194,7 @@ namespace RalviDex.Classes
                     RunspaceInvoke scriptInvoker = new RunspaceInvoke(runspace);
                     // Non-terminating PowerShell errors do not raise an exception here, so true
                     // means the script ran, not that the drive was mapped.
-                    Collection<PSObject> results = scriptInvoker.Invoke(script);
+                    scriptInvoker.Invoke(script);
                 }
             }
             catch (Exception ex)
