@@ -11,8 +11,6 @@ namespace RalviDex.Classes
 {
     public class PipeListener
     {
-        private NamedPipeServerStream _pipe;
-
         private JavaScriptSerializer js = new JavaScriptSerializer();
 
         public PipeListener()
