@@ -224,10 +224,10 @@ namespace RalviDex.Classes
 
                     // Cookies are read for the IDP's /Login address after navigation, because the
                     // text above notes they cannot be taken on load.
-                    Uri MyCreateUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
+                    Uri idpLoginUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
                     var ValnotixIDPCookiewithDomain =
-                        GetUriCookieContainer(MyCreateUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
-                    var MagCookies = ValnotixIDPCookiewithDomain.GetCookies(MyCreateUri);
+                        GetUriCookieContainer(idpLoginUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
+                    var MagCookies = ValnotixIDPCookiewithDomain.GetCookies(idpLoginUri);
 
                     foreach (Cookie foundCookie in MagCookies)
                     {
@@ -261,13 +261,13 @@ namespace RalviDex.Classes
             {
                 try
                 {
-                    Uri MyCreateUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
+                    Uri idpLoginUri = new Uri(CoreGlobalVari.MagellanIDP + ("/Login"));
                     var ValnotixIDPCookiewithDomain =
-                        GetUriCookieContainer(MyCreateUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
+                        GetUriCookieContainer(idpLoginUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                     if (ValnotixIDPCookiewithDomain != null)
                     {
 
-                        var MagCookies = ValnotixIDPCookiewithDomain.GetCookies(MyCreateUri);
+                        var MagCookies = ValnotixIDPCookiewithDomain.GetCookies(idpLoginUri);
 
                         foreach (Cookie foundCookie in MagCookies)
                         {
@@ -286,13 +286,13 @@ namespace RalviDex.Classes
                     }
                     // The portal's own cookies are read separately, because WinINet returns only
                     // the cookies scoped to the URL asked for.
-                    Uri CreateUri = new Uri("https://" + CoreGlobalVari.CustomerURL + ("/Home/Login"));
+                    Uri portalLoginUri = new Uri("https://" + CoreGlobalVari.CustomerURL + ("/Home/Login"));
                     CookieContainer cookiewithDomain =
-                        GetUriCookieContainer(CreateUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
+                        GetUriCookieContainer(portalLoginUri, CookieHelper.INTERNET_COOKIE_HTTPONLY);
                     if (cookiewithDomain != null)
                     {
 
-                        var Cookies = cookiewithDomain.GetCookies(CreateUri);
+                        var Cookies = cookiewithDomain.GetCookies(portalLoginUri);
 
                         foreach (Cookie foundCookie in Cookies)
                         {
