@@ -54,7 +54,7 @@ namespace RalviDex.Classes
         {
             ApplicationGlobalVari.NetworkChecker = new NetworkChecker();
 
-            PowerEvents MyPowerEvents = new PowerEvents();
+            new PowerEvents();
 
             System.Windows.Application.Current.Exit += MyApplication_Exit;
 
@@ -159,9 +159,7 @@ namespace RalviDex.Classes
         {
             //Do a quick Online Check, so we dont wait 30 seconds for the web request to timeout
 
-            bool onlineCheck = NetworkChecker.checkInternet();
-
-            if (onlineCheck)
+            if (NetworkChecker.checkInternet())
             {
 
 
@@ -692,8 +690,8 @@ namespace RalviDex.Classes
 
                     // The label and the IE cookie are written before mapping, so the mapping can
                     // authenticate and shows the right name.
-                    bool labelCreated = NetworkDriveLabel.CreateDriveLabel(shareToMap.Name, shareToMap.Path);
-                    bool uriCookie = CookieHelper.SetSPOIDCRLCookieToIE(officeUri);
+                    NetworkDriveLabel.CreateDriveLabel(shareToMap.Name, shareToMap.Path);
+                    CookieHelper.SetSPOIDCRLCookieToIE(officeUri);
 
 
                     LogWriter.writeDebugMessageToLog("Onedrive path found or not = " + shareToMap.Path, "MyMain");
@@ -709,7 +707,7 @@ namespace RalviDex.Classes
 
                         if (worked)
                         {
-                            bool labelChanged = NetworkDriveLabel.ChangeLabelSubst(shareToMap.Name, shareToMap.Letter);
+                            NetworkDriveLabel.ChangeLabelSubst(shareToMap.Name, shareToMap.Letter);
 
                             LogWriter.writeDebugMessageToLog("Changed Substed HKEY_CURRENT_USER Path", "MyMain");
 
@@ -736,7 +734,7 @@ namespace RalviDex.Classes
                         if (worked)
                         {
 
-                            bool labelChanged = NetworkDriveLabel.ChangeLabel(shareToMap.Name, shareToMap.Letter, shareToMap.Path);
+                            NetworkDriveLabel.ChangeLabel(shareToMap.Name, shareToMap.Letter, shareToMap.Path);
 
                             LogWriter.writeDebugMessageToLog("Changed ", "MyMain");
 
